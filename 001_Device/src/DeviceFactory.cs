@@ -49,6 +49,14 @@ namespace Device
        public const int DEV_SUPPORT_UPGRADE_UTILITY = 262144;
 
        /// <summary>
+       /// Capabilities named by what a model protects; each stands for the DEV_* bits served.
+       /// </summary>
+       public enum DeviceCapability : ulong
+       {
+           DC_PROTECT_NON_SHARED_INFORMATION = DEV_SUPPORT_UPGRADE_UTILITY
+       }
+
+       /// <summary>
        /// Probe order for the serial sweep in DeviceSearch, fastest first.
        /// </summary>
        private int[] m_nBaudRates = new int[3] {115200, 38400, 19200};

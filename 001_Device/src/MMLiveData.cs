@@ -6,6 +6,18 @@ namespace Device
 	/// </summary>
 	internal class MMLiveData
 	{
+		#region Command codes
+		// In a command frame the low volume byte holds one of these codes.
+		public const byte CMD_INIT_OK = 0;
+		public const byte CMD_FLO_HI = 1;
+		public const byte FLOWLOWRESPONSE = 2;  // the low flow byte is the new sample period in ms
+		public const byte CMD_FLO_LO = FLOWLOWRESPONSE;
+		public const byte ENDOFSIGNALS = 5;     // tidal breathing is stable
+		public const byte CMD_TIDAL_ACQUIRED = ENDOFSIGNALS;
+		public const byte LIVECOMPLETE = 0xFF;  // streaming has ended; the results follow
+		public const byte CMD_TEST_DONE = LIVECOMPLETE;
+		#endregion
+
 		#region Data types
 		// Volume
 		public sbyte Vol_High;

@@ -39,7 +39,7 @@ namespace Device
                         // exchange.
                         mm_state = FenvoRo_State.MM_IDLE;
                         mm_comms.CloseCommsPort();
-                        m_stateInfo.Set();
+                        ((System.Threading.AutoResetEvent)m_stateInfo).Set();
                     }
                     break;
 
@@ -53,7 +53,7 @@ namespace Device
                 case Comms.CommsMessageType.COMMS_RX_ABORT:
                     mm_state = FenvoRo_State.MM_IDLE;
                     mm_comms.CloseCommsPort();
-                    m_stateInfo.Set();
+                    ((System.Threading.AutoResetEvent)m_stateInfo).Set();
                     break;
 
                 default:

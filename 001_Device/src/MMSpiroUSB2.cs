@@ -159,16 +159,16 @@ namespace Device
 						byte cmd = m_liveData.GetCommand();
 						switch(cmd)
 						{
-							case MmLiveData.CMD_INIT_OK:
-							case MmLiveData.CMD_FLO_HI:
+							case MMLiveData.CMD_INIT_OK:
+							case MMLiveData.CMD_FLO_HI:
 								break;
-							case MmLiveData.CMD_FLO_LO: //set flo period to 20ms:latest firmware changes period to 10ms triggering this
+							case MMLiveData.CMD_FLO_LO: //set flo period to 20ms:latest firmware changes period to 10ms triggering this
 								FenvoRo.m_period = m_liveData.Flo_Low;
 								break;
-							case MmLiveData.CMD_TIDAL_ACQUIRED:
+							case MMLiveData.CMD_TIDAL_ACQUIRED:
 								OnBreathingStableEvent( new TidalStableEventArgs(FenvoRo.m_time));
 								break;
-							case MmLiveData.CMD_TEST_DONE:
+							case MMLiveData.CMD_TEST_DONE:
 								FenvoRo.mm_state = FenvoRo_State.MM_LIVE_MULTIPLE_PACKET;
 								// Once the test is done, the state moves on to collecting the
 								// result packets, and the raw live reads stop.

@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
-using Comms;
+using static Device.Comms;
 using System.Collections;
 
 

@@ -2,7 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Xml.Serialization;
 
-using Common;
+
 
 namespace Device
 {
