@@ -1744,6 +1744,7 @@ namespace Device
                     if (mm_comms.PktType == MMPacket.PacketType.PT_MULTIPLE_PACKET_START)
                     {
                         mm_comms.SendAck();
+                        _history = null;
                         mm_state = FenvoRo.FenvoRo_State.MM_GET_HISTORY;
                         if (!(mm_comms.GetPacket(mm_pkt_buf, TIMER)))
                         {
@@ -1783,7 +1784,7 @@ namespace Device
                     if (mm_comms.PktType == MMPacket.PacketType.PT_ONE_PACKET)
                     {
                         mm_comms.SendAck();
-                        _history = m_formatData.ConstructHistoryString(mm_pkt_buf);
+                        _history += m_formatData.ConstructHistoryString(mm_pkt_buf);
                         if (!(mm_comms.GetPacket(mm_pkt_buf, TIMER)))
                         {
                             SendError();

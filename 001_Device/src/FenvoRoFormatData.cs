@@ -694,7 +694,8 @@ namespace Device
 				buffer.Append(CommsUtilities.ConvertToString(buf, 22+offset, 31));
 				buffer.Append(" ");
 
-				buffer.AppendLine(string.Format("{0}/{1}/{2} {3}:{4}",
+				// Lines end in "\r\n" on every platform: the Upgrade Utility splits on it.
+				buffer.Append(string.Format("{0}/{1}/{2} {3}:{4}\r\n",
 										buf[33+offset],
 										buf[34+offset],
 										((buf[35+offset]<<8) | buf[36+offset]),

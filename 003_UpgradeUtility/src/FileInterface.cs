@@ -65,7 +65,7 @@ namespace Upgrade_Utility
                 DirectoryInfo dirInfo = new DirectoryInfo(localDirectoryPath);
                 foreach (FileInfo fileInfo in dirInfo.GetFiles("*.mdu"))
                 {
-                    zipFileName = fileInfo.ToString();
+                    zipFileName = fileInfo.Name;
                     devName = UpgradeUtilities.ConfigureDevName().ToLower();
                     if (!string.IsNullOrEmpty(devName))
                     {
