@@ -15,10 +15,11 @@ that curve. Only its identity (text, serial number, base modules) and its stored
 fixed. What it holds is written to the --state file (JSON) after every change.
 
     fenvoro_device.py --link PATH [--ident "MicroLoop V5.10"] [--state FILE]
-                      [--stop-after N] [--resume-after SECONDS]
+                      [--stop-after N] [--resume-after SECONDS] [--corrupt N]
 
 --stop-after N stops answering after the N-th frame received (and resumes after --resume-after
-seconds, if given), to exercise the error and retry paths.
+seconds, if given), and --corrupt N sends its N-th frame with a wrong checksum once, to exercise the
+error and retry paths.
 """
 import argparse
 import datetime
@@ -68,6 +69,7 @@ class Device:
         self.inbuf = bytearray()
         self.last_frame = b""
         self.frames = 0
+        self.sent = 0
         self.silent_until = None
         self.bootstrap = False
         self.history = []                       # 38-byte records as sent
@@ -75,6 +77,7 @@ class Device:
         self.current_file = None
         self.kernel = None
         self.clock_offset = datetime.timedelta(0)
+        self.clock_set = False
         self.patients = [dict(id=p[0], first=p[1], last=p[2], gender=p[3], dob=p[4], height=p[5], weight=p[6], tests=1, new=True)
                          for p in PATIENTS]
         self.config = []
@@ -93,7 +96,7 @@ class Device:
         if not self.args.state:
             return
         state = dict(ident=self.ident, bootstrap=self.bootstrap, frames=self.frames,
-                     clock=self.clock().strftime("%Y-%m-%d %H:%M"),
+                     clock=self.clock().strftime("%Y-%m-%d %H:%M"), clock_set=self.clock_set,
                      history=[self.history_text(r) for r in self.history],
                      files={n: len(d) for n, d in self.files.items()},
                      kernel=self.kernel, patients=[p["id"] for p in self.patients],
@@ -145,7 +148,11 @@ class Device:
     def send(self, ptype, payload=b""):
         body = bytes([PT[ptype]]) + be16(len(payload) + 1) + payload
         self.last_frame = bytes([STX]) + body + bytes([sum(body) & 0xFF])
-        self.write(self.last_frame)
+        self.sent += 1
+        if self.sent == self.args.corrupt:
+            self.write(self.last_frame[:-1] + bytes([(self.last_frame[-1] + 1) & 0xFF]))
+        else:
+            self.write(self.last_frame)
 
     def send_paced(self, ptype, payload=b""):
         """One frame of a sequence: sent, then the PC's ACK is waited for a moment."""
@@ -194,7 +201,7 @@ class Device:
             self.frames += 1
             if self.silent_until is not None and time.time() < self.silent_until:
                 continue
-            if self.args.stop_after and self.frames > self.args.stop_after and self.silent_until is None:
+            if 0 <= self.args.stop_after < self.frames and self.silent_until is None:
                 self.silent_until = time.time() + (self.args.resume_after or 1e9)
                 continue
             if (sum(header) + sum(body[:-1])) & 0xFF != body[-1]:
@@ -243,6 +250,7 @@ class Device:
             minute, hour, day, month, year = p[:5]
             given = datetime.datetime(2000 + year, month, day, hour, minute)
             self.clock_offset = given - datetime.datetime.now()
+            self.clock_set = True
             self.send("PT_TIME", bytes(p[:5]))
 
     def on_pat_end(self, p):
@@ -456,8 +464,9 @@ def main():
     parser.add_argument("--link", required=True)
     parser.add_argument("--ident", default="MicroLoop V5.10")
     parser.add_argument("--state")
-    parser.add_argument("--stop-after", type=int, default=0)
+    parser.add_argument("--stop-after", type=int, default=-1)
     parser.add_argument("--resume-after", type=float, default=0)
+    parser.add_argument("--corrupt", type=int, default=0)
     args = parser.parse_args()
     device = Device(args)
     print(os.ttyname(device.slave), flush=True)
