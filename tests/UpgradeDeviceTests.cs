@@ -40,17 +40,7 @@ namespace Tests
         {
             using (DeviceStandIn standIn = new DeviceStandIn("MicroLoop V5.10"))
             {
-                Upgrade_Utility.DeviceInterface device = new Upgrade_Utility.DeviceInterface();
-                UpgradeJobs.Messages(device, () => device.FindUSBDevice(), "E_UPLOADCOMPLETE");
-                FileInterface file = new FileInterface();
-                file.RemoveAllUpgrades();
-                Assert.True(file.CopyFileToLocalDirectory(UpgradeJobs.MakePackage("MicroLoop_Mk6.mdu", "MicroLoop Mk6", false)));
-                Assert.True(file.GetUpgradeFiles());
-                Assert.Contains("MicroLoop_Mk6.mdu", FileInterface.UpgradeList);
-                Assert.True(file.GetLocalUpgrade("MicroLoop_Mk6.mdu"));
-                Assert.True(FileInterface.DownloadKernel);
-
-                Assert.Equal("Upgrade Complete", UpgradeJobs.RunDownload(FileInterface.DownloadKernel, true, true));
+                Assert.Equal("Upgrade Complete", Isolated.Run(typeof(UpgradeDeviceTests), "LocalUpgrade"));
                 string state = standIn.State;
                 Assert.Contains("\"kernel\": {\"writer\": 1024, \"length\": 1300", state);
                 Assert.Contains("\"dev0/BASE/base.bin\": 700", state);
@@ -58,8 +48,26 @@ namespace Tests
                 Assert.Contains("\"history\": [\"V5_20 5.20 2/1/2010 12:0\"]", state);
                 Assert.Contains("\"clock_set\": true", state);
                 Assert.Contains("\"tests\": 0", state);
-                file.RemoveAllUpgrades();
             }
+        }
+
+        /// <summary>
+        /// Browse a package, list and extract it, then run the download with format and clock.
+        /// </summary>
+        public static string LocalUpgrade()
+        {
+            Upgrade_Utility.DeviceInterface device = new Upgrade_Utility.DeviceInterface();
+            UpgradeJobs.Messages(device, () => device.FindUSBDevice(), "E_UPLOADCOMPLETE");
+            FileInterface file = new FileInterface();
+            file.RemoveAllUpgrades();
+            Assert.True(file.CopyFileToLocalDirectory(UpgradeJobs.MakePackage("MicroLoop_Mk6.mdu", "MicroLoop Mk6", false)));
+            Assert.True(file.GetUpgradeFiles());
+            Assert.Contains("MicroLoop_Mk6.mdu", FileInterface.UpgradeList);
+            Assert.True(file.GetLocalUpgrade("MicroLoop_Mk6.mdu"));
+            Assert.True(FileInterface.DownloadKernel);
+            string result = UpgradeJobs.RunDownload(FileInterface.DownloadKernel, true, true);
+            file.RemoveAllUpgrades();
+            return result;
         }
     }
 }

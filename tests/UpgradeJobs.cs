@@ -68,3 +68,25 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs a static test method in an application domain of its own, so the Upgrade Utility's
+    /// windows and the handlers they leave on the device library's static events stay there.
+    /// </summary>
+    public class Isolated : MarshalByRefObject
+    {
+        public string Invoke(string type, string method)
+        {
+            return (string)Type.GetType(type).GetMethod(method).Invoke(null, null);
+        }
+
+        internal static string Run(Type type, string method)
+        {
+            AppDomain domain = AppDomain.CreateDomain(method, null, AppDomain.CurrentDomain.SetupInformation);
+            Isolated runner = (Isolated)domain.CreateInstanceAndUnwrap(typeof(Isolated).Assembly.FullName, typeof(Isolated).FullName);
+            return runner.Invoke(type.AssemblyQualifiedName, method);
+        }
+    }
+}

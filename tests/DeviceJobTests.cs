@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Device;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The Device library's jobs for a host program, through DeviceFactory against the FenvoRo
+    /// family stand-in.
+    /// </summary>
+    [Collection("Device")]
+    public class DeviceJobTests
+    {
+        /// <summary>
+        /// Connects on USB, runs the job and collects "event: text" lines until one of them
+        /// starts with a final text.
+        /// </summary>
+        internal static List<string> Run(Action<DeviceFactory> job, params string[] final)
+        {
+            DeviceFactory factory = new DeviceFactory();
+            List<string> events = new List<string>();
+            ManualResetEvent done = new ManualResetEvent(false);
+            Action<string, object> add = (name, e) =>
+            {
+                string line = name + ": " + e;
+                lock (events) { events.Add(line); }
+                if (final.Any(f => line.StartsWith(f))) done.Set();
+            };
+            factory.OnCommsMsgEvent += (s, e) => add("message", e);
+            factory.OnExamDataEvent += (s, e) => add("exam", e);
+            factory.OnPatientEvent += (s, e) => add("patients", e);
+            factory.OnLiveEvent += (s, e) => add("live", e);
+            factory.OnCalibrationEvent += (s, e) => add("calibration", e);
+            factory.OnTidalStableEvent += (s, e) => add("tidal", ((TidalStableEventArgs)e).Time);
+            factory.OnIdLengthExceededEvent += (s, e) => add("id too long", e);
+            Assert.NotNull(factory.SearchUSB());
+            job(factory);
+            Assert.True(done.WaitOne(30000), string.Join("\n", events));
+            return events;
+        }
+
+        [Fact]
+        public void UploadAllThenUploadNewGiveThePatientsOnce()
+        {
+            using (new DeviceStandIn("MicroLoop V5.10"))
+            {
+                List<string> all = Run(f => f.UploadAll(0), "message: E_UPLOADCOMPLETE");
+                Assert.Contains("patients: 2", all);
+                Assert.Equal(2, all.Count(e => e.StartsWith("exam:") && e.Contains("<title>FVC</title><value>4</value>")));
+                Assert.Contains(all, e => e.Contains("<id>P0002</id>"));
+                List<string> fresh = Run(f => f.Upload(0), "message: E_UPLOADCOMPLETE");
+                Assert.Contains("patients: 0", fresh);
+                Assert.DoesNotContain(fresh, e => e.StartsWith("exam:"));
+            }
+        }
+
+        [Fact]
+        public void LiveForcedTestStreamsPointsThenItsResults()
+        {
+            using (new DeviceStandIn("MicroLoop V5.10"))
+            {
+                List<string> events = Run(f => f.Live(0, 3), "exam:");
+                Assert.Contains("message: E_BEGINTEST", events);
+                Assert.True(events.Count(e => e.StartsWith("live:")) > 100);
+                string exam = events.Last();
+                Assert.Contains("<title>FVC</title><value>4</value>", exam);
+                Assert.Contains("<title>PEF</title><value>8.89</value>", exam);
+            }
+        }
+
+        [Fact]
+        public void TidalTestReportsStableBreathingAndCancelStopsALiveTest()
+        {
+            using (new DeviceStandIn("MicroLoop V5.10"))
+            {
+                Assert.Contains(Run(f => f.Live(0, 4), "exam:"), e => e.StartsWith("tidal:"));
+                List<string> cancelled = Run(f => { f.Live(0, 3); Thread.Sleep(500); DeviceFactory.LiveCancel(); }, "message: E_LIVECANCEL");
+                Assert.DoesNotContain(cancelled, e => e.StartsWith("exam:"));
+            }
+        }
+
+        [Fact]
+        public void CalibrationCheckGivesTheVolumesOfTheBlow()
+        {
+            using (new DeviceStandIn("MicroLoop V5.10"))
+            {
+                string[] values = Run(f => f.Calibration(1), "calibration:").Last().Substring(13).Split(',');
+                Assert.Equal(new[] { 3.92, 3.81, 4.06 }, values.Select(v => Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture), 2)));
+            }
+        }
+
+        [Fact]
+        public void TodayListAddsUnknownPatientsAndReportsLongIds()
+        {
+            using (DeviceStandIn standIn = new DeviceStandIn("MicroLab mk8 V2.40"))
+            {
+                string xml = "<list>" + Patient("P0001") + Patient("NEW42") + Patient("ID_THAT_IS_MUCH_TOO_LONG") + "</list>";
+                List<string> events = Run(f => f.DownloadTodayList(xml), "message: E_DOWNLOADCOMPLETE");
+                Assert.Contains("id too long: ID_THAT_IS_MUCH_TOO_LONG", events);
+                Assert.Contains("\"patients\": [\"P0001\", \"P0002\", \"NEW42\"]", standIn.State);
+            }
+        }
+
+        private static string Patient(string id)
+        {
+            return "<patient><id>" + id + "</id><first>A</first><last>B</last><gender>male</gender><year>1980</year><month>5</month>" +
+                   "<day>6</day><origin>caucasian</origin><height>175</height><weight>70</weight></patient>";
+        }
+
+        [Fact]
+        public void ClockSyncSetsTheMk8Clock()
+        {
+            using (DeviceStandIn standIn = new DeviceStandIn("MicroLab mk8 V2.40"))
+            {
+                DeviceFactory factory = new DeviceFactory();
+                Assert.NotNull(factory.SearchUSB());
+                Assert.Contains("\"clock_set\": false", standIn.State);
+                factory.SynchroniseClock();
+                Thread.Sleep(500);
+                Assert.Contains("\"clock_set\": true", standIn.State);
+            }
+        }
+    }
+}
