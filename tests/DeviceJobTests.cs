@@ -22,6 +22,15 @@ namespace Tests
         internal static List<string> Run(Action<DeviceFactory> job, params string[] final)
         {
             DeviceFactory factory = new DeviceFactory();
+            Assert.NotNull(factory.SearchUSB());
+            return Follow(factory, job, final);
+        }
+
+        /// <summary>
+        /// Runs the job on a connected factory and collects its events.
+        /// </summary>
+        internal static List<string> Follow(DeviceFactory factory, Action<DeviceFactory> job, params string[] final)
+        {
             List<string> events = new List<string>();
             ManualResetEvent done = new ManualResetEvent(false);
             Action<string, object> add = (name, e) =>
@@ -37,7 +46,6 @@ namespace Tests
             factory.OnCalibrationEvent += (s, e) => add("calibration", e);
             factory.OnTidalStableEvent += (s, e) => add("tidal", ((TidalStableEventArgs)e).Time);
             factory.OnIdLengthExceededEvent += (s, e) => add("id too long", e);
-            Assert.NotNull(factory.SearchUSB());
             job(factory);
             Assert.True(done.WaitOne(30000), string.Join("\n", events));
             return events;

@@ -343,6 +343,11 @@ namespace Device
                                    m_baud = 115200;
                                    break;
 
+                               case EDeviceType.DT_ULTRA_SONIC_SENSOR:
+                                   m_device = new UltraSonicSensor();
+                                   m_baud = 115200;
+                                   break;
+
                                case EDeviceType.DT_SPIROUSB:
                                case EDeviceType.DT_MICROLOOP:
                                case EDeviceType.DT_MICROLAB:
@@ -1080,6 +1085,14 @@ namespace Device
        /// </summary>
        void SortComPorts(ref string[] rgstrPorts)
        {
+          // Other platforms name their serial ports as device files (/dev/ttyS0, /dev/ttyUSB0):
+          // every one of those is kept, in name order.
+          if (Environment.OSVersion.Platform == PlatformID.Unix)
+          {
+             Array.Sort(rgstrPorts, StringComparer.Ordinal);
+             return;
+          }
+
           // Remove any Port value that does not start with COM followed by a number
           ArrayList lstOfPorts = new ArrayList();
           lstOfPorts.AddRange(rgstrPorts);

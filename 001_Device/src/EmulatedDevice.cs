@@ -3,6 +3,7 @@ using System.Runtime;
 using System.IO;
 using System.Threading;
 using System.Xml;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -22,6 +23,7 @@ namespace Device
         //Attributes for Status Icon and Timer for Emulator
         private NotifyIcon          m_notifyIcon;
         private System.Threading.Timer  m_timer;
+        private int m_tickRunning;
         private int                 m_timerCounter;
 
         //Emulated Live Test data structure static array for Forced Test
@@ -59,9 +61,8 @@ namespace Device
         public static bool CheckForEmulatorFile()
         {
             string sDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            // BaseDirectory ends with a directory separator, so plain concatenation gives a valid
-            // path.
-            string sFilename = sDirectory + "EmulatedDevice.xml"; 
+            // A host may give BaseDirectory without its trailing separator.
+            string sFilename = Path.Combine( sDirectory, "EmulatedDevice.xml" );
 
             if( File.Exists( sFilename ) )
             {
@@ -294,9 +295,9 @@ namespace Device
                         return false;
 
                     //Get the calibration result values
-                    m_expVolume = float.Parse( calibTest.SelectSingleNode( "ExpiratoryVolume" ).InnerText );
-                    m_inspVolume = float.Parse( calibTest.SelectSingleNode( "InspiratoryVolume" ).InnerText );
-                    m_mmef =  float.Parse( calibTest.SelectSingleNode( "MMEF" ).InnerText );
+                    m_expVolume = float.Parse( calibTest.SelectSingleNode( "ExpiratoryVolume" ).InnerText, CultureInfo.InvariantCulture );
+                    m_inspVolume = float.Parse( calibTest.SelectSingleNode( "InspiratoryVolume" ).InnerText, CultureInfo.InvariantCulture );
+                    m_mmef =  float.Parse( calibTest.SelectSingleNode( "MMEF" ).InnerText, CultureInfo.InvariantCulture );
                 }
                 catch( System.Exception e )
                 {
@@ -420,10 +421,9 @@ namespace Device
                     m_liveXmlData = m_liveRelaxedTidalTests[m_liveTestNumber].XmlLiveResult;
                     break;
 
-                // For an unknown test type nothing is selected. The timer still starts and replays
-                // whatever curve and result a previous Live call left in the instance fields.
+                // For an unknown test type nothing is selected and nothing is replayed.
                 default:
-                    break;
+                    return;
 
             }
 
@@ -458,41 +458,51 @@ namespace Device
         /// This function is a service for sending live data to the application
         public void GenerateLiveData(object state)
         {
-            //Send a single live event 
-            if (m_timerCounter < m_livePointCount)
+            // A tick that comes while another is still running, or after the timer is gone,
+            // does nothing.
+            if (m_timer == null || Interlocked.Exchange(ref m_tickRunning, 1) == 1) return;
+            try
             {
-                //EMULATION - FROM FILE
-                float fTime = float.Parse(m_liveTimeArray[m_timerCounter]);
-                float fFlow = float.Parse(m_liveFlowArray[m_timerCounter]);
-                float fVolume = float.Parse(m_liveVolumeArray[m_timerCounter]);
-                m_timerCounter++;
-
-                //Send the valid flow structure  
-                LiveDataEventArgs e = new LiveDataEventArgs(fVolume, fFlow, fTime);
-                OnLivePointEvent(e);
-            }
-            //End of live test emulation
-            else
-            {
-                // The counter stops at the point count, and loading rejected any set whose array
-                // lengths differ from that count, so this matches exactly once, on the first tick
-                // after the last point. The timer is then disposed, so the result event is sent a
-                // single time.
-                if (m_timerCounter == m_liveTimeArray.Length)
+                //Send a single live event 
+                if (m_timerCounter < m_livePointCount)
                 {
-                    m_timer.Dispose();
-                    m_timer = null;
+                    //EMULATION - FROM FILE
+                    float fTime = float.Parse(m_liveTimeArray[m_timerCounter], CultureInfo.InvariantCulture);
+                    float fFlow = float.Parse(m_liveFlowArray[m_timerCounter], CultureInfo.InvariantCulture);
+                    float fVolume = float.Parse(m_liveVolumeArray[m_timerCounter], CultureInfo.InvariantCulture);
+                    m_timerCounter++;
 
-                    // This sleep is to make sure the window shows the smooth curve to the last point before the balloon notification shows
-                    Thread.Sleep(500);
-
-                    //Hide the balloon notification on the System Tray
-                    HideBalloonStatus();
-
-                    //Fire an event for the XmlData result
-                    ExamDataEventArgs ev = new ExamDataEventArgs(m_liveXmlData);
-                    OnXmlDataEvent(ev);
+                    //Send the valid flow structure  
+                    LiveDataEventArgs e = new LiveDataEventArgs(fVolume, fFlow, fTime);
+                    OnLivePointEvent(e);
                 }
+                //End of live test emulation
+                else
+                {
+                    // The counter stops at the point count, and loading rejected any set whose array
+                    // lengths differ from that count, so this matches exactly once, on the first tick
+                    // after the last point. The timer is then disposed, so the result event is sent a
+                    // single time.
+                    if (m_timerCounter == m_liveTimeArray.Length)
+                    {
+                        m_timer.Dispose();
+                        m_timer = null;
+
+                        // This sleep is to make sure the window shows the smooth curve to the last point before the balloon notification shows
+                        Thread.Sleep(500);
+
+                        //Hide the balloon notification on the System Tray
+                        HideBalloonStatus();
+
+                        //Fire an event for the XmlData result
+                        ExamDataEventArgs ev = new ExamDataEventArgs(m_liveXmlData);
+                        OnXmlDataEvent(ev);
+                    }
+                }
+            }
+            finally
+            {
+                m_tickRunning = 0;
             }
         }
 
@@ -502,8 +512,8 @@ namespace Device
         /// This is for cancelling the currently running live spirometry operation
 		public sealed override void LiveCancel()
         {
-            //Clear out the timer 
-            m_timer.Dispose();
+            //Clear out the timer, if one is running
+            if (m_timer != null) m_timer.Dispose();
             m_timer = null;
 
             m_notifyIcon.Visible = false;
@@ -554,8 +564,8 @@ namespace Device
         /// You will be notified of the results with the Upload message.
 		public override void UploadCancel()
         {
-            //Clear out the timer
-            m_timer.Dispose();
+            //Clear out the timer, if one is running
+            if (m_timer != null) m_timer.Dispose();
             m_timer = null;
 
             //Hide the balloon notification on the System Tray
@@ -573,39 +583,49 @@ namespace Device
         /// This function is a service for sending upload data to the application
         public void GenerateUploadData(object state)
         {
-            //Generate an event with the number of patients
-            if (m_timerCounter == 0)
+            // A tick that comes while another is still running, or after the timer is gone,
+            // does nothing.
+            if (m_timer == null || Interlocked.Exchange(ref m_tickRunning, 1) == 1) return;
+            try
             {
-                //EMULATION - FROM FILE
-                NumPatEventArgs pev = new NumPatEventArgs(m_uploadXmlData.Length);
-                // This can be zero when the file has no upload records. The next tick then goes
-                // straight to completion.
-                OnPatientEvent(pev);
-                m_timerCounter++;
+                //Generate an event with the number of patients
+                if (m_timerCounter == 0)
+                {
+                    //EMULATION - FROM FILE
+                    NumPatEventArgs pev = new NumPatEventArgs(m_uploadXmlData.Length);
+                    // This can be zero when the file has no upload records. The next tick then goes
+                    // straight to completion.
+                    OnPatientEvent(pev);
+                    m_timerCounter++;
+                }
+                //Send a single patient's result to the application
+                else if (m_timerCounter > 0 && m_timerCounter <= m_uploadXmlData.Length)
+                {
+                    //EMULATION - FROM FILE
+                    ExamDataEventArgs ev = new ExamDataEventArgs(m_uploadXmlData[m_timerCounter-1]);
+                    OnXmlDataEvent(ev);
+                    m_timerCounter++;
+                }
+                //Completion of upload emulation process
+                else if (m_timerCounter > m_uploadXmlData.Length)
+                {
+                    m_timer.Dispose();
+                    m_timer = null;
+
+                    // This sleep is to make sure the window shows the progress until the balloon notification shows
+                    Thread.Sleep(500);
+
+                    //Hide the balloon notification on the System Tray
+                    HideBalloonStatus();
+
+                    //Fire an event indicating that the upload operation has completed.
+                    MessageEventArgs e = new MessageEventArgs(DeviceFactory.MessageType.E_UPLOADCOMPLETE);
+                    OnMessageEvent(e);
+                }
             }
-            //Send a single patient's result to the application
-            else if (m_timerCounter > 0 && m_timerCounter <= m_uploadXmlData.Length)
+            finally
             {
-                //EMULATION - FROM FILE
-                ExamDataEventArgs ev = new ExamDataEventArgs(m_uploadXmlData[m_timerCounter-1]);
-                OnXmlDataEvent(ev);
-                m_timerCounter++;
-            }
-            //Completion of upload emulation process
-            else if (m_timerCounter > m_uploadXmlData.Length)
-            {
-                m_timer.Dispose();
-                m_timer = null;
-
-                // This sleep is to make sure the window shows the progress until the balloon notification shows
-                Thread.Sleep(500);
-
-                //Hide the balloon notification on the System Tray
-                HideBalloonStatus();
-
-                //Fire an event indicating that the upload operation has completed.
-                MessageEventArgs e = new MessageEventArgs(DeviceFactory.MessageType.E_UPLOADCOMPLETE);
-                OnMessageEvent(e);
+                m_tickRunning = 0;
             }
         }
 
@@ -628,40 +648,50 @@ namespace Device
         /// This function is a service for sending calibration data to the application
         public void GenerateLiveCalibrationData(object state)
         {
-            //EMULATION - FROM FILE
-            //Send a single live event 
-            if (m_timerCounter < m_calibLivePointCount)
+            // A tick that comes while another is still running, or after the timer is gone,
+            // does nothing.
+            if (m_timer == null || Interlocked.Exchange(ref m_tickRunning, 1) == 1) return;
+            try
             {
-                float fTime = float.Parse(m_calibLiveTimeArray[m_timerCounter]);
-                float fFlow = float.Parse(m_calibLiveFlowArray[m_timerCounter]);
-                float fVolume = float.Parse(m_calibLiveVolumeArray[m_timerCounter]);
-                m_timerCounter++;
-
-                //Send the valid flow structure  
-                LiveDataEventArgs e = new LiveDataEventArgs(fVolume, fFlow, fTime);
-                OnLivePointEvent(e);
-            }
-            //End of calibration test emulation
-            else
-            {
-                // As with live data, the length equals the calibration point count because loading
-                // rejected mismatched arrays, so the calibration result is raised once and the
-                // timer is disposed.
-                if (m_timerCounter == m_calibLiveTimeArray.Length)
+                //EMULATION - FROM FILE
+                //Send a single live event 
+                if (m_timerCounter < m_calibLivePointCount)
                 {
-                    m_timer.Dispose();
-                    m_timer = null;
+                    float fTime = float.Parse(m_calibLiveTimeArray[m_timerCounter], CultureInfo.InvariantCulture);
+                    float fFlow = float.Parse(m_calibLiveFlowArray[m_timerCounter], CultureInfo.InvariantCulture);
+                    float fVolume = float.Parse(m_calibLiveVolumeArray[m_timerCounter], CultureInfo.InvariantCulture);
+                    m_timerCounter++;
 
-                    // This sleep is to make sure the window shows the smooth curve to the last point before the balloon notification shows
-                    Thread.Sleep(500);
-
-                    //Hide the balloon notification on the System Tray
-                    HideBalloonStatus();
-
-                    //Fire an event indicating the Calibration has completed.
-                    CalibrationEventArgs ev = new CalibrationEventArgs(m_expVolume, m_inspVolume, m_mmef);
-                    OnCalibrationEvent(ev);
+                    //Send the valid flow structure  
+                    LiveDataEventArgs e = new LiveDataEventArgs(fVolume, fFlow, fTime);
+                    OnLivePointEvent(e);
                 }
+                //End of calibration test emulation
+                else
+                {
+                    // As with live data, the length equals the calibration point count because loading
+                    // rejected mismatched arrays, so the calibration result is raised once and the
+                    // timer is disposed.
+                    if (m_timerCounter == m_calibLiveTimeArray.Length)
+                    {
+                        m_timer.Dispose();
+                        m_timer = null;
+
+                        // This sleep is to make sure the window shows the smooth curve to the last point before the balloon notification shows
+                        Thread.Sleep(500);
+
+                        //Hide the balloon notification on the System Tray
+                        HideBalloonStatus();
+
+                        //Fire an event indicating the Calibration has completed.
+                        CalibrationEventArgs ev = new CalibrationEventArgs(m_expVolume, m_inspVolume, m_mmef);
+                        OnCalibrationEvent(ev);
+                    }
+                }
+            }
+            finally
+            {
+                m_tickRunning = 0;
             }
         }
 

@@ -176,6 +176,7 @@ namespace Device
         protected const int WRITE_FLASH_OK = 0x22;
         protected const int WRITE_FLASH_FAILURE = 0x23;
         protected const int UPGRADE_TIMER = 30000;
+        protected const int FIND_TIMEOUT = 60000;
 
         //Temperature sensor
         private const int m_Temperature = 37;
@@ -3002,11 +3003,12 @@ namespace Device
                 m_port = port;
                 m_baudrate = baud;
                 GetSerialNumber = -1;
-                // FindDevice blocks until the detection work signals autoEvent. Every path that
-                // ends detection must call Set, or this wait never returns.
+                // FindDevice blocks until the detection work signals autoEvent. A device that
+                // answers otherwise than expected leaves some paths without a Set, so the wait
+                // ends after FIND_TIMEOUT with whatever was found by then.
                 System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(IsConnected), autoEvent);
                 // Wait for the worker item to finish
-                autoEvent.WaitOne();
+                autoEvent.WaitOne(FIND_TIMEOUT);
             }
             catch
             {

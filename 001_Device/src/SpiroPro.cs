@@ -1486,8 +1486,9 @@ namespace Device
             // Start the thread.
             readerThread.Start();
 
-            // Wait till it has a result.
-            autoEvent.WaitOne();
+            // Wait till it has a result; paths that end the connection without a result leave
+            // it unsignalled, so the wait is bounded.
+            autoEvent.WaitOne(60000);
 
             if (m_deviceConnected == true)
             {

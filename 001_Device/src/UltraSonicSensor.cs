@@ -638,7 +638,8 @@ private void OnTimedEvent(object source, ElapsedEventArgs e)
       // the search or setup handlers signals autoEvent, and the result is read from
       // deviceConnected.
       ThreadPool.QueueUserWorkItem(new WaitCallback(IsConnected), autoEvent);
-      autoEvent.WaitOne();
+      // Replies that end the search without a signal leave the wait to its bound.
+      autoEvent.WaitOne(60000);
       if (deviceConnected)
       {
           return true;
