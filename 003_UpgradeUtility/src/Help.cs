@@ -6,7 +6,8 @@ namespace Upgrade_Utility
 {
     /// <summary>
     /// The program's help: the HTML help file beside the program, opened at a topic (an anchor of
-    /// the page). Under Mono the page opens in the viewer that MONO_HELP_VIEWER names.
+    /// the page). Under Mono the file opens in the viewer that MONO_HELP_VIEWER names, which is
+    /// given "file::/topic".
     /// </summary>
     internal static class Help
     {
@@ -19,7 +20,7 @@ namespace Upgrade_Utility
 
         internal static void ShowHelp(Control parent, string helpFile, string topic)
         {
-            System.Windows.Forms.Help.ShowHelp(parent, helpFile, HelpNavigator.Topic, topic);
+            System.Windows.Forms.Help.ShowHelp(parent, helpFile, topic);
         }
     }
 }

@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Windows.Forms;
+using Upgrade_Utility;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The Upgrade Utility's internet jobs against the web site and browser engine stand-ins.
+    /// Each runs in a domain of its own: the jobs keep their lists and modes in static fields.
+    /// </summary>
+    [Collection("Device")]
+    public class InternetTests
+    {
+        /// <summary>
+        /// Points the program at the site stand-in as http_proxy does, with Mono's browser engine
+        /// stand-in, then asks for the upgrade list and collects the messages.
+        /// </summary>
+        internal static string ListUpgrades(string deviceName, bool develop)
+        {
+            WebRequest.DefaultWebProxy = new WebProxy(Environment.GetEnvironmentVariable("TEST_SITE_PROXY"));
+            Environment.SetEnvironmentVariable("MONO_BROWSER_ENGINE", "webkit");
+            Upgrade_Utility.DeviceInterface.DeviceName = deviceName;
+            UpgradeUtilityDlg.DevelopmentMode = develop;
+            InternetInterface internet = new InternetInterface();
+            string message = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            internet.InternetMessage += (s, e) => { message = e.ToString(); done.Set(); };
+            internet.GetInternetUpgradesList();
+            done.WaitOne(30000);
+            string[] list = develop ? InternetInterface.AllUpgrades : InternetInterface.UpgradeList;
+            return message + ": " + string.Join(",", list ?? new string[0]);
+        }
+
+        private static SiteStandIn Site(params string[] packages)
+        {
+            SiteStandIn site = new SiteStandIn();
+            foreach (string package in packages)
+            {
+                string[] parts = package.Split('|');
+                File.Copy(UpgradeJobs.MakePackage(parts[0], parts[1], true), Path.Combine(site.Packages, parts[0]));
+            }
+            Environment.SetEnvironmentVariable("TEST_SITE_PROXY", site.Url("/"));
+            return site;
+        }
+
+        public static string MatchingPackage()
+        {
+            string result = ListUpgrades("MicroLoop Mk6", false);
+            return result + " | " + new InternetInterface().DownloadDescriptionFile(InternetInterface.UpgradeList[0]).Split('\n')[3].Trim();
+        }
+
+        [Fact]
+        public void ListOffersTheDevicesPackageWithItsDescription()
+        {
+            using (Site("MicroLoop_Mk6.mdu|MicroLoop Mk6", "MicroLab_Mk8.mdu|MicroLab Mk8"))
+            {
+                Assert.Equal("Upgrade Downloaded: MicroLoop_Mk6.mdu | Firmware 5.20 for MicroLoop Mk6", Isolated.Run(typeof(InternetTests), "MatchingPackage"));
+            }
+        }
+
+        public static string SiteDown()
+        {
+            Environment.SetEnvironmentVariable("TEST_SITE_PROXY", "http://127.0.0.1:9");
+            return ListUpgrades("MicroLoop Mk6", false);
+        }
+
+        [Fact]
+        public void SiteDownReportsTheListNotDownloaded()
+        {
+            Assert.StartsWith("Upgrade Not Downloaded", Isolated.Run(typeof(InternetTests), "SiteDown"));
+        }
+
+        public static string DevelopList()
+        {
+            return ListUpgrades("MicroLoop Mk6", true);
+        }
+
+        [Fact]
+        public void DevelopModeListsEveryPackage()
+        {
+            using (Site("MicroLoop_Mk6.mdu|MicroLoop Mk6", "MicroLab_Mk8.mdu|MicroLab Mk8"))
+            {
+                Assert.Equal("Upgrade Downloaded: MicroLab_Mk8.mdu,MicroLoop_Mk6.mdu", Isolated.Run(typeof(InternetTests), "DevelopList"));
+            }
+        }
+
+        public static string ChooseSecondPulseTracePackage()
+        {
+            FenvoRoLibraryTests.WhenShown<PTDownload>(dialog =>
+            {
+                dialog.radioButton2.Checked = true;
+                dialog.DialogResult = DialogResult.OK;
+            });
+            return ListUpgrades("PulseTrace 1000", false);
+        }
+
+        [Fact]
+        public void TwoPulseTracePackagesAreOfferedAndTheChosenOneKept()
+        {
+            using (Site("pt1000_a.mdu|pulsetrace 1000", "pt1000_b.mdu|pulsetrace 1000"))
+            {
+                Assert.Equal("Upgrade Downloaded: pt1000_b.mdu", Isolated.Run(typeof(InternetTests), "ChooseSecondPulseTracePackage"));
+            }
+        }
+
+        public static string InternetUpgrade()
+        {
+            Upgrade_Utility.DeviceInterface device = new Upgrade_Utility.DeviceInterface();
+            UpgradeJobs.Messages(device, () => device.FindUSBDevice(), "E_UPLOADCOMPLETE");
+            ListUpgrades("MicroLoop Mk6", false);
+            InternetInterface internet = new InternetInterface();
+            ManualResetEvent closed = new ManualResetEvent(false);
+            internet.CloseProgressBox += (s, e) => closed.Set();
+            internet.GetInternetUpgrade();
+            closed.WaitOne(30000);
+            Assert.True(internet.IsDownloadSuccessful);
+            string result = UpgradeJobs.RunDownload(FileInterface.DownloadKernel, false, false);
+            new FileInterface().RemoveAllUpgrades();
+            return result;
+        }
+
+        [Fact]
+        public void InternetUpgradeDownloadsExtractsAndUpgradesTheDevice()
+        {
+            using (Site("MicroLoop_Mk6.mdu|MicroLoop Mk6"))
+            using (DeviceStandIn standIn = new DeviceStandIn("MicroLoop V5.10"))
+            {
+                Assert.Equal("Upgrade Complete", Isolated.Run(typeof(InternetTests), "InternetUpgrade"));
+                Assert.Contains("\"history\": [\"V5_20 5.20 2/1/2010 12:0\"]", standIn.State);
+                Assert.Contains("\"dev0/SPIRO/spiro.txt\": 22", standIn.State);
+            }
+        }
+    }
+}
