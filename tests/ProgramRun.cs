@@ -20,6 +20,13 @@ namespace Tests
         [STAThread]
         public static void Main(string[] args)
         {
+            if (args[0].StartsWith("Serial"))
+            {
+                // A serial device job of SerialTests, in a process with the modem-line library.
+                Console.WriteLine();
+                Console.WriteLine(typeof(SerialTests).GetMethod(args[0]).Invoke(null, null));
+                return;
+            }
             MethodInvoker script = (MethodInvoker)Delegate.CreateDelegate(typeof(MethodInvoker), typeof(ProgramRun).GetMethod(args[0]));
             new Thread(() =>
             {
@@ -40,9 +47,19 @@ namespace Tests
 
         internal static string Run(string script, params string[] args)
         {
+            return Run(null, script, args);
+        }
+
+        internal static string Run(string preload, string script, params string[] args)
+        {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tests.exe");
-            System.Diagnostics.Process process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
-                string.Format("\"{0}\" {1} {2}", exe, script, string.Join(" ", args))) { UseShellExecute = false, RedirectStandardOutput = true });
+            System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono",
+                string.Format("\"{0}\" {1} {2}", exe, script, string.Join(" ", args))) { UseShellExecute = false, RedirectStandardOutput = true };
+            if (preload != null)
+            {
+                start.EnvironmentVariables["LD_PRELOAD"] = preload;
+            }
+            System.Diagnostics.Process process = System.Diagnostics.Process.Start(start);
             string output = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(120000));
             return output.TrimEnd().Split('\n').Last().TrimEnd('\r');

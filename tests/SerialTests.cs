@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Device;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The serial devices, through DeviceFactory against stubs/serial_devices.py on a
+    /// pseudo-terminal linked as /dev/ttyUSB9. Each job runs in a process of its own with the
+    /// modem-line library (stubs/serial/ptyshim.c) preloaded, as the serial line is part of the
+    /// device.
+    /// </summary>
+    [Collection("Device")]
+    public class SerialTests
+    {
+        private const string Port = "/dev/ttyUSB9";
+
+        private static string Shim()
+        {
+            string shim = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ptyshim.so");
+            if (!File.Exists(shim))
+            {
+                Process.Start(new ProcessStartInfo("gcc", string.Format("-shared -fPIC -o \"{0}\" \"{1}\" -ldl", shim,
+                    Path.Combine(Path.GetDirectoryName(DeviceStandIn.Script("x")), "serial", "ptyshim.c"))) { UseShellExecute = false }).WaitForExit();
+            }
+            return shim;
+        }
+
+        /// <summary>
+        /// Runs a job script of this class in its own process, next to the device stand-in.
+        /// </summary>
+        private static string RunWith(string device, string script, out string state)
+        {
+            string statePath = Path.Combine(Path.GetTempPath(), "serial-" + Guid.NewGuid().ToString("N") + ".json");
+            Process standIn = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --device {1} --link {2} --state \"{3}\"",
+                DeviceStandIn.Script("serial_devices.py"), device, Port, statePath)) { UseShellExecute = false, RedirectStandardOutput = true });
+            standIn.StandardOutput.ReadLine();
+            try
+            {
+                string result = ProgramRun.Run(Shim(), script);
+                state = File.ReadAllText(statePath);
+                return result;
+            }
+            finally
+            {
+                standIn.Kill();
+                standIn.WaitForExit();
+            }
+        }
+
+        /// <summary>
+        /// Connects with the type and port given, runs the job and returns the events, one per line,
+        /// up to a final one.
+        /// </summary>
+        private static string Job(DeviceFactory.EDeviceType type, Action<DeviceFactory> job, params string[] final)
+        {
+            DeviceFactory factory = new DeviceFactory();
+            List<string> connected = new List<string>();
+            factory.OnDevConEvent += (s, e) => connected.Add(e.ToString());
+            if (factory.IsDeviceConnected(type, Port) == null)
+            {
+                return "not found";
+            }
+            return connected[0] + "/" + string.Join("/", DeviceJobTests.Follow(factory, job, final).Select(e => e.Length > 60 ? e.Substring(0, 60) : e));
+        }
+
+        public static string SerialSpiroProUploadAll()
+        {
+            return Job(DeviceFactory.EDeviceType.DT_SPIROPRO, f => f.UploadAll(0), "message: E_UPLOADCOMPLETE");
+        }
+
+        [Fact]
+        public void SpiroProIsFoundAndUploadsItsPatients()
+        {
+            string state;
+            string events = RunWith("spiropro", "SerialSpiroProUploadAll", out state);
+            Assert.StartsWith("Device Connected,/dev/ttyUSB9,SpiroPro,11,V2.00", events);
+            Assert.Contains("/patients: 2/", events);
+            Assert.Equal(2, events.Split('/').Count(e => e.StartsWith("exam:  <fenvoro><patient><id>SP00")));
+            Assert.EndsWith("message: E_UPLOADCOMPLETE", events);
+        }
+
+        public static string SerialSpiroProConfiguration()
+        {
+            new Thread(() =>
+            {
+                DateTimeConfigDlg dialog = ProgramRun.Wait<DateTimeConfigDlg>();
+                dialog.Invoke((MethodInvoker)(() =>
+                {
+                    dialog.datePicker.Value = new DateTime(2031, 5, 6);
+                    dialog.timePicker.Value = new DateTime(2031, 5, 6, 7, 8, 9);
+                    dialog.OK.PerformClick();
+                }));
+            }) { IsBackground = true }.Start();
+            DeviceFactory factory = new DeviceFactory();
+            factory.IsDeviceConnected(DeviceFactory.EDeviceType.DT_SPIROPRO, Port);
+            factory.DeviceConfiguration(null);
+            Thread.Sleep(8000);
+            return "configured";
+        }
+
+        [Fact]
+        public void SpiroProConfigurationSetsTheChosenDateAndTime()
+        {
+            string state;
+            Assert.Equal("configured", RunWith("spiropro", "SerialSpiroProConfiguration", out state));
+            Assert.Contains("\"clock\": \"2031-05-06 07:08:", state);
+        }
+
+        public static string SerialFlowScreenUploads()
+        {
+            DeviceFactory factory = null;
+            string all = Job(DeviceFactory.EDeviceType.DT_FLOWSCREEN, f => { factory = f; f.UploadAll(0); }, "message: E_UPLOADCOMPLETE");
+            string single = string.Join("/", DeviceJobTests.Follow(factory, f => f.UploadSingle("SP002", 0, 0), "message: E_UPLOADCOMPLETE")
+                .Select(e => e.Length > 60 ? e.Substring(0, 60) : e));
+            return all + " | " + single;
+        }
+
+        [Fact]
+        public void FlowScreenUploadsAllAndSingle()
+        {
+            string state;
+            string[] events = RunWith("flowscreen", "SerialFlowScreenUploads", out state).Split('|');
+            Assert.StartsWith("Device Connected,/dev/ttyUSB9,FlowScreen II,12,1.00", events[0]);
+            Assert.Contains("/patients: 2/", events[0]);
+            Assert.Contains("<id>SP002</id>", events[1]);
+            Assert.DoesNotContain("<id>SP001</id>", events[1]);
+            Assert.Contains("\"GetTestsRequest\", \"EndTransferRequest\"]", state);
+        }
+    }
+}
