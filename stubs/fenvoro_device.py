@@ -15,10 +15,10 @@ that curve. Only its identity (text, serial number, base modules) and its stored
 fixed. What it holds is written to the --state file (JSON) after every change.
 
     fenvoro_device.py --link PATH [--ident "MicroLoop V5.10"] [--state FILE]
-                      [--stop-after N] [--resume-after SECONDS] [--corrupt N]
+                      [--stop-after N | --stop-at PACKET_TYPE] [--resume-after SECONDS] [--corrupt N]
 
---stop-after N stops answering after the N-th frame received (and resumes after --resume-after
-seconds, if given), and --corrupt N sends its N-th frame with a wrong checksum once, to exercise the
+--stop-after N stops answering after the N-th frame received, --stop-at PT_... at the first frame
+of that type (and either resumes after --resume-after seconds, if given), and --corrupt N sends its N-th frame with a wrong checksum once, to exercise the
 error and retry paths.
 """
 import argparse
@@ -201,7 +201,8 @@ class Device:
             self.frames += 1
             if self.silent_until is not None and time.time() < self.silent_until:
                 continue
-            if 0 <= self.args.stop_after < self.frames and self.silent_until is None:
+            stop_here = self.args.stop_at and 1 <= header[0] <= len(NAMES) and NAMES[header[0] - 1] == self.args.stop_at
+            if (0 <= self.args.stop_after < self.frames or stop_here) and self.silent_until is None:
                 self.silent_until = time.time() + (self.args.resume_after or 1e9)
                 continue
             if (sum(header) + sum(body[:-1])) & 0xFF != body[-1]:
@@ -467,6 +468,7 @@ def main():
     parser.add_argument("--stop-after", type=int, default=-1)
     parser.add_argument("--resume-after", type=float, default=0)
     parser.add_argument("--corrupt", type=int, default=0)
+    parser.add_argument("--stop-at")
     args = parser.parse_args()
     device = Device(args)
     print(os.ttyname(device.slave), flush=True)

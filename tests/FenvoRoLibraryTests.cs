@@ -25,14 +25,22 @@ namespace Tests
         /// <summary>
         /// Waits for a form of type T to open, then runs the action on its thread.
         /// </summary>
-        internal static void WhenShown<T>(Action<T> action) where T : Form
+        internal static void WhenShown<T>(Action<T> action, Func<T, bool> which = null) where T : Form
         {
             new Thread(() =>
             {
                 for (int i = 0; i < 200; i++)
                 {
                     Thread.Sleep(100);
-                    T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                    T form = null;
+                    try
+                    {
+                        form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (which == null || which(f)));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // The list of open windows changed while it was read.
+                    }
                     if (form != null)
                     {
                         form.Invoke((MethodInvoker)(() => action(form)));

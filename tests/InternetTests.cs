@@ -138,3 +138,52 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>
+    /// E-mailing the log and reporting errors through the vendor's web forms.
+    /// </summary>
+    [Collection("Device")]
+    public class WebFormTests
+    {
+        public static string EmailLog()
+        {
+            WebRequest.DefaultWebProxy = new WebProxy(Environment.GetEnvironmentVariable("TEST_SITE_PROXY"));
+            LogFile.AppendLogFile("line for the e-mail test");
+            EmailLogFileDlg dialog = new EmailLogFileDlg();
+            dialog.SubjectText.Text = "Upgrade question";
+            return dialog.SendLog().ToString();
+        }
+
+        [Fact]
+        public void LogIsMailedWithItsSubjectAndARefusalIsReported()
+        {
+            using (SiteStandIn site = new SiteStandIn())
+            {
+                Environment.SetEnvironmentVariable("TEST_SITE_PROXY", site.Url("/"));
+                Assert.Equal("True", Isolated.Run(typeof(WebFormTests), "EmailLog"));
+                Assert.Contains("\"txtEmailSubject\": \"Upgrade question\"", site.Posts);
+                Assert.Contains("line for the e-mail test", site.Posts);
+            }
+            using (SiteStandIn refusing = new SiteStandIn("--refuse"))
+            {
+                Environment.SetEnvironmentVariable("TEST_SITE_PROXY", refusing.Url("/"));
+                Assert.Equal("False", Isolated.Run(typeof(WebFormTests), "EmailLog"));
+            }
+        }
+
+        [Fact]
+        public void RefusedErrorReportIsToldToTheUser()
+        {
+            using (SiteStandIn refusing = new SiteStandIn("--refuse"))
+            {
+                string told = null;
+                FenvoRoLibraryTests.WhenShown<Form>(box => { told = box.Text; box.Close(); }, f => f.GetType().Name == "MessageBoxForm");
+                new FenvoRo.WindowsForms.ErrorReporting.ErrorWebReporter(refusing.Url("/ErrorReporterPostBack.asp"), "Tests").Report("details");
+                Assert.Equal("Error", told);
+                Assert.Contains("\"Details\": \"details\"", refusing.Posts);
+            }
+        }
+    }
+}

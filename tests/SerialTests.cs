@@ -41,6 +41,7 @@ namespace Tests
             Process standIn = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --device {1} --link {2} --state \"{3}\"",
                 DeviceStandIn.Script("serial_devices.py"), device, Port, statePath)) { UseShellExecute = false, RedirectStandardOutput = true });
             standIn.StandardOutput.ReadLine();
+            Thread.Sleep(200);
             try
             {
                 string result = ProgramRun.Run(Shim(), script);
@@ -49,7 +50,10 @@ namespace Tests
             }
             finally
             {
-                standIn.Kill();
+                if (!standIn.HasExited)
+                {
+                    standIn.Kill();
+                }
                 standIn.WaitForExit();
             }
         }
@@ -88,11 +92,14 @@ namespace Tests
 
         public static string SerialSpiroProConfiguration()
         {
+            string title = null;
+            DeviceFactory.SetTextSource(new DeviceExample.EnglishTexts());
             new Thread(() =>
             {
                 DateTimeConfigDlg dialog = ProgramRun.Wait<DateTimeConfigDlg>();
                 dialog.Invoke((MethodInvoker)(() =>
                 {
+                    title = dialog.Text + "|" + dialog.OK.Text;
                     dialog.datePicker.Value = new DateTime(2031, 5, 6);
                     dialog.timePicker.Value = new DateTime(2031, 5, 6, 7, 8, 9);
                     dialog.OK.PerformClick();
@@ -102,14 +109,15 @@ namespace Tests
             factory.IsDeviceConnected(DeviceFactory.EDeviceType.DT_SPIROPRO, Port);
             factory.DeviceConfiguration(null);
             Thread.Sleep(8000);
-            return "configured";
+            return title;
         }
 
         [Fact]
-        public void SpiroProConfigurationSetsTheChosenDateAndTime()
+        public void SpiroProConfigurationWithHostTextsSetsTheChosenDateAndTime()
         {
             string state;
-            Assert.Equal("configured", RunWith("spiropro", "SerialSpiroProConfiguration", out state));
+            // The dialog takes its texts from the host's text source.
+            Assert.Equal("SpiroPro configuration|Set date and time", RunWith("spiropro", "SerialSpiroProConfiguration", out state));
             Assert.Contains("\"clock\": \"2031-05-06 07:08:", state);
         }
 

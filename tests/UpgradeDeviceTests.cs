@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Upgrade_Utility;
 using Xunit;
 
@@ -68,6 +69,135 @@ namespace Tests
             string result = UpgradeJobs.RunDownload(FileInterface.DownloadKernel, true, true);
             file.RemoveAllUpgrades();
             return result;
+        }
+
+        /// <summary>
+        /// Finds the device, then upgrades it from a browsed package built for the devices named.
+        /// </summary>
+        private static string UpgradeFromPackage(string package, string devices, bool backup)
+        {
+            Upgrade_Utility.DeviceInterface device = new Upgrade_Utility.DeviceInterface();
+            UpgradeJobs.Messages(device, () => device.FindUSBDevice(), "E_UPLOADCOMPLETE");
+            FileInterface file = new FileInterface();
+            file.RemoveAllUpgrades();
+            Assert.True(file.CopyFileToLocalDirectory(UpgradeJobs.MakePackage(package, devices, backup)));
+            Assert.True(file.GetLocalUpgrade(package));
+            string result = UpgradeJobs.RunDownload(FileInterface.DownloadKernel, false, false);
+            file.RemoveAllUpgrades();
+            return result;
+        }
+
+        /// <summary>
+        /// Questions the download asked; each is answered with Yes (or OK), as a user retrying would.
+        /// </summary>
+        private static int s_questions;
+
+        public static string RetriedUpgrade()
+        {
+            new System.Threading.Thread(() =>
+            {
+                while (true)
+                {
+                    System.Threading.Thread.Sleep(200);
+                    try
+                    {
+                        System.Windows.Forms.Form box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()
+                            .FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+                        if (box != null)
+                        {
+                            // The first button is Yes, or OK where that is the only one.
+                            box.Invoke((System.Windows.Forms.MethodInvoker)(() => box.Controls.OfType<System.Windows.Forms.Button>().First().PerformClick()));
+                            s_questions++;
+                            System.Threading.Thread.Sleep(500);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // The list of open windows changed while it was read, or the box closed.
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            return UpgradeFromPackage("MicroLoop_Mk6.mdu", "MicroLoop Mk6", true) + " after " + (s_questions > 0 ? "questions" : "none");
+        }
+
+        [Fact]
+        public void UpgradeInterruptedByTheDeviceIsRetriedToCompletion()
+        {
+            using (DeviceStandIn standIn = new DeviceStandIn("MicroLoop V5.10", "--stop-at PT_DOWNLOAD_FILE --resume-after 5"))
+            {
+                Assert.Equal("Upgrade Complete after questions", Isolated.Run(typeof(UpgradeDeviceTests), "RetriedUpgrade"));
+                Assert.Contains("\"dev0/BASE/base.bin\": 700", standIn.State);
+            }
+        }
+
+        public static string Mk8Upgrade()
+        {
+            return UpgradeFromPackage("MicroLab_Mk8.mdu", "MicroLab Mk8", false);
+        }
+
+        [Fact]
+        public void Mk8UpgradeSendsKernelFilesAndHistory()
+        {
+            using (DeviceStandIn standIn = new DeviceStandIn("MicroLab mk8 V2.40"))
+            {
+                Assert.Equal("Upgrade Complete", Isolated.Run(typeof(UpgradeDeviceTests), "Mk8Upgrade"));
+                Assert.Contains("\"kernel\": {\"writer\": 1024, \"length\": 1300", standIn.State);
+                Assert.Contains("\"history\": [\"V5_20 5.20 2/1/2010 12:0\"]", standIn.State);
+                Assert.Contains("\"dev0/SPIRO/spiro.txt\": 22", standIn.State);
+            }
+        }
+
+        public static string CancelledSearch()
+        {
+            Upgrade_Utility.DeviceInterface device = new Upgrade_Utility.DeviceInterface();
+            return string.Join(",", UpgradeJobs.Messages(device, () =>
+            {
+                device.FullDeviceSearch();
+                System.Threading.Thread.Sleep(300);
+                device.CancelDeviceSearch();
+            }, "E_SEARCHCANCELLED", "Device Not Connected", "Compatible"));
+        }
+
+        [Fact]
+        public void SearchCanBeCancelled()
+        {
+            using (new DeviceStandIn("MicroLoop V5.10", "--stop-after 0"))
+            {
+                Assert.Contains("E_SEARCHCANCELLED", Isolated.Run(typeof(UpgradeDeviceTests), "CancelledSearch"));
+            }
+        }
+
+        public static string ManualDeviceThenUpgrade()
+        {
+            UpgradeUtilityDlg.DevelopmentMode = true;
+            DeviceDetailsDlg dialog = new DeviceDetailsDlg();
+            FenvoRoLibraryTests.WhenShown<DeviceDetailsDlg>(d =>
+            {
+                d.ModelCombo.SelectedItem = "MicroLoop Mk6";
+                d.PortCombo.Text = "USB";
+                ((System.Windows.Forms.Button)d.AcceptButton).PerformClick();
+            });
+            Assert.Equal(System.Windows.Forms.DialogResult.OK, dialog.ShowDialog());
+            Upgrade_Utility.DeviceInterface device = new Upgrade_Utility.DeviceInterface();
+            // The modules and history are read after "Compatible"; the upgrade starts once they are in.
+            Assert.Contains("Compatible", UpgradeJobs.Messages(device, () => device.ManualDeviceSet(), "E_UPLOADCOMPLETE", "Device Not Connected"));
+            FileInterface file = new FileInterface();
+            file.RemoveAllUpgrades();
+            Assert.True(file.CopyFileToLocalDirectory(UpgradeJobs.MakePackage("Any.mdu", "Some Other Device", true)));
+            Assert.True(file.GetLocalUpgrade("Any.mdu"));
+            string result = UpgradeJobs.RunDownload(FileInterface.DownloadKernel, false, false);
+            file.RemoveAllUpgrades();
+            return result;
+        }
+
+        [Fact]
+        public void DevelopModeSetsTheDeviceByHandAndUpgradesIt()
+        {
+            using (DeviceStandIn standIn = new DeviceStandIn("MicroLoop V5.10"))
+            {
+                Assert.Equal("Upgrade Complete", Isolated.Run(typeof(UpgradeDeviceTests), "ManualDeviceThenUpgrade"));
+                Assert.Contains("\"dev0/BASE/base.bin\": 700", standIn.State);
+            }
         }
     }
 }
