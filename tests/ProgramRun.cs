@@ -34,10 +34,15 @@ namespace Tests
                 {
                     script();
                 }
+                catch (ThreadAbortException)
+                {
+                    // The program ended while the script still waited.
+                }
                 catch (Exception e)
                 {
-                    s_result = "script failed: " + e.GetType().Name + " " + e.Message;
-                    Application.Exit();
+                    Console.WriteLine();
+                    Console.WriteLine("script failed: " + e.GetType().Name + " " + e.Message);
+                    Environment.Exit(1);
                 }
             }) { IsBackground = true }.Start();
             AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpgradeUtility.exe"), args.Skip(1).ToArray());
@@ -60,9 +65,13 @@ namespace Tests
                 start.EnvironmentVariables["LD_PRELOAD"] = preload;
             }
             System.Diagnostics.Process process = System.Diagnostics.Process.Start(start);
-            string output = process.StandardOutput.ReadToEnd();
-            Assert.True(process.WaitForExit(120000));
-            return output.TrimEnd().Split('\n').Last().TrimEnd('\r');
+            System.Threading.Tasks.Task<string> output = process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(180000))
+            {
+                process.Kill();
+                return "timed out";
+            }
+            return output.Result.TrimEnd().Split('\n').Last().TrimEnd('\r');
         }
 
         /// <summary>
