@@ -25,11 +25,10 @@ import argparse
 import datetime
 import json
 import os
-import pty
-import select
 import sys
 import time
-import tty
+
+from serial_devices import Line, serve
 
 STX, ACK, NACK = 0x02, 0xFB, 0x15
 NAMES = """PT_ACK PT_ACK_LAUNCH_APP_MODULES PT_ACK_PC_PATIENT_OPERATION PT_ACK_UNIT_INFO PT_CALIB_REQ
@@ -63,10 +62,8 @@ class Device:
         self.ident = args.ident
         self.mk8 = "mk8" in self.ident
         self.microdl = "MicroDL" in self.ident
-        self.master, slave = pty.openpty()
-        tty.setraw(slave)
-        self.slave = slave                      # kept open, so the line stays up between opens
-        self.inbuf = bytearray()
+        self.line = Line(args.link)
+        self.read, self.write = self.line.read, self.line.write
         self.last_frame = b""
         self.frames = 0
         self.sent = 0
@@ -82,10 +79,6 @@ class Device:
                          for p in PATIENTS]
         self.config = []
         self.today = []
-        link = args.link
-        if os.path.lexists(link):
-            os.remove(link)
-        os.symlink(os.ttyname(slave), link)
         self.save()
 
     # ----- what it holds -------------------------------------------------------------------
@@ -126,25 +119,6 @@ class Device:
         return text_
 
     # ----- line -----------------------------------------------------------------------------
-    def read(self, n, timeout):
-        end = time.time() + timeout
-        while len(self.inbuf) < n:
-            left = end - time.time()
-            if left <= 0:
-                return None
-            r, _, _ = select.select([self.master], [], [], left)
-            if r:
-                try:
-                    self.inbuf += os.read(self.master, 4096)
-                except OSError:
-                    time.sleep(0.05)
-        data = bytes(self.inbuf[:n])
-        del self.inbuf[:n]
-        return data
-
-    def write(self, data):
-        os.write(self.master, data)
-
     def send(self, ptype, payload=b""):
         body = bytes([PT[ptype]]) + be16(len(payload) + 1) + payload
         self.last_frame = bytes([STX]) + body + bytes([sum(body) & 0xFF])
@@ -165,7 +139,7 @@ class Device:
             if b[0] == NACK:
                 self.write(self.last_frame)
             else:
-                self.inbuf[0:0] = b
+                self.line.buf[0:0] = b
                 return
 
     def wait_ack(self, timeout=3.0):
@@ -471,14 +445,7 @@ def main():
     parser.add_argument("--stop-at")
     args = parser.parse_args()
     device = Device(args)
-    print(os.ttyname(device.slave), flush=True)
-    try:
-        device.run()
-    except KeyboardInterrupt:
-        pass
-    finally:
-        if os.path.islink(args.link):
-            os.remove(args.link)
+    serve(device.line, device, args.link)
 
 
 if __name__ == "__main__":

@@ -34,6 +34,9 @@ PATIENTS = [  # the fixed stored patients: id, first, last, gender (0 male), bir
 
 
 class Line:
+    """A pseudo-terminal linked where the host looks for the device; the other end stays open, so
+    the line stays up between the host's opens."""
+
     def __init__(self, link):
         self.master, slave = pty.openpty()
         tty.setraw(slave)
@@ -236,14 +239,19 @@ def main():
     line = Line(args.link)
     device = (SpiroPro if args.device == "spiropro" else FlowScreen)(line, save)
     save(device.state())
+    serve(line, device, args.link)
+
+
+def serve(line, device, link):
+    """Tells the terminal's name, answers until stopped, then removes the link."""
     print(os.ttyname(line.slave), flush=True)
     try:
         device.run()
     except KeyboardInterrupt:
         pass
     finally:
-        if os.path.islink(args.link):
-            os.remove(args.link)
+        if os.path.islink(link):
+            os.remove(link)
 
 
 if __name__ == "__main__":

@@ -53,38 +53,31 @@ namespace Tests
         }
 
         /// <summary>
-        /// Browse a package, list and extract it, then run the download with format and clock.
+        /// Finds the device, browses a package built for the devices named, lists and extracts it,
+        /// then runs the download.
         /// </summary>
-        public static string LocalUpgrade()
-        {
-            Upgrade_Utility.DeviceInterface device = new Upgrade_Utility.DeviceInterface();
-            UpgradeJobs.Messages(device, () => device.FindUSBDevice(), "E_UPLOADCOMPLETE");
-            FileInterface file = new FileInterface();
-            file.RemoveAllUpgrades();
-            Assert.True(file.CopyFileToLocalDirectory(UpgradeJobs.MakePackage("MicroLoop_Mk6.mdu", "MicroLoop Mk6", false)));
-            Assert.True(file.GetUpgradeFiles());
-            Assert.Contains("MicroLoop_Mk6.mdu", FileInterface.UpgradeList);
-            Assert.True(file.GetLocalUpgrade("MicroLoop_Mk6.mdu"));
-            Assert.True(FileInterface.DownloadKernel);
-            string result = UpgradeJobs.RunDownload(FileInterface.DownloadKernel, true, true);
-            file.RemoveAllUpgrades();
-            return result;
-        }
-
-        /// <summary>
-        /// Finds the device, then upgrades it from a browsed package built for the devices named.
-        /// </summary>
-        private static string UpgradeFromPackage(string package, string devices, bool backup)
+        private static string UpgradeFromPackage(string package, string devices, bool backup, bool format = false, bool setRtc = false)
         {
             Upgrade_Utility.DeviceInterface device = new Upgrade_Utility.DeviceInterface();
             UpgradeJobs.Messages(device, () => device.FindUSBDevice(), "E_UPLOADCOMPLETE");
             FileInterface file = new FileInterface();
             file.RemoveAllUpgrades();
             Assert.True(file.CopyFileToLocalDirectory(UpgradeJobs.MakePackage(package, devices, backup)));
+            Assert.True(file.GetUpgradeFiles());
+            Assert.Contains(package, FileInterface.UpgradeList);
             Assert.True(file.GetLocalUpgrade(package));
-            string result = UpgradeJobs.RunDownload(FileInterface.DownloadKernel, false, false);
+            Assert.Equal(!backup, FileInterface.DownloadKernel);
+            string result = UpgradeJobs.RunDownload(FileInterface.DownloadKernel, format, setRtc);
             file.RemoveAllUpgrades();
             return result;
+        }
+
+        /// <summary>
+        /// A package with kernel, upgraded with format and clock.
+        /// </summary>
+        public static string LocalUpgrade()
+        {
+            return UpgradeFromPackage("MicroLoop_Mk6.mdu", "MicroLoop Mk6", false, true, true);
         }
 
         /// <summary>

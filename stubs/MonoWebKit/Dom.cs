@@ -43,6 +43,16 @@ namespace Mono.WebKit
             foreach (Node child in m_children) child.CollectText(text);
         }
 
+        /// <summary>
+        /// The elements below this node with the tag name ("*" for all), in document order.
+        /// </summary>
+        public IElementCollection GetElementsByTagName(string id)
+        {
+            List<Node> found = new List<Node>();
+            CollectElements(id, found);
+            return new ElementCollection(found);
+        }
+
         internal void CollectElements(string tagName, List<Node> found)
         {
             foreach (Node child in m_children)
@@ -106,13 +116,6 @@ namespace Mono.WebKit
         public bool HasAttribute(string name)
         {
             return m_attributes.ContainsKey(name);
-        }
-
-        public IElementCollection GetElementsByTagName(string id)
-        {
-            List<Node> found = new List<Node>();
-            CollectElements(id, found);
-            return new ElementCollection(found);
         }
 
         public IElementCollection All { get { return GetElementsByTagName("*"); } }
@@ -241,21 +244,13 @@ namespace Mono.WebKit
             set { }
         }
 
-        public IElementCollection GetElementsByTagName(string id)
-        {
-            List<Node> found = new List<Node>();
-            CollectElements(id, found);
-            return new ElementCollection(found);
-        }
-
         public IElementCollection Links { get { return GetElementsByTagName("a"); } }
         public IElementCollection Anchors { get { return GetElementsByTagName("a"); } }
 
         private Node FirstOf(string tagName)
         {
-            List<Node> found = new List<Node>();
-            CollectElements(tagName, found);
-            return found.Count > 0 ? found[0] : null;
+            IElementCollection found = GetElementsByTagName(tagName);
+            return found.Count > 0 ? (Node)found[0] : null;
         }
 
         IElement IDocument.Active { get { throw new NotSupportedException(); } }
