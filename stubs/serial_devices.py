@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-ins for the serial devices: SpiroPro and FlowScreen.
+"""Stand-ins for the serial devices: SpiroPro, FlowScreen and the ultrasonic sensor.
 
 No device is attached to these machines. This program opens a pseudo-terminal, links it where the
 serial port list finds it (for example /dev/ttyUSB9, which needs root), and answers as the device.
@@ -8,17 +8,25 @@ Mono opens the terminal as a serial port only with stubs/serial/ptyshim.so prelo
 SpiroPro: the host opens a session with ENQ (0x05) and sends frames
     'A' | len hi | len lo | command | payload | sum | CR LF          len = whole frame
 which the device acknowledges (0x06) and answers with 'B' frames of the same layout; it keeps its
-patients and measurements, and a clock that the host can read and set.
+patients and measurements, and a clock that the host can read and set. With --live, once the host
+has found it, the person at the device starts a live forced test: an 'R' frame, then (after the host's
+live acknowledgement) the patient, measurement mode, the test code, raw 7-byte curve frames, the
+results and the end of the session.
 FlowScreen: framed XML both ways, SOF 0x01 | 5-digit length | XML | EOF 0x04, answering system
 info, the patient list, the tests of a patient and end of transfer.
+Ultrasonic sensor: commands "DS <CMD>[ <DATA>]" CR, answered CR "aDS <CMD>[ <DATA>]" LF; after
+"DS EI 7" it streams 10-byte 'V' frames of one manoeuvre (3 l out, 3 l in, then still air) until
+"DS EI 0". Still air is sent slowly once the host has had enough of it to see the blow's end.
 
 What each holds is written to the --state file (JSON) after every change.
 
-    serial_devices.py --device spiropro|flowscreen --link /dev/ttyUSB9 [--state FILE]
+    serial_devices.py --device spiropro|flowscreen|uss --link /dev/ttyUSB9 [--state FILE] [--live]
 """
 import argparse
 import datetime
+import itertools
 import json
+import math
 import os
 import pty
 import re
@@ -50,13 +58,13 @@ class Line:
         end = time.time() + timeout
         while len(self.buf) < n:
             left = end - time.time()
-            if left <= 0:
-                return None
-            if select.select([self.master], [], [], left)[0]:
+            if select.select([self.master], [], [], max(0, left))[0]:
                 try:
                     self.buf += os.read(self.master, 4096)
                 except OSError:
                     time.sleep(0.05)
+            elif left <= 0:
+                return None
         data = bytes(self.buf[:n])
         del self.buf[:n]
         return data
@@ -71,15 +79,16 @@ def field(text, width):
 
 
 class SpiroPro:
-    def __init__(self, line, save):
+    def __init__(self, line, save, live=False):
         self.line, self.save = line, save
         self.last = b""
         self.clock_offset = datetime.timedelta(0)
         self.clock_set = False
+        self.live = "waiting" if live else "off"
 
     def state(self):
         return dict(device="SpiroPro", clock=self.clock().strftime("%Y-%m-%d %H:%M:%S"), clock_set=self.clock_set,
-                    patients=[p[0] for p in PATIENTS])
+                    patients=[p[0] for p in PATIENTS], live=self.live)
 
     def clock(self):
         return datetime.datetime.now() + self.clock_offset
@@ -110,6 +119,45 @@ class SpiroPro:
                 self.line.write(b"\x06")
                 self.command(chr(frame[3]), frame[4:-3].decode("latin-1"))
                 self.save(self.state())
+                if frame[3] == ord("Z") and self.live == "waiting":
+                    self.line.read(1, 2)
+                    time.sleep(1)
+                    self.live_test()
+                    self.save(self.state())
+
+    def acked(self, body):
+        self.send(body)
+        return self.line.read(1, 5) == b"\x06"
+
+    def live_test(self):
+        """A forced blow started at the device: 1.8 s of curve, 12 ms a point."""
+        self.send(b"R")
+        seen = b""
+        while not seen.endswith(b"\x41\x00\x07\x07\x4f\r\n"):
+            b = self.line.read(1, 60)
+            if b is None:
+                self.live = "not acknowledged"
+                return
+            seen = seen[-6:] + b
+        if not (self.acked(self.patient(1)) and self.acked(b"\x06") and self.acked(b"\x0a")):
+            self.live = "stopped"
+            return
+        fvc, tau = 3.5, 0.35
+        for i in range(151):
+            t = i * 0.012
+            volume = fvc * (1 - pow(2.718281828, -t / tau))
+            flow = fvc / tau * pow(2.718281828, -t / tau)
+            self.line.write(self.live_frame(0xFF, i & 0x0F, flow, volume))
+        self.line.write(self.live_frame(0xFF, 0x10, 0, fvc))
+        for body in (self.measurement(1, 1), b"%", b"\x07"):
+            self.acked(body)
+        self.live = "done"
+
+    @staticmethod
+    def live_frame(sig, number, flow, volume):
+        ml_s, ml = int(round(abs(flow) * 1000)) & 0x7FFF, (int(round(volume * 1000)) + 32768) & 0xFFFF
+        frame = bytes([sig, number, ml_s & 0xFF, (ml_s >> 8) | (0x80 if flow >= 0 else 0), ml & 0xFF, ml >> 8])
+        return frame + bytes([sum(frame) & 0xFF])
 
     def command(self, cmd, payload):
         if cmd == "a":
@@ -223,11 +271,104 @@ class FlowScreen:
                 % (trial % (1, 0, "false", fvc, fev1, pef, points), trial % (2, 1, "true", fvc, fev1, pef, points)))
 
 
+class UltraSonicSensor:
+    QUIET_FAST = 3600  # still-air frames at full rate: the host's blow-end window needs about 3500
+
+    def __init__(self, line, save):
+        self.line, self.save = line, save
+        self.commands = []
+        self.pending = b""
+
+    def state(self):
+        return dict(device="UltraSonicSensor", commands=self.commands)
+
+    def reply(self, command, data=None):
+        self.line.write(b"\raDS " + command.encode() + (b" " + data.encode() if data else b"") + b"\n")
+
+    def next_command(self, timeout):
+        """The next "DS ..." command up to its CR, or None."""
+        end = time.time() + timeout
+        while b"\r" not in self.pending:
+            b = self.line.read(1, max(0.0, end - time.time()))
+            if b is None:
+                return None
+            self.pending += b
+        text, _, self.pending = self.pending.partition(b"\r")
+        text = text[text.rfind(b"DS "):].decode("latin-1") if b"DS " in text else ""
+        return text[3:] if text else self.next_command(max(0.0, end - time.time()))
+
+    def run(self):
+        while True:
+            command = self.next_command(3600)
+            if command is None:
+                continue
+            self.commands.append(command)
+            name = command[:2]
+            if name == "ID":
+                self.reply("ID", "DS V1.00 0")
+            elif name == "ZF":
+                self.reply("ZF", "0")
+            elif command == "EI 7":
+                self.reply("EI")
+                self.stream()
+                self.reply("EI")
+            else:
+                self.reply(name)
+            self.save(self.state())
+
+    @staticmethod
+    def manoeuvre():
+        """(flow ml/s, volume ml) every 2 ms: out 3 l in 1 s, in 3 l in 2 s; out is negative."""
+        points, volume = [], 0.0
+        for sign, count in ((-1, 500), (1, 1000)):
+            for i in range(count):
+                flow = sign * 3000 * math.pi / (2 * count * 0.002) * math.sin(math.pi * i / count)
+                volume += flow * 0.002
+                points.append((int(flow), int(round(volume))))
+        return [(0, 0)] * 50 + points + [(0, 0)]
+
+    @staticmethod
+    def frame(counter, flow, volume):
+        """A 'V' frame; a value byte of CR or LF is moved by one, so that no frame reads as a reply."""
+        def word(v):
+            v &= 0xFFFF
+            while (v >> 8) in (10, 13) or (v & 0xFF) in (10, 13):
+                v = (v + 1) & 0xFFFF
+            return [v >> 8, v & 0xFF]
+        body = [0x56, counter] + [0] + word(flow) + word(volume) + [0]
+        for pressure in range(256):
+            frame = body + [pressure]
+            chk = sum(frame) & 0xFF
+            if pressure not in (10, 13) and chk not in (10, 13):
+                return bytes(frame + [chk])
+
+    def stream(self):
+        """Streams until "DS EI 0" arrives."""
+        points = self.manoeuvre()
+        started = time.time()
+        for i in itertools.count():
+            flow, volume = points[min(i, len(points) - 1)]
+            counter = i & 0xFF
+            if counter in (10, 13):
+                counter += 1
+            due = started + 0.002 * i if i < len(points) + self.QUIET_FAST else time.time() + 0.25
+            while True:
+                command = self.next_command(max(0.0, due - time.time()))
+                if command is not None:
+                    self.commands.append(command)
+                    if command == "EI 0":
+                        return
+                if time.time() >= due:
+                    break
+            self.line.write(self.frame(counter, flow, volume))
+
+
 def main():
     parser = argparse.ArgumentParser(description=__doc__.split("\n")[0])
-    parser.add_argument("--device", choices=["spiropro", "flowscreen"], required=True)
+    parser.add_argument("--device", choices=["spiropro", "flowscreen", "uss"], required=True)
     parser.add_argument("--link", required=True)
     parser.add_argument("--state")
+    parser.add_argument("--live", action="store_true", help="SpiroPro: start a live test once found")
     args = parser.parse_args()
 
     def save(state):
@@ -237,7 +378,10 @@ def main():
             os.replace(args.state + ".tmp", args.state)
 
     line = Line(args.link)
-    device = (SpiroPro if args.device == "spiropro" else FlowScreen)(line, save)
+    if args.device == "spiropro":
+        device = SpiroPro(line, save, args.live)
+    else:
+        device = (FlowScreen if args.device == "flowscreen" else UltraSonicSensor)(line, save)
     save(device.state())
     serve(line, device, args.link)
 

@@ -64,14 +64,19 @@ namespace Tests
         /// </summary>
         private static string Job(DeviceFactory.EDeviceType type, Action<DeviceFactory> job, params string[] final)
         {
+            List<string> events;
+            string connected = Job(type, job, out events, final);
+            return connected + "/" + string.Join("/", events.Select(e => e.Length > 60 ? e.Substring(0, 60) : e));
+        }
+
+        private static string Job(DeviceFactory.EDeviceType type, Action<DeviceFactory> job, out List<string> events, params string[] final)
+        {
             DeviceFactory factory = new DeviceFactory();
             List<string> connected = new List<string>();
             factory.OnDevConEvent += (s, e) => connected.Add(e.ToString());
-            if (factory.IsDeviceConnected(type, Port) == null)
-            {
-                return "not found";
-            }
-            return connected[0] + "/" + string.Join("/", DeviceJobTests.Follow(factory, job, final).Select(e => e.Length > 60 ? e.Substring(0, 60) : e));
+            Assert.NotNull(factory.IsDeviceConnected(type, Port));
+            events = DeviceJobTests.Follow(factory, job, final);
+            return connected[0];
         }
 
         public static string SerialSpiroProUploadAll()
@@ -119,6 +124,69 @@ namespace Tests
             // The dialog takes its texts from the host's text source.
             Assert.Equal("SpiroPro configuration|Set date and time", RunWith("spiropro", "SerialSpiroProConfiguration", out state));
             Assert.Contains("\"clock\": \"2031-05-06 07:08:", state);
+        }
+
+        public static string SerialSpiroProLive()
+        {
+            List<string> events;
+            string connected = Job(DeviceFactory.EDeviceType.DT_SPIROPRO, f => f.Live(0, 3), out events, "message: E_UPLOADCOMPLETE");
+            return connected + "|" + events.Count(e => e.StartsWith("live:")) + "|" + string.Join("|", events.Where(e => !e.StartsWith("live:")));
+        }
+
+        [Fact]
+        public void SpiroProLiveTestStreamsItsCurveThenTheResults()
+        {
+            string state;
+            string[] events = RunWith("spiropro --live", "SerialSpiroProLive", out state).Split('|');
+            Assert.Equal("151", events[1]);
+            Assert.StartsWith("exam:  <fenvoro><patient><exam><test><test_type><test_title>forced spirometry</test_title>", events[2]);
+            Assert.Contains("<title>FEV1</title><value>3.00</value>", events[2]);
+            Assert.Equal("message: E_UPLOADCOMPLETE", events[3]);
+            Assert.Contains("\"live\": \"done\"", state);
+        }
+
+        /// <summary>
+        /// The ultrasonic sensor's live test or calibration check: the number of live points and
+        /// the last event.
+        /// </summary>
+        private static string UltraSonicSensorJob(Action<DeviceFactory> job, string final)
+        {
+            List<string> events;
+            string connected = Job(DeviceFactory.EDeviceType.DT_ULTRA_SONIC_SENSOR, job, out events, final, "message: E_TIMEOUT", "message: E_ERROR");
+            return connected + "|" + events.Count(e => e.StartsWith("live:")) + "|" + events.Last();
+        }
+
+        public static string SerialUltraSonicSensorLive()
+        {
+            return UltraSonicSensorJob(f => f.Live(0, 3), "exam:");
+        }
+
+        [Fact]
+        public void UltraSonicSensorIsFoundAndItsLiveBlowGivesCalculatedResults()
+        {
+            string state;
+            string[] events = RunWith("uss", "SerialUltraSonicSensorLive", out state).Split('|');
+            Assert.Equal("Device Connected,/dev/ttyUSB9,Ultra Sonic Sensor,15,V1.00", events[0]);
+            Assert.True(int.Parse(events[1]) > 1000);
+            // 3 l out and 3 l in from the stand-in's manoeuvre, peak flow 3 pi / 2 l/s.
+            Assert.Contains("<title>FVC</title><value>3</value>", events[2]);
+            Assert.Contains("<title>PEF</title><value>4.71</value>", events[2]);
+            Assert.Contains("<title>FIVC</title><value>2.99</value>", events[2]);
+            Assert.Contains("\"ZV\", \"EI 7\", \"EI 0\"]", state);
+        }
+
+        public static string SerialUltraSonicSensorCalibration()
+        {
+            return UltraSonicSensorJob(f => f.Calibration(1), "calibration:");
+        }
+
+        [Fact]
+        public void UltraSonicSensorCalibrationCheckGivesBothVolumes()
+        {
+            string state;
+            string[] events = RunWith("uss", "SerialUltraSonicSensorCalibration", out state).Split('|');
+            Assert.Equal("calibration: 2.94,2.99,0", events[2]);
+            Assert.Contains("\"TT 1\", \"ST 0025 0\", \"ZF\"", state);
         }
 
         public static string SerialFlowScreenUploads()
