@@ -95,6 +95,21 @@ namespace Tests
             Assert.EndsWith("message: E_UPLOADCOMPLETE", events);
         }
 
+        public static string SerialSpiroProSearch()
+        {
+            DeviceFactory factory = new DeviceFactory();
+            string connected = null;
+            factory.OnDevConEvent += (s, e) => connected = e.ToString();
+            return factory.DeviceSearch() + "|" + connected;
+        }
+
+        [Fact]
+        public void DeviceSearchFindsTheSpiroProOnItsSerialPort()
+        {
+            string state;
+            Assert.Equal("True|Device Connected,/dev/ttyUSB9,SpiroPro,11,V2.00", RunWith("spiropro", "SerialSpiroProSearch", out state));
+        }
+
         public static string SerialSpiroProConfiguration()
         {
             string title = null;
