@@ -440,13 +440,14 @@ namespace Device
 
                 if (float.Parse(m_test.IRV, CultureInfo.InvariantCulture) > 0 && float.Parse(m_test.IRV, CultureInfo.InvariantCulture) + float.Parse(m_test.TV, CultureInfo.InvariantCulture) < float.Parse(m_test.EVC, CultureInfo.InvariantCulture) + float.Parse(m_test.IVC, CultureInfo.InvariantCulture))
                 {
-                    m_test.IC = Convert.ToString(((float.Parse(m_test.IRV, CultureInfo.InvariantCulture) + float.Parse(m_test.TV, CultureInfo.InvariantCulture)) / 100.0f),
+                    m_test.IC = Convert.ToString((float.Parse(m_test.IRV, CultureInfo.InvariantCulture) + float.Parse(m_test.TV, CultureInfo.InvariantCulture)),
                                                 CultureInfo.CreateSpecificCulture("en-US").NumberFormat);
                 }
 
                 /* считаем ERV EC -выдох-расчеты (по TV) */
                 if (volForTV_max > MinInspiratorVolume)
-                    m_test.ERV = Convert.ToString((ushort)(volForTV_max - MinInspiratorVolume));
+                    m_test.ERV = Convert.ToString((float)((volForTV_max - MinInspiratorVolume) / 100.0f),
+                                                CultureInfo.CreateSpecificCulture("en-US").NumberFormat);
 
                 if (float.Parse(m_test.ERV, CultureInfo.InvariantCulture) > float.Parse(m_test.EVC, CultureInfo.InvariantCulture) + float.Parse(m_test.IVC, CultureInfo.InvariantCulture))
                 {
