@@ -222,11 +222,13 @@ class Device:
 
     def on_time(self, p):
         if len(p) >= 5:
-            minute, hour, day, month, year = p[:5]
-            given = datetime.datetime(2000 + year, month, day, hour, minute)
-            self.clock_offset = given - datetime.datetime.now()
-            self.clock_set = True
+            self.set_clock(p)
             self.send("PT_TIME", bytes(p[:5]))
+
+    def set_clock(self, p):
+        minute, hour, day, month, year = p[:5]
+        self.clock_offset = datetime.datetime(2000 + year, month, day, hour, minute) - datetime.datetime.now()
+        self.clock_set = True
 
     def on_pat_end(self, p):
         """Format: every stored test is erased."""
@@ -249,7 +251,7 @@ class Device:
 
     def on_dl_time(self, p):
         if self.current_file is None:              # MicroDL: set the clock
-            self.on_time(p)
+            self.set_clock(p)
             self.config.append("time %02d:%02d %02d/%02d/%02d" % (p[1], p[0], p[2], p[3], p[4]))
             self.last_frame = b""
             self.send("PT_DL_ACK")

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Device;
 using Xunit;
 
@@ -117,6 +118,69 @@ namespace Tests
         {
             return "<patient><id>" + id + "</id><first>A</first><last>B</last><gender>male</gender><year>1980</year><month>5</month>" +
                    "<day>6</day><origin>caucasian</origin><height>175</height><weight>70</weight></patient>";
+        }
+
+        /// <summary>
+        /// MicroDL configuration with the host's texts: the patient's predicted values in the
+        /// configuration dialog, the erase warning, then the date and time dialog; every message
+        /// box is answered with its first button.
+        /// </summary>
+        public static string MicroDLConfiguration()
+        {
+            DeviceFactory.SetTextSource(new DeviceExample.EnglishTexts());
+            string shown = null;
+            FenvoRoLibraryTests.WhenShown<MicroDLConfigDlg>(dialog =>
+            {
+                shown = dialog.Text + "|" + dialog.IDText.Text + "|" + dialog.FEV1Text.Text + "|" + dialog.PEFText.Text;
+                AnswerMessageBoxes();
+                FenvoRoLibraryTests.WhenShown<DateTimeConfigDlg>(clock =>
+                {
+                    clock.datePicker.Value = new DateTime(2031, 5, 6);
+                    clock.timePicker.Value = new DateTime(2031, 5, 6, 7, 8, 0);
+                    clock.OK.PerformClick();
+                });
+                dialog.OK.PerformClick();
+            });
+            string xml = "<fenvoro><patient><id>P0001</id><age>44</age><height>175</height><gender>male</gender><factor>100</factor></patient>" +
+                "<patient_predicted_values><result><title>FEV1</title><unit_symbol>l</unit_symbol><predicted_value>3.5</predicted_value></result>" +
+                "<result><title>PEF</title><unit_symbol>l/min</unit_symbol><predicted_value>8</predicted_value></result></patient_predicted_values></fenvoro>";
+            string last = Run(f => f.DeviceConfiguration(xml), "message: E_DOWNLOADCOMPLETE", "message: E_ERROR", "message: E_TIMEOUT").Last();
+            return shown + "|" + last;
+        }
+
+        private static void AnswerMessageBoxes()
+        {
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    Thread.Sleep(200);
+                    try
+                    {
+                        Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+                        if (box != null)
+                        {
+                            box.Invoke((MethodInvoker)(() => box.Controls.OfType<Button>().First().PerformClick()));
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // The list of open windows changed while it was read, or the box closed.
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        [Fact]
+        public void MicroDLConfigurationSendsThePatientTargetsAndClock()
+        {
+            using (DeviceStandIn standIn = new DeviceStandIn("MicroDL V1.00"))
+            {
+                Assert.Equal("MicroDL configuration|P0001|3.5|480|message: E_DOWNLOADCOMPLETE", Isolated.Run(typeof(DeviceJobTests), "MicroDLConfiguration"));
+                Assert.Contains("\"patient P0001\"", standIn.State);
+                Assert.Contains("\"time 07:08 06/05/31\"", standIn.State);
+                Assert.Contains("\"level 20 350\", \"level 22 800\"", standIn.State);
+            }
         }
 
         [Fact]
