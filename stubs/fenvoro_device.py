@@ -300,7 +300,9 @@ class Device:
 
     # ----- upload -------------------------------------------------------------------------------
     def on_upload_all_stuff(self, p):
-        self.upload(self.patients)
+        """All patients; with a 16-byte ID after the module bytes (Mk8 upload single), that one."""
+        pid = p[-16:].split(b"\0")[0].decode("latin-1") if len(p) >= 16 else None
+        self.upload([q for q in self.patients if pid is None or q["id"] == pid])
 
     def on_upload_new_stuff(self, p):
         self.upload([q for q in self.patients if q["new"]])
@@ -309,7 +311,7 @@ class Device:
         self.send_paced("PT_UPLOAD_NEW_STUFF_START", be16(len(patients)))
         now = self.clock()
         for q in patients:
-            rec = bytearray(62)
+            rec = bytearray(124 if self.mk8 else 62)
             rec[0:15] = text(q["id"], 15)
             rec[16:28] = text(q["first"], 12)
             rec[29:41] = text(q["last"], 12)
@@ -323,9 +325,14 @@ class Device:
             for _ in range(q["tests"]):
                 when = bytes([now.second, now.minute, now.hour, now.day, now.month, now.year % 100])
                 self.send_paced("PT_EXAM_START", when + be16(0) + be16(q["height"]) + be16(q["weight"]) + be16(0) + b"\0")
-                self.send_paced("PT_TEST_START", when + be16(1) + be16(854))
                 volume, flow = forced_curve()
-                self.multi(results(volume, flow, count=1))
+                if self.mk8:
+                    record = mk8_results(when, volume, flow, float(self.ident.split("V")[-1]) >= 2.4)
+                    self.send_paced("PT_TEST_START", when + be16(0) + be16(len(record)))
+                else:
+                    record = results(volume, flow, count=1)
+                    self.send_paced("PT_TEST_START", when + be16(1) + be16(len(record)))
+                self.multi(record)
                 self.send_paced("PT_TEST_END")
                 self.send_paced("PT_EXAM_END")
             self.send_paced("PT_PAT_END")
@@ -434,6 +441,18 @@ def results(volume, flow, count):
         r[offset:offset + 2] = be16(int(round(value * 100)) & 0xFFFF)
     r[852:854] = be16(count)
     return bytes(r)
+
+
+def mk8_results(when, volume, flow, extended):
+    """The Mk8 results: a 16-byte header (times of the forced and the relaxed tests, their counts
+    low byte first), then one forced record of 692 bytes (712 from firmware 2.40) holding VC,
+    FEV1, FVC, PEF and FIVC as the base record has them, and no curve points."""
+    base = results(volume, flow, count=1)
+    record = bytearray(712 if extended else 692)
+    for offset, plain, wide in ((0, 0, 0), (4, 4, 6), (10, 10, 12), (12, 12, 14), (46, 48, 56)):
+        at = wide if extended else plain
+        record[at:at + 2] = base[offset:offset + 2]
+    return when + when + bytes([1, 0, 0, 0]) + bytes(record)
 
 
 def main():

@@ -68,6 +68,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Mk8UploadSingleGivesThatPatientOnly()
+        {
+            using (new DeviceStandIn("MicroLab mk8 V2.40"))
+            {
+                List<string> events = Run(f => f.UploadSingle("P0002", (int)MMPacket.PacketType.PT_UPLOAD_ALL_STUFF, 0), "message: E_UPLOADCOMPLETE");
+                Assert.Contains("patients: 1", events);
+                string exam = events.Single(e => e.StartsWith("exam:"));
+                Assert.Contains("<id>P0002</id>", exam);
+                Assert.Contains("<title>FVC</title><value>4</value>", exam);
+            }
+        }
+
+        [Fact]
         public void LiveForcedTestStreamsPointsThenItsResults()
         {
             using (new DeviceStandIn("MicroLoop V5.10"))

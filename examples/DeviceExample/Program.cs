@@ -56,7 +56,8 @@ namespace DeviceExample
             {
                 case "upload": factory.Upload(0); break;
                 case "uploadall": factory.UploadAll(0); break;
-                case "uploadsingle": factory.UploadSingle(argument, 0, 0); break;
+                // 0x27 is the upload-all request, which the Mk8 models send with the ID.
+                case "uploadsingle": factory.UploadSingle(argument, 0x27, 0); break;
                 case "live": factory.Live(0, int.Parse(argument)); break;
                 case "livecancel": factory.Live(0, int.Parse(argument)); Thread.Sleep(1000); DeviceFactory.LiveCancel(); break;
                 case "calibration": factory.Calibration(int.Parse(argument)); break;
