@@ -52,6 +52,7 @@ namespace Tests
                 _process.Kill();
             }
             _process.WaitForExit();
+            Environment.SetEnvironmentVariable("DEVICE_USB_PATH", null);
             Thread.Sleep(100);
         }
     }
