@@ -58,6 +58,9 @@ namespace Tests
             TestData test = Calculate(3, Breaths(4.0, 1.0, -3.0, 2.0));
             Assert.Equal("forced spirometry", test.TestTitle);
             Assert.Equal(new[] { "4", "4", "6.28", "3" }, new[] { test.FVC, test.FEV1, test.PEF, test.FIVC });
+            // Flows at a quarter, half and three quarters of FVC out, and the mean flow between
+            // the quarters (0.99 x 2 l in 1/3 s).
+            Assert.Equal(new[] { "5.46", "6.28", "5.44", "5.94" }, new[] { test.MEF25, test.MEF50, test.MEF75, test.MMEF });
         }
 
         [Fact]

@@ -200,7 +200,7 @@ namespace Tests
         {
             string state;
             string[] events = RunWith("uss", "SerialUltraSonicSensorCalibration", out state).Split('|');
-            Assert.Equal("calibration: 2.94,2.99,0", events[2]);
+            Assert.Equal("calibration: 2.94,2.99,4.46", events[2]);
             Assert.Contains("\"TT 1\", \"ST 0025 0\", \"ZF\"", state);
         }
 

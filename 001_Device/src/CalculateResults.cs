@@ -555,11 +555,11 @@ namespace Device
 
                     // The 25, 50 and 75 percent volume marks are converted back into raw pulse
                     // units, so they can be compared with the running pulse sum sglPrevVIn.
-                    sglFVCby4 = float.Parse(m_test.FVC, CultureInfo.InvariantCulture) /
+                    sglFVCby4 = 100 * float.Parse(m_test.FVC, CultureInfo.InvariantCulture) /
                         m_sglRatioVccount2Vol / 4.0f;
-                    sglFVCby2 = float.Parse(m_test.FVC, CultureInfo.InvariantCulture) /
+                    sglFVCby2 = 100 * float.Parse(m_test.FVC, CultureInfo.InvariantCulture) /
                         m_sglRatioVccount2Vol / 2.0f;
-                    sglFVCby4for50 = float.Parse(m_test.FVC, CultureInfo.InvariantCulture) / m_sglRatioVccount2Vol - sglFVCby4;
+                    sglFVCby4for50 = 100 * float.Parse(m_test.FVC, CultureInfo.InvariantCulture) / m_sglRatioVccount2Vol - sglFVCby4;
 
                     lngWTimeInPulsesUsed = 0; // начало формирования форсированного выдоха
                     sglMEF25 = 0.0f;
@@ -651,6 +651,7 @@ namespace Device
                     // equal.
                     sglMEF50 = (float)(0.99 * float.Parse(m_test.FVC, CultureInfo.InvariantCulture) *
                                     (100 * CLOCKS100_PER_SEC) / (2 * (lngTimeFEF75 - lngTimeFEF25)));
+                    m_test.MMEF = Convert.ToString((float)Math.Round(sglMEF50, 2), CultureInfo.CreateSpecificCulture("en-US").NumberFormat);
 
                     /* MET */
                     m_test.MET = Convert.ToString((float)(100L * (lngTimeFEF75 - lngTimeFEF25) / (100L * CLOCKS100_PER_SEC) / 100.0f),
@@ -859,11 +860,11 @@ namespace Device
                         m_test.FIVC = Convert.ToString((float)(closest.vol / 100.0f),
                             CultureInfo.CreateSpecificCulture("en-US").NumberFormat);
 
-                        sglFVCby4 = float.Parse(m_test.FIVC, CultureInfo.InvariantCulture) /
+                        sglFVCby4 = 100 * float.Parse(m_test.FIVC, CultureInfo.InvariantCulture) /
                                      m_sglIRatioVccount2Vol / 4.0f;
-                        sglFVCby2 = float.Parse(m_test.FIVC, CultureInfo.InvariantCulture) /
+                        sglFVCby2 = 100 * float.Parse(m_test.FIVC, CultureInfo.InvariantCulture) /
                                      m_sglIRatioVccount2Vol / 2.0f;
-                        sglFVCby4for50 = float.Parse(m_test.FIVC, CultureInfo.InvariantCulture) /
+                        sglFVCby4for50 = 100 * float.Parse(m_test.FIVC, CultureInfo.InvariantCulture) /
                                       m_sglIRatioVccount2Vol - sglFVCby4;
 
                         lngWTimeInPulsesUsed = 0; // начало формирования форсированного вдоха
