@@ -145,8 +145,8 @@ class SpiroPro:
         fvc, tau = 3.5, 0.35
         for i in range(151):
             t = i * 0.012
-            volume = fvc * (1 - pow(2.718281828, -t / tau))
-            flow = fvc / tau * pow(2.718281828, -t / tau)
+            volume = fvc * (1 - math.exp(-t / tau))
+            flow = fvc / tau * math.exp(-t / tau)
             self.line.write(self.live_frame(0xFF, i & 0x0F, flow, volume))
         self.line.write(self.live_frame(0xFF, 0x10, 0, fvc))
         for body in (self.measurement(1, 1), b"%", b"\x07"):
@@ -329,13 +329,13 @@ class UltraSonicSensor:
 
     @staticmethod
     def frame(counter, flow, volume):
-        """A 'V' frame; a value byte of CR or LF is moved by one, so that no frame reads as a reply."""
+        """A 'V' frame; a counter or value byte of CR or LF is moved by one, so that no frame reads as a reply."""
         def word(v):
             v &= 0xFFFF
             while (v >> 8) in (10, 13) or (v & 0xFF) in (10, 13):
                 v = (v + 1) & 0xFFFF
             return [v >> 8, v & 0xFF]
-        body = [0x56, counter] + [0] + word(flow) + word(volume) + [0]
+        body = [0x56, counter + (counter in (10, 13))] + [0] + word(flow) + word(volume) + [0]
         for pressure in range(256):
             frame = body + [pressure]
             chk = sum(frame) & 0xFF
@@ -348,9 +348,6 @@ class UltraSonicSensor:
         started = time.time()
         for i in itertools.count():
             flow, volume = points[min(i, len(points) - 1)]
-            counter = i & 0xFF
-            if counter in (10, 13):
-                counter += 1
             due = started + 0.002 * i if i < len(points) + self.QUIET_FAST else time.time() + 0.25
             while True:
                 command = self.next_command(max(0.0, due - time.time()))
@@ -360,7 +357,7 @@ class UltraSonicSensor:
                         return
                 if time.time() >= due:
                     break
-            self.line.write(self.frame(counter, flow, volume))
+            self.line.write(self.frame(i & 0xFF, flow, volume))
 
 
 def main():

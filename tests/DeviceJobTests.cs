@@ -161,7 +161,11 @@ namespace Tests
             return shown + "|" + last;
         }
 
-        private static void AnswerMessageBoxes()
+        /// <summary>
+        /// From now on answers every message box with its first button (Yes, or OK where that is
+        /// the only one), as a user agreeing would; answered is told of each.
+        /// </summary>
+        internal static void AnswerMessageBoxes(Action answered = null)
         {
             new Thread(() =>
             {
@@ -174,6 +178,8 @@ namespace Tests
                         if (box != null)
                         {
                             box.Invoke((MethodInvoker)(() => box.Controls.OfType<Button>().First().PerformClick()));
+                            if (answered != null) answered();
+                            Thread.Sleep(500);
                         }
                     }
                     catch (Exception)

@@ -87,29 +87,7 @@ namespace Tests
 
         public static string RetriedUpgrade()
         {
-            new System.Threading.Thread(() =>
-            {
-                while (true)
-                {
-                    System.Threading.Thread.Sleep(200);
-                    try
-                    {
-                        System.Windows.Forms.Form box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()
-                            .FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
-                        if (box != null)
-                        {
-                            // The first button is Yes, or OK where that is the only one.
-                            box.Invoke((System.Windows.Forms.MethodInvoker)(() => box.Controls.OfType<System.Windows.Forms.Button>().First().PerformClick()));
-                            s_questions++;
-                            System.Threading.Thread.Sleep(500);
-                        }
-                    }
-                    catch (Exception)
-                    {
-                        // The list of open windows changed while it was read, or the box closed.
-                    }
-                }
-            }) { IsBackground = true }.Start();
+            DeviceJobTests.AnswerMessageBoxes(() => s_questions++);
             return UpgradeFromPackage("MicroLoop_Mk6.mdu", "MicroLoop Mk6", true) + " after " + (s_questions > 0 ? "questions" : "none");
         }
 
