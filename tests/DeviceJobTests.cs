@@ -49,6 +49,8 @@ namespace Tests
             factory.OnIdLengthExceededEvent += (s, e) => add("id too long", e);
             job(factory);
             Assert.True(done.WaitOne(30000), string.Join("\n", events));
+            // The job's last steps after its final event (closing the port) end before another job opens it.
+            Thread.Sleep(500);
             return events;
         }
 

@@ -41,6 +41,7 @@ namespace Tests
             Process standIn = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" --device {1} --link {2} --state \"{3}\"",
                 DeviceStandIn.Script("serial_devices.py"), device, Port, statePath)) { UseShellExecute = false, RedirectStandardOutput = true });
             standIn.StandardOutput.ReadLine();
+            Environment.SetEnvironmentVariable("SERIAL_STATE", statePath);
             Thread.Sleep(200);
             try
             {
@@ -128,7 +129,12 @@ namespace Tests
             DeviceFactory factory = new DeviceFactory();
             factory.IsDeviceConnected(DeviceFactory.EDeviceType.DT_SPIROPRO, Port);
             factory.DeviceConfiguration(null);
-            Thread.Sleep(8000);
+            // No event ends the job: it has ended when the stand-in holds the new time.
+            string state = Environment.GetEnvironmentVariable("SERIAL_STATE");
+            for (int i = 0; i < 300 && !File.ReadAllText(state).Contains("2031-05-06 07:08"); i++)
+            {
+                Thread.Sleep(100);
+            }
             return title;
         }
 
