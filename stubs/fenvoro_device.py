@@ -353,6 +353,8 @@ class Device:
             volume, flow = forced_curve()
         self.write(bytes([0x7F, 2, 0, 10]))
         for i, (v, f) in enumerate(zip(volume, flow)):
+            if not self.line.host():
+                return                              # the host left: the test ends
             self.write(be16(int(round(v * 1000)) & 0xFFFF) + be16(int(round(f * 1000)) & 0xFFFF))
             if test == 4 and i == len(volume) // 2:
                 self.write(bytes([0x7F, 5, 0, 0]))

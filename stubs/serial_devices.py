@@ -23,6 +23,7 @@ What each holds is written to the --state file (JSON) after every change.
     serial_devices.py --device spiropro|flowscreen|uss --link /dev/ttyUSB9 [--state FILE] [--live]
 """
 import argparse
+import ctypes
 import datetime
 import itertools
 import json
@@ -31,7 +32,9 @@ import os
 import pty
 import re
 import select
+import struct
 import sys
+import termios
 import time
 import tty
 
@@ -43,34 +46,63 @@ PATIENTS = [  # the fixed stored patients: id, first, last, gender (0 male), bir
 
 class Line:
     """A pseudo-terminal linked where the host looks for the device; the other end stays open, so
-    the line stays up between the host's opens."""
+    the line stays up between the host's opens. It counts the host's handles on the terminal
+    (inotify): while the host holds none, what the device sends goes nowhere, as on a cable that
+    nobody listens to, and the host finds no stale bytes when it comes back."""
+
+    IN_OPEN, IN_CLOSE = 0x20, 0x18
 
     def __init__(self, link):
         self.master, slave = pty.openpty()
         tty.setraw(slave)
         self.slave = slave
         self.buf = bytearray()
+        self.handles = 0
+        libc = ctypes.CDLL(None, use_errno=True)
+        self.watch = libc.inotify_init1(os.O_NONBLOCK)
+        libc.inotify_add_watch(self.watch, os.ttyname(slave).encode(), self.IN_OPEN | self.IN_CLOSE)
         if os.path.lexists(link):
             os.remove(link)
         os.symlink(os.ttyname(slave), link)
+
+    def host(self):
+        """Whether the host holds the line open; when it has closed its last handle, what was sent
+        to it and not read is dropped."""
+        try:
+            events = os.read(self.watch, 4096)
+        except BlockingIOError:
+            events = b""
+        for i in range(0, len(events), 16):          # a file's events carry no name
+            mask = struct.unpack_from("I", events, i + 4)[0]
+            if mask & self.IN_OPEN:
+                self.handles += 1
+            elif mask & self.IN_CLOSE and self.handles > 0:
+                self.handles -= 1
+                if self.handles == 0:
+                    termios.tcflush(self.slave, termios.TCIFLUSH)
+        return self.handles > 0
 
     def read(self, n, timeout):
         end = time.time() + timeout
         while len(self.buf) < n:
             left = end - time.time()
-            if select.select([self.master], [], [], max(0, left))[0]:
+            ready = select.select([self.master, self.watch], [], [], max(0, left))[0]
+            if self.watch in ready:
+                self.host()
+            if self.master in ready:
                 try:
                     self.buf += os.read(self.master, 4096)
                 except OSError:
                     time.sleep(0.05)
-            elif left <= 0:
+            elif not ready and left <= 0:
                 return None
         data = bytes(self.buf[:n])
         del self.buf[:n]
         return data
 
     def write(self, data):
-        os.write(self.master, data)
+        if self.host():
+            os.write(self.master, data)
 
 
 def field(text, width):
