@@ -43,7 +43,7 @@ namespace Tests
             foreach (string package in packages)
             {
                 string[] parts = package.Split('|');
-                File.Copy(UpgradeJobs.MakePackage(parts[0], parts[1], true), Path.Combine(site.Packages, parts[0]));
+                File.Copy(UpgradeJobs.MakePackage(parts[0], parts[1], true, parts.Length > 2 ? parts[2] : ""), Path.Combine(site.Packages, parts[0]));
             }
             Environment.SetEnvironmentVariable("TEST_SITE_PROXY", site.Url("/"));
             return site;
@@ -90,6 +90,25 @@ namespace Tests
             }
         }
 
+        public static string DevelopChoiceChanged()
+        {
+            ListUpgrades("MicroLoop Mk6", true);
+            InternetInterface internet = new InternetInterface();
+            internet.AddUpgradeToList("MicroLab_Mk8.mdu");
+            string first = internet.GetInternetUpgradeDescription(false);
+            internet.AddUpgradeToList("MicroLoop_Mk6.mdu");
+            return first + " | " + internet.GetInternetUpgradeDescription(false);
+        }
+
+        [Fact]
+        public void DevelopModeShowsTheDescriptionOfTheLatestChoice()
+        {
+            using (Site("MicroLoop_Mk6.mdu|MicroLoop Mk6", "MicroLab_Mk8.mdu|MicroLab Mk8"))
+            {
+                Assert.Equal("Firmware 5.20 for MicroLab Mk8 | Firmware 5.20 for MicroLoop Mk6", Isolated.Run(typeof(InternetTests), "DevelopChoiceChanged"));
+            }
+        }
+
         public static string ChooseSecondPulseTracePackage()
         {
             FenvoRoLibraryTests.WhenShown<PTDownload>(dialog =>
@@ -125,6 +144,26 @@ namespace Tests
             return result;
         }
 
+        public static string UnreadablePackage()
+        {
+            ListUpgrades("MicroLoop Mk6", false);
+            InternetInterface internet = new InternetInterface();
+            ManualResetEvent closed = new ManualResetEvent(false);
+            internet.CloseProgressBox += (s, e) => closed.Set();
+            FenvoRoLibraryTests.WhenShown<FenvoRo.WindowsForms.ErrorReporting.ExceptionForm>(form => form.Close());
+            internet.GetInternetUpgrade();
+            return closed.WaitOne(30000) + "|" + internet.IsDownloadSuccessful;
+        }
+
+        [Fact]
+        public void PackageWithUnreadableDetailsIsNotDownloaded()
+        {
+            using (Site("MicroLoop_Mk6.mdu|MicroLoop Mk6|--date 31/31/2010"))
+            {
+                Assert.Equal("True|False", Isolated.Run(typeof(InternetTests), "UnreadablePackage"));
+            }
+        }
+
         [Fact]
         public void InternetUpgradeDownloadsExtractsAndUpgradesTheDevice()
         {
@@ -152,7 +191,7 @@ namespace Tests
             WebRequest.DefaultWebProxy = new WebProxy(Environment.GetEnvironmentVariable("TEST_SITE_PROXY"));
             LogFile.AppendLogFile("line for the e-mail test");
             EmailLogFileDlg dialog = new EmailLogFileDlg();
-            dialog.SubjectText.Text = "Upgrade question";
+            dialog.SubjectText.Text = "Q&A=yes 100%";
             return dialog.SendLog().ToString();
         }
 
@@ -163,7 +202,7 @@ namespace Tests
             {
                 Environment.SetEnvironmentVariable("TEST_SITE_PROXY", site.Url("/"));
                 Assert.Equal("True", Isolated.Run(typeof(WebFormTests), "EmailLog"));
-                Assert.Contains("\"txtEmailSubject\": \"Upgrade question\"", site.Posts);
+                Assert.Contains("\"txtEmailSubject\": \"Q&A=yes 100%\"", site.Posts);
                 Assert.Contains("line for the e-mail test", site.Posts);
             }
             using (SiteStandIn refusing = new SiteStandIn("--refuse"))

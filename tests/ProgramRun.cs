@@ -151,6 +151,18 @@ namespace Tests
         }
 
         /// <summary>
+        /// A device found at the start: its details and the internet upgrade are shown; Exit ends
+        /// the program.
+        /// </summary>
+        public static void StartFindsTheDevice()
+        {
+            Form main = Wait<Form>(f => f.Text == "Upgrade Utility" && Find(f, "ExitBtn").Visible && ((RadioButton)Find(f, "InternetUpgradeRB")).Checked);
+            Thread.Sleep(1000);
+            s_result = (string)main.Invoke((Func<string>)(() => Find(main, "deviceDetailsListView").Visible + "|" + Find(main, "InternetUpgradeRB").Visible + "|" + Find(main, "FindDevBtn").Visible));
+            OnUi(main, () => ((Button)Find(main, "ExitBtn")).PerformClick());
+        }
+
+        /// <summary>
         /// Picks a language from the language button, then closes the window.
         /// </summary>
         public static void PickEnglish()

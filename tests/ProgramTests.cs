@@ -30,6 +30,23 @@ namespace Tests
         }
 
         [Fact]
+        public void StartFindsTheDeviceAndOffersItsInternetUpgradeEveryTime()
+        {
+            using (SiteStandIn site = new SiteStandIn())
+            using (new DeviceStandIn("MicroLab mk8 V2.40"))
+            {
+                File.Copy(UpgradeJobs.MakePackage("MicroLab_Mk8.mdu", "MicroLab Mk8", false), Path.Combine(site.Packages, "MicroLab_Mk8.mdu"));
+                Environment.SetEnvironmentVariable("http_proxy", site.Url("/"));
+                Environment.SetEnvironmentVariable("MONO_BROWSER_ENGINE", "webkit");
+                for (int i = 0; i < 5; i++)
+                {
+                    Assert.Equal("True|True|False", ProgramRun.Run("StartFindsTheDevice"));
+                }
+                Environment.SetEnvironmentVariable("http_proxy", null);
+            }
+        }
+
+        [Fact]
         public void LanguageButtonAppliesAndSavesTheLanguage()
         {
             Assert.Equal("en-GB|English|Exit", ProgramRun.Run("PickEnglish"));

@@ -17,13 +17,13 @@ namespace Tests
         /// <summary>
         /// Builds a test package with tests/make_upgrade.py into a fresh folder.
         /// </summary>
-        internal static string MakePackage(string name, string devices, bool backup)
+        internal static string MakePackage(string name, string devices, bool backup, string extraArgs = "")
         {
             string folder = Path.Combine(Path.GetTempPath(), "mdu-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, name);
             string script = Path.Combine(Path.GetDirectoryName(DeviceStandIn.Script("x")), "..", "tests", "make_upgrade.py");
-            Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" --devices \"{2}\"{3}", script, path, devices, backup ? " --backup" : ""))
+            Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" --devices \"{2}\"{3} {4}", script, path, devices, backup ? " --backup" : "", extraArgs))
             { UseShellExecute = false }).WaitForExit();
             return path;
         }

@@ -4,7 +4,7 @@
     <name>.mdu = zip of <name>.mdf (the description) and <name>.mup
     <name>.mup = zip of mlwrtkrn.cde, mlkern.cde (the kernel) and dev0/<MODULE>/<file> (module files)
 
-    make_upgrade.py OUT.mdu [--devices "MicroLoop Mk6"] [--version 5.20] [--backup]
+    make_upgrade.py OUT.mdu [--devices "MicroLoop Mk6"] [--version 5.20] [--backup] [--date 01/02/2010]
 
 The description's lines: compatible devices, "Backup" (kernel not sent) or "Full", version number,
 short description, inner package name, "keyword,date,time". No entry is encrypted.
@@ -15,11 +15,11 @@ import os
 import zipfile
 
 
-def build(out, devices, version, backup):
+def build(out, devices, version, backup, date="01/02/2010"):
     name = os.path.splitext(os.path.basename(out))[0]
     mdf = "\r\n".join([devices, "Backup" if backup else "Full", version,
                        "Firmware %s for %s" % (version, devices), name + ".mup",
-                       "V%s,01/02/2010,12:00" % version.replace(".", "_")]) + "\r\n"
+                       "V%s,%s,12:00" % (version.replace(".", "_"), date)]) + "\r\n"
     inner = io.BytesIO()
     with zipfile.ZipFile(inner, "w") as mup:
         mup.writestr(name + ".mdf", mdf)
@@ -39,5 +39,6 @@ if __name__ == "__main__":
     parser.add_argument("--devices", default="MicroLoop Mk6")
     parser.add_argument("--version", default="5.20")
     parser.add_argument("--backup", action="store_true")
+    parser.add_argument("--date", default="01/02/2010")
     args = parser.parse_args()
-    build(args.out, args.devices, args.version, args.backup)
+    build(args.out, args.devices, args.version, args.backup, args.date)

@@ -23,7 +23,7 @@ namespace Upgrade_Utility
             httpRequest.Method = REQUEST_METHOD;
             httpRequest.ContentType = REQUEST_CONTENT_TYPE;
 
-            string stringData = EMAIL_SUBJECT + subject + EMAIL_BODY + HttpUtility.UrlEncode(textBody);
+            string stringData = EMAIL_SUBJECT + HttpUtility.UrlEncode(subject) + EMAIL_BODY + HttpUtility.UrlEncode(textBody);
             httpRequest.ContentLength = stringData.Length;
 
             ASCIIEncoding encoding = new System.Text.ASCIIEncoding();

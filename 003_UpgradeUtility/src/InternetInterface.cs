@@ -347,11 +347,13 @@ namespace Upgrade_Utility
                 saveFile = Path.Combine(extractDir, saveFile);
                 if (fileInterface.Extract(saveFile, UpgradeUtilities.TEMP_DIRECTORY_PATH))
                 {
-                    _isDownloadSuccessful = true;
                     if (!fileInterface.GetUpgradeDetails())
                     {
+                        OnProgressText(new MessageEventArgs(UpgradeUtilities.UNZIPPING_UPGRADE_FILE_ERROR));
+                        OnCloseProgressBox(null);
                         return;
                     }
+                    _isDownloadSuccessful = true;
                     fileInterface.RemoveOldMupAndMdfFiles();
                     OnProgressText(new MessageEventArgs(UpgradeUtilities.UPGRADE_FILE_SUCCESSFULLY_UNZIPPED));
                     OnCloseProgressBox(null);
@@ -374,6 +376,7 @@ namespace Upgrade_Utility
         internal void AddUpgradeToList(String upgrade)
 		{
 			_upgradeList = new string[]{upgrade};
+            _descriptionFileText.Remove(0, _descriptionFileText.Length);
 		}
 
         internal string GetInternetUpgradeDescription(bool isLongDescription)

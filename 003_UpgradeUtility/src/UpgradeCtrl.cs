@@ -25,19 +25,13 @@ namespace Upgrade_Utility
     public partial class UpgradeCtrl : UserControl
     {
         /// <summary>
-        /// These delegates take no arguments. The data travels in _message, which the handler sets
-        /// just before the Invoke.
+        /// Each handler hands its own message to the update it invokes.
         /// </summary>
-        private delegate void UpdateFormEventHandler();
+        private delegate void UpdateFormEventHandler(string message);
 
-        private delegate void UpdateModulesHandler();
+        private delegate void UpdateModulesHandler(string message);
 
-        private delegate void UpdateHistoryHandler();
-
-        /// <summary>
-        ///     The message we pass to the main form.
-        /// </summary>
-        private string _message;
+        private delegate void UpdateHistoryHandler(string message);
 
         /// <summary>
         ///     DeviceInterface.
@@ -195,11 +189,10 @@ namespace Upgrade_Utility
         /// <param name="e">Event args.</param>
         private void _device_DeviceMessage(object sender, EventArgs e)
         {
-            // The OnInvoke methods read _message instead of taking a parameter, so it must be set
-            // before the Invoke. Null or empty messages are dropped.
-            _message = e.ToString();
+            // Null or empty messages are dropped.
+            string message = e.ToString();
 
-            if (string.IsNullOrEmpty(_message))
+            if (string.IsNullOrEmpty(message))
             {
                 return;
             }
@@ -210,11 +203,11 @@ namespace Upgrade_Utility
                 // raised the event.
                 if (InvokeRequired)
                 {
-                    Invoke(new UpdateFormEventHandler(OnInvokeUpdateForm));
+                    Invoke(new UpdateFormEventHandler(OnInvokeUpdateForm), message);
                 }
                 else
                 {
-                    OnInvokeUpdateForm();
+                    OnInvokeUpdateForm(message);
                 }
             }
             catch (Exception ex)
@@ -230,9 +223,9 @@ namespace Upgrade_Utility
         /// <param name="e">Event args.</param>
         private void _internet_OnInternetMessage(object sender, EventArgs e)
         {
-            _message = e.ToString();
+            string message = e.ToString();
 
-            if (string.IsNullOrEmpty(_message))
+            if (string.IsNullOrEmpty(message))
             {
                 return;
             }
@@ -240,11 +233,11 @@ namespace Upgrade_Utility
             {
                 if (InvokeRequired)
                 {
-                    Invoke(new UpdateFormEventHandler(OnInvokeUpdateForm));
+                    Invoke(new UpdateFormEventHandler(OnInvokeUpdateForm), message);
                 }
                 else
                 {
-                    OnInvokeUpdateForm();
+                    OnInvokeUpdateForm(message);
                 }
             }
             catch (Exception ex)
@@ -260,9 +253,9 @@ namespace Upgrade_Utility
         /// <param name="e">Event args.</param>
         private void _device_InstalledModules(object sender, EventArgs e)
         {
-            _message = e.ToString();
+            string message = e.ToString();
 
-            if (string.IsNullOrEmpty(_message))
+            if (string.IsNullOrEmpty(message))
             {
                 return;
             }
@@ -270,7 +263,7 @@ namespace Upgrade_Utility
             {
                 // Invoke is called even from the UI thread; Control.Invoke then runs the delegate
                 // directly.
-                Invoke(new UpdateModulesHandler(OnInvokeUpdateModules));
+                Invoke(new UpdateModulesHandler(OnInvokeUpdateModules), message);
             }
             catch (Exception ex)
             {
@@ -285,15 +278,15 @@ namespace Upgrade_Utility
         /// <param name="e">Event args.</param>
         private void _device_VersionHistory(object sender, EventArgs e)
         {
-            _message = e.ToString();
+            string message = e.ToString();
 
-            if (string.IsNullOrEmpty(_message))
+            if (string.IsNullOrEmpty(message))
             {
                 return;
             }
             try
             {
-                Invoke(new UpdateHistoryHandler(OnInvokeUpdateHistory));
+                Invoke(new UpdateHistoryHandler(OnInvokeUpdateHistory), message);
             }
             catch (Exception ex)
             {
@@ -341,10 +334,10 @@ namespace Upgrade_Utility
         /// <summary>
         /// Invoke to update the form controls.
         /// </summary>
-        private void OnInvokeUpdateForm()
+        private void OnInvokeUpdateForm(string message)
         {
             //We use a switch to determine what the message is(which came from the fdevice object) and what we must do
-            switch (_message)
+            switch (message)
             {
               // Each case matches an exact message string from the device or internet object, and
               // any other string is ignored. Device Connected takes no action here.
@@ -887,13 +880,13 @@ namespace Upgrade_Utility
         /// <summary>
         /// Invoke to update the form controls.
         /// </summary>
-        private void OnInvokeUpdateModules()
+        private void OnInvokeUpdateModules(string message)
         {
             // The module string is a run of bracketed entries, each "[" then a three-digit version
             // then the name up to "]". For example "[123Base_System][045Flow_Sensor]" gives the
             // rows "Base System" 1.23 and "Flow Sensor" 0.45. The loop expects the string to start
             // with "[".
-            if (_message.Contains("["))
+            if (message.Contains("["))
             {
                 string strModuleVer = null;
                 string strModuleName = null;
@@ -902,16 +895,16 @@ namespace Upgrade_Utility
                 //Add baseSystem to the start.
                 deviceDetailsListView.AddItem(string.Empty);
 
-                for (int i = 0; i < _message.Length; i++)
+                for (int i = 0; i < message.Length; i++)
                 {
                     // The version is the three characters after the "[" and the name starts four
                     // characters in, so a version of any other width misreads both.
-                    strModuleVer = _message.Substring(i + 1, 3);
-                    iNameLen = _message.IndexOf(@"]", i) - (i + 4);
+                    strModuleVer = message.Substring(i + 1, 3);
+                    iNameLen = message.IndexOf(@"]", i) - (i + 4);
 
                     if (iNameLen > 0)
                     {
-                        strModuleName = _message.Substring(i + 4, iNameLen).Replace('_', ' ');
+                        strModuleName = message.Substring(i + 4, iNameLen).Replace('_', ' ');
                     }
 
                     // Names equal to the configured name, the connected device's name or a fixed
@@ -931,7 +924,7 @@ namespace Upgrade_Utility
                     // Jumps to one before the next "[" after this entry's "]", so the loop's i++
                     // lands on it. With no further "[", IndexOf gives -1, i becomes -2 and the
                     // loop stops.
-                    i = _message.IndexOf("[", _message.IndexOf("]", i)) - 1;
+                    i = message.IndexOf("[", message.IndexOf("]", i)) - 1;
 
                     if (i < 0)
                     {
@@ -942,10 +935,10 @@ namespace Upgrade_Utility
             }
         }
 
-        private void OnInvokeUpdateHistory()
+        private void OnInvokeUpdateHistory(string message)
         {
             //Split the version history out.
-            string[] lines = Regex.Split(_message.TrimEnd('\r', '\n'), "\r\n");
+            string[] lines = Regex.Split(message.TrimEnd('\r', '\n'), "\r\n");
 
             HistoryLbl.Visible = true;
             // Cleared before refilling, so a repeated history message replaces the rows instead of
