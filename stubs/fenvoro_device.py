@@ -11,7 +11,7 @@ link), and answers the MMPacket protocol as the model whose identification text 
 Its answers are computed from what it receives and what it holds: version history records and
 module files it is sent, the kernel it is flashed with, the clock it is set to, the patients it
 is given; format erases its stored tests, a live test streams a curve and sends the results of
-that curve. Only its identity (text, serial number, base modules) and its stored patients are
+that curve (in the Mk8 layouts for an Mk8), and ends when the host closes the line. Only its identity (text, serial number, base modules) and its stored patients are
 fixed. What it holds is written to the --state file (JSON) after every change.
 
     fenvoro_device.py --link PATH [--ident "MicroLoop V5.10"] [--state FILE]
@@ -351,17 +351,21 @@ class Device:
             volume, flow = tidal_curve()
         else:
             volume, flow = forced_curve()
+        sign = -1 if test == 1 and not self.mk8 else 1   # the base models' driver inverts test 1's volume
         self.write(bytes([0x7F, 2, 0, 10]))
         for i, (v, f) in enumerate(zip(volume, flow)):
             if not self.line.host():
                 return                              # the host left: the test ends
-            self.write(be16(int(round(v * 1000)) & 0xFFFF) + be16(int(round(f * 1000)) & 0xFFFF))
+            self.write(be16(int(round(sign * v * 1000)) & 0xFFFF) + be16(int(round(f * 1000)) & 0xFFFF))
             if test == 4 and i == len(volume) // 2:
                 self.write(bytes([0x7F, 5, 0, 0]))
             time.sleep(0.002)
         self.write(bytes([0x7F, 0xFF, 0, 0]))
         time.sleep(0.1)
-        if test in (1, 2):
+        if self.mk8:
+            extended = float(self.ident.split("V")[-1]) >= 2.4
+            self.multi(mk8_forced(volume, flow, extended) if test == 3 else mk8_relaxed(volume, flow, test))
+        elif test in (1, 2):
             vc = max(volume, key=abs)
             self.multi(be16(int(round(vc * 100)) & 0xFFFF))
         else:
@@ -445,16 +449,33 @@ def results(volume, flow, count):
     return bytes(r)
 
 
-def mk8_results(when, volume, flow, extended):
-    """The Mk8 results: a 16-byte header (times of the forced and the relaxed tests, their counts
-    low byte first), then one forced record of 692 bytes (712 from firmware 2.40) holding VC,
-    FEV1, FVC, PEF and FIVC as the base record has them, and no curve points."""
+def mk8_forced(volume, flow, extended):
+    """The Mk8 forced record of 692 bytes (712 from firmware 2.40) holding VC, FEV1, FVC, PEF,
+    MMEF, FIVC and PIF as the base record has them, and no curve points."""
     base = results(volume, flow, count=1)
     record = bytearray(712 if extended else 692)
-    for offset, plain, wide in ((0, 0, 0), (4, 4, 6), (10, 10, 12), (12, 12, 14), (46, 48, 56)):
+    for offset, plain, wide in ((0, 0, 0), (4, 4, 6), (10, 10, 12), (12, 12, 14), (36, 36, 42), (46, 48, 56), (48, 50, 58)):
         at = wide if extended else plain
         record[at:at + 2] = base[offset:offset + 2]
-    return when + when + bytes([1, 0, 0, 0]) + bytes(record)
+    return bytes(record)
+
+
+def mk8_relaxed(volume, flow, test):
+    """The Mk8 relaxed record (238 bytes): words (high byte first, x100) EVC 0 and IVC 2, the
+    volume breathed out and in, and TV 6 for a tidal test (4); no tidal points."""
+    out = [v for v, f in zip(volume, flow) if f > 0]
+    into = [v for v, f in zip(volume, flow) if f < 0]
+    r = bytearray(238)
+    for offset, value in ((0, max(out) - min(out) if out else 0), (2, max(into) - min(into) if into else 0),
+                          (6, max(volume) - min(volume) if test == 4 else 0)):
+        r[offset:offset + 2] = be16(int(round(value * 100)))
+    return bytes(r)
+
+
+def mk8_results(when, volume, flow, extended):
+    """The Mk8 results: a 16-byte header (times of the forced and the relaxed tests, their counts
+    low byte first), then one forced record."""
+    return when + when + bytes([1, 0, 0, 0]) + mk8_forced(volume, flow, extended)
 
 
 def main():

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -108,9 +109,55 @@ namespace Tests
         }
 
         [Fact]
-        public void CalibrationCheckGivesTheVolumesOfTheBlow()
+        public void Mk8LiveForcedTestGivesTheResultsOfTheStreamedCurve()
+        {
+            using (new DeviceStandIn("MicroLab mk8 V2.40"))
+            {
+                string exam = Run(f => f.Live(0, 3), "exam:").Last();
+                Assert.Contains("<title>FVC</title><value>4</value>", exam);
+                Assert.Contains("<title>FEV1</title><value>3.57</value>", exam);
+            }
+        }
+
+        [Fact]
+        public void Mk8RelaxedTestGivesTheVolumeBreathedOut()
+        {
+            using (new DeviceStandIn("MicroLoop mk8 V1.90"))
+            {
+                string exam = Run(f => f.Live(0, 1), "exam:").Last();
+                Assert.Contains("<test_title>relaxed spirometry</test_title>", exam);
+                Assert.Contains("<title>EVC</title><value>3.5</value>", exam);
+            }
+        }
+
+        /// <summary>
+        /// Runs the Device library's example as a program and returns what it printed.
+        /// </summary>
+        private static string Example(string arguments)
+        {
+            Process example = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DeviceExample.exe") + "\" " + arguments)
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = example.StandardOutput.ReadToEnd();
+            example.WaitForExit();
+            return output;
+        }
+
+        [Fact]
+        public void ConnectStraightAfterALiveCancelFindsTheDevice()
         {
             using (new DeviceStandIn("MicroLoop V5.10"))
+            {
+                Assert.Contains("message: E_LIVECANCEL", Example("usb livecancel 4"));
+                Assert.Contains("modules: [510MicroLoop_Mk6][110Spirometry]", Example("usb modules"));
+            }
+        }
+
+        [Theory]
+        [InlineData("MicroLoop V5.10")]
+        [InlineData("MicroLoop mk8 V1.90")]
+        public void CalibrationCheckGivesTheVolumesOfTheBlow(string ident)
+        {
+            using (new DeviceStandIn(ident))
             {
                 string[] values = Run(f => f.Calibration(1), "calibration:").Last().Substring(13).Split(',');
                 Assert.Equal(new[] { 3.92, 3.81, 4.06 }, values.Select(v => Math.Round(double.Parse(v, System.Globalization.CultureInfo.InvariantCulture), 2)));
