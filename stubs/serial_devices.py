@@ -174,14 +174,13 @@ class SpiroPro:
         if not (self.acked(self.patient(1)) and self.acked(b"\x06") and self.acked(b"\x0a")):
             self.live = "stopped"
             return
-        fvc, tau = 3.5, 0.35
+        fvc, tau, step = 3.5, 0.35, 0.012
+        volume = [fvc * (1 - math.exp(-i * step / tau)) for i in range(151)]
+        flow = [fvc / tau * math.exp(-i * step / tau) for i in range(151)]
         for i in range(151):
-            t = i * 0.012
-            volume = fvc * (1 - math.exp(-t / tau))
-            flow = fvc / tau * math.exp(-t / tau)
-            self.line.write(self.live_frame(0xFF, i & 0x0F, flow, volume))
+            self.line.write(self.live_frame(0xFF, i & 0x0F, flow[i], volume[i]))
         self.line.write(self.live_frame(0xFF, 0x10, 0, fvc))
-        for body in (self.measurement(1, 1), b"%", b"\x07"):
+        for body in (self.measurement(1, 1, self.curve_results(volume, flow, step)), b"%", b"\x07"):
             self.acked(body)
         self.live = "done"
 
@@ -225,11 +224,22 @@ class SpiroPro:
                + field("0", 7) * 11 + field(0, 4) + field(1, 4) + field("0", 7) * 4)
         return rec
 
-    def measurement(self, number, index):
+    @staticmethod
+    def curve_results(volume, flow, step):
+        """VC, FVC, FEV0.5, FEV1, FEV3, FEV6, PEF, MEF25, MEF50, MEF75 (x % of FVC left to blow), MMEF,
+        PIF, FIV1, MIF50, FIVC, FEV1/FVC and FEV1/FEV6 (%) of a blow out sampled every step seconds
+        (no breath in)."""
+        fvc = max(volume)
+        fev = [volume[min(int(round(s / step)), len(volume) - 1)] for s in (0.5, 1, 3, 6)]
+        marks = [next(i for i, v in enumerate(volume) if v >= part * fvc) for part in (0.25, 0.5, 0.75)]
+        mmef = 0.5 * fvc / ((marks[2] - marks[0]) * step)
+        return [fvc, fvc] + fev + [max(flow)] + [flow[i] for i in marks[::-1]] + [mmef, 0, 0, 0, 0, 100 * fev[1] / fvc, 100 * fev[1] / fev[3]]
+
+    def measurement(self, number, index, results=None):
         pid, first, last, gender, born, height, weight = PATIENTS[number - 1]
         fvc, fev1, pef = 4.1 - 0.3 * number, 3.3 - 0.3 * number, 8.1 - 0.5 * number
-        results = [fvc, fvc, 1.9, fev1, fvc - 0.2, fvc - 0.1, pef, 1.2, 3.9, 6.7, 3.1, 5.2, 2.9, 4.4, fvc - 0.1,
-                   100 * fev1 / fvc, 100 * fev1 / (fvc - 0.1)]
+        results = results or [fvc, fvc, 1.9, fev1, fvc - 0.2, fvc - 0.1, pef, 1.2, 3.9, 6.7, 3.1, 5.2, 2.9, 4.4, fvc - 0.1,
+                              100 * fev1 / fvc, 100 * fev1 / (fvc - 0.1)]
         rec = (b"!" + field(0, 6) * 4 + field(1, 6) + field(1, 4) + field(index, 4) + field(number, 4)
                + field(self.clock().strftime("%d.%m.%Y"), 11) + field(self.clock().strftime("%H:%M:%S"), 9)
                + b"".join(field("%.2f" % r, 7) for r in results) + field("0", 7) * 3

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.IO;
@@ -122,14 +123,27 @@ namespace Tests
         }
 
         [Fact]
-        public void SingleInstanceApplicationRunsItsFormUntilClosed()
+        public void SecondStartOfTheSingleInstanceExampleEndsWhileTheFirstRuns()
         {
-            Form form = new Form();
-            bool shown = false;
-            form.Shown += (s, e) => { shown = true; form.Close(); };
-            new SingleInstanceApplication(form).Run(new string[0]);
-            Assert.True(shown);
-            Assert.True(form.IsDisposed);
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FenvoRoExample.exe") + "\" 20") { UseShellExecute = false };
+            Process first = Process.Start(start);
+            try
+            {
+                // Once it runs, the first instance listens for the next ones on a local socket.
+                for (int i = 0; i < 300 && !File.ReadAllText("/proc/net/unix").Split('\n').Any(l => l.Contains(" 00010000 ") && l.Contains("CoreFxPipe_")); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Process second = Process.Start(start);
+                // A second instance with a window of its own would run until that window closed.
+                Assert.True(second.WaitForExit(20000));
+                Assert.Equal(0, second.ExitCode);
+                Assert.False(first.HasExited);
+            }
+            finally
+            {
+                first.Kill();
+            }
         }
 
         [Fact]

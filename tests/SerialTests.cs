@@ -161,7 +161,9 @@ namespace Tests
             string[] events = RunWith("spiropro --live", "SerialSpiroProLive", out state).Split('|');
             Assert.Equal("151", events[1]);
             Assert.StartsWith("exam:  <fenvoro><patient><exam><test><test_type><test_title>forced spirometry</test_title>", events[2]);
-            Assert.Contains("<title>FEV1</title><value>3.00</value>", events[2]);
+            // The stand-in's curve: 3.5 (1 - exp(-t / 0.35)) l, 12 ms a point, for 1.8 s.
+            Assert.Contains("<title>FVC</title><value>3.48</value>", events[2]);
+            Assert.Contains("<title>FEV1</title><value>3.30</value>", events[2]);
             Assert.Equal("message: E_UPLOADCOMPLETE", events[3]);
             Assert.Contains("\"live\": \"done\"", state);
         }
