@@ -11,8 +11,9 @@ link), and answers the MMPacket protocol as the model whose identification text 
 Its answers are computed from what it receives and what it holds: version history records and
 module files it is sent, the kernel it is flashed with, the clock it is set to, the patients it
 is given; format erases its stored tests, a live test streams a curve and sends the results of
-that curve (in the Mk8 layouts for an Mk8), and ends when the host closes the line. Only its identity (text, serial number, base modules) and its stored patients are
-fixed. What it holds is written to the --state file (JSON) after every change.
+that curve (in the Mk8 layouts for an Mk8), and ends when the host closes the line. Only its
+identity (text, serial number, base modules) and its stored patients are fixed. What it holds
+is written to the --state file (JSON) after every change.
 
     fenvoro_device.py --link PATH [--ident "MicroLoop V5.10"] [--state FILE]
                       [--stop-after N | --stop-at PACKET_TYPE] [--resume-after SECONDS] [--corrupt N]
@@ -354,8 +355,8 @@ class Device:
         sign = -1 if test == 1 and not self.mk8 else 1   # the base models' driver inverts test 1's volume
         self.write(bytes([0x7F, 2, 0, 10]))
         for i, (v, f) in enumerate(zip(volume, flow)):
-            if not self.line.host():
-                return                              # the host left: the test ends
+            if not self.line.handles:
+                return                              # the host left (seen by the last write): the test ends
             self.write(be16(int(round(sign * v * 1000)) & 0xFFFF) + be16(int(round(f * 1000)) & 0xFFFF))
             if test == 4 and i == len(volume) // 2:
                 self.write(bytes([0x7F, 5, 0, 0]))

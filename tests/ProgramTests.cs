@@ -38,11 +38,17 @@ namespace Tests
                 File.Copy(UpgradeJobs.MakePackage("MicroLab_Mk8.mdu", "MicroLab Mk8", false), Path.Combine(site.Packages, "MicroLab_Mk8.mdu"));
                 Environment.SetEnvironmentVariable("http_proxy", site.Url("/"));
                 Environment.SetEnvironmentVariable("MONO_BROWSER_ENGINE", "webkit");
-                for (int i = 0; i < 5; i++)
+                try
                 {
-                    Assert.Equal("True|True|False", ProgramRun.Run("StartFindsTheDevice"));
+                    for (int i = 0; i < 5; i++)
+                    {
+                        Assert.Equal("True|True|False", ProgramRun.Run("StartFindsTheDevice"));
+                    }
                 }
-                Environment.SetEnvironmentVariable("http_proxy", null);
+                finally
+                {
+                    Environment.SetEnvironmentVariable("http_proxy", null);
+                }
             }
         }
 
