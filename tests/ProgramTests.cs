@@ -40,7 +40,8 @@ namespace Tests
                 Environment.SetEnvironmentVariable("MONO_BROWSER_ENGINE", "webkit");
                 try
                 {
-                    for (int i = 0; i < 5; i++)
+                    // Fresh processes: twelve starts catch, in most runs, a request lost at the link's first open.
+                    for (int i = 0; i < 12; i++)
                     {
                         Assert.Equal("True|True|False", ProgramRun.Run("StartFindsTheDevice"));
                     }

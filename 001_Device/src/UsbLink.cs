@@ -15,7 +15,9 @@ namespace Device
     /// The file stays open for the life of the process and one thread reads it into a queue;
     /// OpenPort and ClosePort only switch delivery on and off. Bytes that arrive while the port is
     /// closed are dropped, as a closed port would, and a Receive still waiting when the port is
-    /// closed or its reader terminated ends without an event.
+    /// closed or its reader terminated ends without an event. Send writes through a second stream
+    /// on the same handle: a FileStream keeps one buffer for reading and writing, and the reading
+    /// thread would reset a short packet out of it before it was flushed.
     /// </summary>
     class UsbLink : CommsLink
     {
@@ -23,6 +25,7 @@ namespace Device
         private const string DEFAULT_USB_PATH = "\\\\.\\mmusb-0";
 
         private static FileStream m_stream;
+        private static FileStream m_writer;
         private static string m_path;
         private static bool m_open;
         private static int m_generation;
@@ -48,6 +51,7 @@ namespace Device
                             m_stream.Dispose();
                         }
                         m_stream = OpenDevice(path);
+                        m_writer = new FileStream(m_stream.SafeFileHandle, FileAccess.Write, 1);
                         m_path = path;
                         Thread reader = new Thread(ReadDevice);
                         reader.IsBackground = true;
@@ -155,8 +159,8 @@ namespace Device
             }
             try
             {
-                m_stream.Write(buf, 0, len);
-                m_stream.Flush();
+                m_writer.Write(buf, 0, len);
+                m_writer.Flush();
             }
             catch (Exception)
             {
