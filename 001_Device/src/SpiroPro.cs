@@ -1286,14 +1286,14 @@ namespace Device
 					dtDlg.ShowDialog();
 					if ( dtDlg.DialogResult == DialogResult.OK )
 					{						
-						// The port is closed once the current values have been read. A new
-						// handshake is needed before the date can be set. Its TX_DONE/RX_DONE
-						// events arrive in SP_DC_SET_DATE.
-						GetNewConnection();
-				
 						// assign setting to value obtained from the dialog.
 						m_strDate = dtDlg.datePicker.Value.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
 						m_strTime = dtDlg.timePicker.Value.ToString("HH.mm.ss", CultureInfo.InvariantCulture);
+
+						// The port is closed once the current values have been read. A new
+						// handshake is needed before the date can be set. Its TX_DONE/RX_DONE
+						// events arrive in SP_DC_SET_DATE, which sends the values above.
+						GetNewConnection();
 				    }
 					else if ( dtDlg.DialogResult == DialogResult.Cancel )
 					{
