@@ -62,6 +62,7 @@ class Device:
         self.args = args
         self.ident = args.ident
         self.mk8 = "mk8" in self.ident
+        self.extended = self.mk8 and float(self.ident.split("V")[-1]) >= 2.4   # longer Mk8 records from 2.40
         self.microdl = "MicroDL" in self.ident
         self.line = Line(args.link)
         self.read, self.write = self.line.read, self.line.write
@@ -328,7 +329,7 @@ class Device:
                 self.send_paced("PT_EXAM_START", when + be16(0) + be16(q["height"]) + be16(q["weight"]) + be16(0) + b"\0")
                 volume, flow = forced_curve()
                 if self.mk8:
-                    record = mk8_results(when, volume, flow, float(self.ident.split("V")[-1]) >= 2.4)
+                    record = mk8_results(when, volume, flow, self.extended)
                     self.send_paced("PT_TEST_START", when + be16(0) + be16(len(record)))
                 else:
                     record = results(volume, flow, count=1)
@@ -364,8 +365,7 @@ class Device:
         self.write(bytes([0x7F, 0xFF, 0, 0]))
         time.sleep(0.1)
         if self.mk8:
-            extended = float(self.ident.split("V")[-1]) >= 2.4
-            self.multi(mk8_forced(volume, flow, extended) if test == 3 else mk8_relaxed(volume, flow, test))
+            self.multi(mk8_forced(volume, flow, self.extended) if test == 3 else mk8_relaxed(volume, flow, test))
         elif test in (1, 2):
             vc = max(volume, key=abs)
             self.multi(be16(int(round(vc * 100)) & 0xFFFF))
