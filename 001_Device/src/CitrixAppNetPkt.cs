@@ -152,6 +152,7 @@ namespace Device
                 if (m_hVC.IsInvalid == false)
                 {
                     VCNativeMethods.WFVirtualChannelClose(m_hVC);
+                    m_hVC.SetHandleAsInvalid();
                 }
 
                 m_hVC = null;
@@ -331,8 +332,8 @@ namespace Device
             {
                 return ANP_STATUS.ANP_K_GENERR;
             }
-            // This checks the opcode on the request packet, not on m_NPResponse.
-            if (m_NPRequest.GetOpcode() != ClientNetPacket.NPTypeOpCode.OC_RESP_PURGE_BUFFS)
+            // This checks the opcode on the response packet.
+            if (m_NPResponse.GetOpcode() != ClientNetPacket.NPTypeOpCode.OC_RESP_PURGE_BUFFS)
             {
                 return ANP_STATUS.ANP_K_GENERR;
             }
