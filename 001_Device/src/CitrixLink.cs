@@ -370,9 +370,9 @@ namespace Device
                                         m_appNetPkt.RequestPkt.SetOpcode(ClientNetPacket.NPTypeOpCode.OC_REQ_DATA_READ_BUFFERED);
 
                                         // Only the shortfall is requested. For example, Len 100
-                                        // with 40 bytes already buffered asks for 60. This pass
-                                        // copies nothing into Buf and raises no RX event, so any
-                                        // new bytes stay in RxBuffer.
+                                        // with 40 bytes already buffered asks for 60. When this
+                                        // pass completes, the data is copied into Buf and an RX
+                                        // event is raised.
                                         tmpLen = readTS.Len - ClientAppNetPkt.RxBuffer.Count;
                                         nubnerArray = BitConverter.GetBytes(tmpLen);
                                         m_appNetPkt.RequestPkt.AddSegment(ClientNetPacket.NPTypeSegCode.SC_DATASIZE, nubnerArray, nubnerArray.Length);
@@ -384,6 +384,15 @@ namespace Device
                                         m_appNetPkt.RequestPkt.AddSegment(ClientNetPacket.NPTypeSegCode.SC_TIMEOUT, nubnerArray, nubnerArray.Length);
 
                                         sts = m_appNetPkt.DoRequest((uint)readTS.Timer);
+                                        if ((sts == CitrixAppNetPkt.ANP_STATUS.ANP_K_SUCCESS) && (CitrixLink.Read(readTS.Buf, readTS.OffSet, readTS.Len) == readTS.Len))
+                                        {
+                                            m_bDataReceived = true;
+                                            OnCommsLinkEvent(new CommsEventArgs(Comms.CommsMessageType.COMMS_RX_DONE));
+                                        }
+                                        else if ((sts == CitrixAppNetPkt.ANP_STATUS.ANP_K_TIMEOUT) || (sts == CitrixAppNetPkt.ANP_STATUS.ANP_K_NOCLIENT))
+                                            OnCommsLinkEvent(new CommsEventArgs(Comms.CommsMessageType.COMMS_RX_TIMEOUT));
+                                        else
+                                            OnCommsLinkEvent(new CommsEventArgs(Comms.CommsMessageType.COMMS_RX_ERROR));
                                     }
                                     else if (CitrixLink.Read(readTS.Buf, readTS.OffSet, readTS.Len) == readTS.Len)
                                     {
