@@ -168,6 +168,7 @@ namespace Device
                     try
                     {
                         WTSVirtualChannel.WTSVirtualChannelClose(m_hVC);
+                        m_hVC.SetHandleAsInvalid();
                     }
                     catch (Exception)
                     {
@@ -376,7 +377,7 @@ namespace Device
             {
                 return ANP_STATUS.ANP_K_GENERR;
             }
-            if (m_NPRequest.GetOpcode() != ClientNetPacket.NPTypeOpCode.OC_RESP_PURGE_BUFFS)
+            if (m_NPResponse.GetOpcode() != ClientNetPacket.NPTypeOpCode.OC_RESP_PURGE_BUFFS)
             {
                 return ANP_STATUS.ANP_K_GENERR;
             }
