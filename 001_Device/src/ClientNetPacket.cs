@@ -523,6 +523,8 @@ namespace Device
             if (iSize == 0)
                 return NetPacketSts.NPS_K_ALLOCMEM;
 
+            m_iIndex = 0;
+
             if (m_iBufUsed < SIZE_NETPACKETHDR)
             {
                 int iBufLen = m_buffer == null ? 0 : m_buffer.Length;
