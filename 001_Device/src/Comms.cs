@@ -19,6 +19,11 @@ namespace Device
         {
             // Port names are matched exactly and case-sensitively. Anything other than "USB", "TS"
             // or "CS" is taken as a serial port name.
+            if (m_port != null)
+            {
+                m_port.CommsLinkEvent -= CommsLinkHandler;
+                m_port.ClosePort();
+            }
             if (port.Equals("USB"))
             {
                 m_port = new UsbLink();
