@@ -307,8 +307,8 @@ namespace Device
                 // for display.
                 m_exam.Notes = m_exam.Notes.Replace(LF, Environment.NewLine);
 
-				// Only spirometry creates a results module. MVV returns true but leaves any
-				// earlier module in place; all other types return false.
+				// Spirometry and MVV each create their own results module; all other types
+				// return false.
 				switch (int.Parse(m_exam.TypeOfExam, CultureInfo.InvariantCulture))
 				{
 					case 0: // spirometry
@@ -316,6 +316,8 @@ namespace Device
 						m_resultsModule = new FenvoRoSpiroResults();
 						break;
 					case 4: // mvv
+						m_exam.TestType = "mvv";
+						m_resultsModule = new FenvoRoMVVResults();
 						break;
 					default:
 						return false;
