@@ -231,13 +231,13 @@ namespace Device
 
                 if (!isLive)
                 {
-                    // The time stamp is one byte per field in bytes 846 to 851. Exam_second is
-                    // assigned twice, so it ends up holding byte 850, and byte 846 is overwritten.
+                    // The time stamp is one byte per field in bytes 846 to 851: second, minute,
+                    // hour, day, month and year.
                     test.Exam_second = results[846].ToString(CultureInfo.InvariantCulture);
                     test.Exam_minute = results[847].ToString(CultureInfo.InvariantCulture);
                     test.Exam_hour = results[848].ToString(CultureInfo.InvariantCulture);
                     test.Exam_day = results[849].ToString(CultureInfo.InvariantCulture);
-                    test.Exam_second = results[850].ToString(CultureInfo.InvariantCulture);
+                    test.Exam_month = results[850].ToString(CultureInfo.InvariantCulture);
                     test.Exam_year = results[851].ToString(CultureInfo.InvariantCulture);
                     // Count includes the best test already parsed, so the loop below reads Count -
                     // 1 extra records. A count of 0 or 1 adds no extra records.
