@@ -173,6 +173,10 @@ namespace Device
                 try
                 {
                     b = base.Send(m_buf, m_buf.Length);
+                    if (!b)
+                    {
+                        m_xmlState = FlowScreen_PacketState.ST_FLOWSCREEN_IDLE;
+                    }
                 }
                 catch (ArgumentNullException)
                 {
@@ -226,6 +230,10 @@ namespace Device
                 catch (System.OutOfMemoryException)
                 {
                     b = false;
+                }
+                if (!b)
+                {
+                    m_xmlState = FlowScreen_PacketState.ST_FLOWSCREEN_IDLE;
                 }
             }
 
@@ -413,14 +421,17 @@ namespace Device
                     catch (ArgumentNullException)
                     {
                         Quit(CommsMessageType.COMMS_RX_ERROR);
+                        return;
                     }
                     catch (FormatException)
                     {
                         Quit(CommsMessageType.COMMS_RX_ERROR);
+                        return;
                     }
                     catch (OverflowException)
                     {
                         Quit(CommsMessageType.COMMS_RX_ERROR);
+                        return;
                     }
 
                     // A total packet count above 1 means the reply is split. Any other value, 0
@@ -560,6 +571,10 @@ namespace Device
                 // of SOF, and then waits for the device to send again.
                 strMessage = "NO";
                 PacketAck(m_nFID, m_nTPC, m_nPC, strMessage);
+                if (m_xmlState == FlowScreen_PacketState.ST_FLOWSCREEN_IDLE)
+                {
+                    return;
+                }
                 m_xmlState = FlowScreen_PacketState.ST_FLOWSCREEN_SIG1;
                 m_rxRetry = true;
 
@@ -728,8 +743,13 @@ namespace Device
             {
                 // First Packet:  find off position of '</Packet>' and read everything before it into m_multiPktString
                 int index = dataString.IndexOf("</Packet>");
-                // If "</Packet>" is not found, IndexOf returns -1 and Substring throws; nothing
-                // here catches that.
+                // If "</Packet>" is not found, IndexOf returns -1 and the exchange ends with an
+                // error.
+                if (index < 0)
+                {
+                    Quit(CommsMessageType.COMMS_RX_ERROR);
+                    return;
+                }
                 m_multiPktString = dataString.Substring(0, index);
                 m_nOldLength = index;
                 m_eAck = AckType.FS_MULTIPLE_ACK;
@@ -757,6 +777,11 @@ namespace Device
                 // Only the text between the first '>' and "</Packet>" is spliced in, so the middle
                 // fragments lose their own wrappers. Example: a fragment of "<Packet
                 // a>xyz</Packet>" adds "xyz" and moves m_nOldLength on by 3.
+                if (index < 0)
+                {
+                    Quit(CommsMessageType.COMMS_RX_ERROR);
+                    return;
+                }
                 m_multiPktString = m_multiPktString.Insert(m_nOldLength, dataString.Substring(0, index));
                 m_nOldLength += index;
                 m_eAck = AckType.FS_MULTIPLE_ACK;
