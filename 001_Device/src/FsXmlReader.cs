@@ -309,7 +309,7 @@ namespace Device
                     }
 
                     if (docReader.Name != PACKET)
-                        break;
+                        continue;
 
                     if (docReader.HasAttributes)
                     {
