@@ -78,7 +78,7 @@ namespace Device
 			m_test_request = 3;
 
 			// Open the serial port...
-			if (mm_comms.OpenCommsPort(m_port, baud))
+			if (mm_comms.OpenCommsPort(port, baud))
 			{
 				// Set the state...
 				mm_state = FenvoRo_State.MM_CALIBRATION_START;
@@ -325,7 +325,7 @@ namespace Device
                                 while (iCharactersRead < _file.BaseStream.Length)
                                 {
                                     // Loop for a new string...
-                                    while (doRead)
+                                    while (doRead && _file.BaseStream.Position < _file.BaseStream.Length)
                                     {
                                         // Get the next character...
                                         sb.Append(_file.ReadChar());
