@@ -640,7 +640,7 @@ namespace Device
 					// Block size from the device, for example 0x02,0x00 gives 512. The buffer is
 					// enlarged so a block plus its 2 checksum bytes fits.
 					_iBufferSize = (mm_pkt_buf[0] << 8) | mm_pkt_buf[1];
-					if (mm_pkt_buf.Length < _iBufferSize)
+					if (mm_pkt_buf.Length < _iBufferSize + 2)
 					{
 						Array.Resize<byte>(ref mm_pkt_buf, _iBufferSize + 10);
 					}
