@@ -168,6 +168,7 @@ namespace Device
                 // TX_DONE is dispatched on m_dl_state.
                 case CommsMessageType.COMMS_RX_DONE:
                     m_comms.SendAck();
+                    Array.Clear(m_pkt_buf, 0, m_pkt_buf.Length);
                     FillPatientBuffer(m_pkt_buf);
                     m_dl_state = MicroDL_State.DL_PATIENT;
                     m_sub_state = SetUnitIDSubPkt.UIDSP_ID;
@@ -670,8 +671,8 @@ namespace Device
         private void FillPatientBuffer(byte[] buffer)
             {
             // Only bytes 0 to 12 and the ID from byte 16 are written here. Bytes 13 to 15 keep
-            // whatever the buffer held before, which here is the reply just received into the same
-            // buffer.
+            // whatever the buffer held before, which here is zero because the caller clears the
+            // buffer first.
             buffer[0] = (byte)0;                       // Year of package
             buffer[1] = (byte)0;                       // Season of package
             buffer[2] = (byte)0;                       // Package Nr (MSB)
@@ -711,8 +712,8 @@ namespace Device
         public void StartDownload()
             {
             // The state is set before the port opens so that the reset's TX_DONE reaches
-            // HandleDLReset. If the port fails to open, nothing is sent and the state stays at
-            // DL_RESET.
+            // HandleDLReset. If the port fails to open, nothing is sent and an error is
+            // reported.
             m_dl_state = MicroDL_State.DL_RESET;
             if (m_comms.OpenCommsPort(m_strPort, m_baud_rate))
                 {
@@ -722,6 +723,10 @@ namespace Device
                     {
                     SendError();
                     }
+                }
+            else
+                {
+                SendError();
                 }
             }
 
