@@ -878,15 +878,16 @@ namespace Device
                 {
                     return;
                 }
-                // This compares the levels stored before this edit, and the typed text is parsed
-                // only afterwards. Setting redLevel.Text here re-enters redLevel_TextChanged.
-                if (m_yellowLevel < m_redLevel)
+                // The typed text is parsed first and compared with the stored red level. Setting
+                // redLevel.Text here re-enters redLevel_TextChanged.
+                int level = Int32.Parse(yellowLevel.Text, NumberFormatInfo.InvariantInfo);
+                if (level < m_redLevel)
                 {
-                    m_redLevel = m_yellowLevel;
+                    m_redLevel = level;
                     redLevel.Text = m_redLevel.ToString(CultureInfo.InvariantCulture);
                     SetRedLevel(m_redLevel);
                 }
-                SetYellowLevel(Int32.Parse(yellowLevel.Text, NumberFormatInfo.InvariantInfo));
+                SetYellowLevel(level);
             }
             catch (FormatException)
             {
@@ -903,16 +904,16 @@ namespace Device
                 {
                     return;
                 }
-                // This compares the levels stored before this edit, and the typed text is parsed
-                // only afterwards. Setting yellowLevel.Text here re-enters
-                // yellowLevel_TextChanged.
-                if (m_yellowLevel < m_redLevel)
+                // The typed text is parsed first and compared with the stored yellow level.
+                // Setting yellowLevel.Text here re-enters yellowLevel_TextChanged.
+                int level = Int32.Parse(redLevel.Text, NumberFormatInfo.InvariantInfo);
+                if (m_yellowLevel < level)
                 {
-                    m_yellowLevel = m_redLevel;
+                    m_yellowLevel = level;
                     yellowLevel.Text = m_yellowLevel.ToString(CultureInfo.InvariantCulture);
                     SetYellowLevel(m_yellowLevel);
                 }
-                SetRedLevel(Int32.Parse(redLevel.Text, NumberFormatInfo.InvariantInfo));
+                SetRedLevel(level);
             }
             catch (FormatException)
             {
@@ -940,7 +941,8 @@ namespace Device
             // empty text fails there with the range message.
             if (FEV1Text.Text.Contains(numberDecimalSeparator))//this is a decimal number
             {
-                if (double.Parse(FEV1Text.Text, CultureInfo.InvariantCulture) < 0 || double.Parse(FEV1Text.Text, CultureInfo.InvariantCulture) > 10)
+                double fev1Value;
+                if (!double.TryParse(FEV1Text.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fev1Value) || fev1Value < 0 || fev1Value > 10)
                 {
                     MessageBox.Show(error1, title);
                     FEV1Text.Focus();
@@ -968,7 +970,8 @@ namespace Device
 
             if (FVCText.Text.Contains(numberDecimalSeparator))//this is a decimal number
             {
-                if ((double.Parse(FVCText.Text, CultureInfo.InvariantCulture) < 0) || (double.Parse(FVCText.Text, CultureInfo.InvariantCulture) > 10))
+                double fvcValue;
+                if (!double.TryParse(FVCText.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fvcValue) || (fvcValue < 0) || (fvcValue > 10))
                 {
                     MessageBox.Show(error1, title);
                     FVCText.Focus();
@@ -996,7 +999,8 @@ namespace Device
 
             if (PEFText.Text.Contains(numberDecimalSeparator))//this is a decimal number
             {
-                if ((double.Parse(PEFText.Text, CultureInfo.InvariantCulture) < 0) || (double.Parse(PEFText.Text, CultureInfo.InvariantCulture) > 1200))
+                double pefValue;
+                if (!double.TryParse(PEFText.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out pefValue) || (pefValue < 0) || (pefValue > 1200))
                 {
                     MessageBox.Show(error2, title);
                     PEFText.Focus();
@@ -1024,7 +1028,8 @@ namespace Device
 
             if (FERText.Text.Contains(numberDecimalSeparator))//this is a decimal number
             {
-                if (double.Parse(FERText.Text, CultureInfo.InvariantCulture) < 0 || double.Parse(FERText.Text, CultureInfo.InvariantCulture) > 100)
+                double ferValue;
+                if (!double.TryParse(FERText.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out ferValue) || ferValue < 0 || ferValue > 100)
                 {
                     MessageBox.Show(error3, title);
                     FERText.Focus();
