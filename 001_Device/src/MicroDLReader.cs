@@ -275,13 +275,13 @@ namespace Device
 					{
 						case RESULT_TITLE:
 							string title = ReadString();
-							// If no title matches, result ends up as the last entry in the list
-							// rather than null, so the value is written to that entry; with an
-							// empty list it stays null.
+							// If no title matches, result is null and the unit and value of this
+							// result are dropped.
+							result = null;
 							for (int i=0; i < m_patient.m_deviceConfigData.Count; ++i)
 							{
-								result = (DeviceConfigData) m_patient.m_deviceConfigData[i];
-								if (result.Title.Equals(title)) break;
+								DeviceConfigData entry = (DeviceConfigData) m_patient.m_deviceConfigData[i];
+								if (entry.Title.Equals(title)) { result = entry; break; }
 							}
 							break;
 						case RESULT_UNIT_SYMBOL:
