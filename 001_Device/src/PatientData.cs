@@ -78,6 +78,7 @@ namespace Device
 			// The exam list is left as it is, so Clear must be called separately to drop exams.
 			m_number = m_id = m_lastName = m_firstName = null;
 			m_day = m_year = m_month = null;
+			m_last_test_day = m_last_test_month = m_last_test_year = null;
 			m_shortName = m_age = m_sex = m_height = m_weight = m_ethnic = null;
 			m_predFEV1 = m_predVC = m_predFVC = null;
 			m_predFev1_FVC = m_predPEF = m_predMEF = m_predMEF50 = m_predMEF75 = m_predMMEF = m_predFEV6 = null;
