@@ -1520,16 +1520,22 @@ namespace Device
                 catch ( ArgumentNullException )
                 {
                     SendError();
+                    m_deviceConnected = false;
+                    autoEvent.Set();
                     return;
                 }
                 catch ( ArgumentOutOfRangeException )
                 {
                     SendError();
+                    m_deviceConnected = false;
+                    autoEvent.Set();
                     return;
                 }
                 catch ( ArgumentException )
                 {
                     SendError();
+                    m_deviceConnected = false;
+                    autoEvent.Set();
                     return;
                 }
              
@@ -1647,15 +1653,19 @@ namespace Device
 					autoEvent.Set();
 					break;
 
-				// On a timeout the port is closed but autoEvent is not set, so a waiting
-				// FindDevice is not released from here.
+				// On a timeout the port is closed and a waiting FindDevice is released with no
+				// device found.
 				case Comms.CommsMessageType.COMMS_TX_TIMEOUT:
 				case Comms.CommsMessageType.COMMS_RX_TIMEOUT:
 					m_sp_comms.CloseCommsPort();
+					m_deviceConnected = false;
+					autoEvent.Set();
 					break;
 
 				default :
 					SendError();
+					m_deviceConnected = false;
+					autoEvent.Set();
 					break;
 			}
 		}
