@@ -290,13 +290,13 @@ namespace Device
             int temp;
             try
             {
-                // If the weight field is not a number, the offset is not advanced, so every field
-                // after it is read four bytes early.
+                // If the weight field is not a number, the weight is stored as zero and the offset
+                // still moves past the field.
                 temp = int.Parse(CommsUtilities.ConvertToString(measurement, nPos, 4), NumberFormatInfo.InvariantInfo) * 10;
                 nPos = nPos + 4;
                 m_testData.Weight = temp.ToString(CultureInfo.InvariantCulture); //Weight in grams
             }
-            catch (FormatException) { m_testData.Weight = "0"; }
+            catch (FormatException) { m_testData.Weight = "0"; nPos = nPos + 4; }
             m_testData.AtsError = CommsUtilities.ConvertToString(measurement, nPos, 6);
             nPos = nPos + 6;
             m_testData.CalInsp = CommsUtilities.ConvertToString(measurement, nPos, 7);
