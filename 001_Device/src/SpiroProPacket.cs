@@ -279,6 +279,7 @@ namespace Device
                         // so true - request to send accepted does not tell us whether the packet was sent successfully
                         return true;
                     }
+                    m_state = SpiroPro_PacketState.ST_SPIROPRO_IDLE;
                 }
                 catch (ArgumentNullException)
                 {
@@ -328,9 +329,11 @@ namespace Device
                 }
                 catch (OutOfMemoryException)
                 {
+                    m_state = SpiroPro_PacketState.ST_SPIROPRO_IDLE;
                     return false;
                 }
 
+                m_state = SpiroPro_PacketState.ST_SPIROPRO_IDLE;
                 return false;
             }
 
@@ -422,7 +425,7 @@ namespace Device
                             // The length is rebuilt big-endian from bytes 1 and 2. Because m_len
                             // is a short, values of 0x8000 and above turn negative.
                             m_len = (short)((lenbuf[0] << 8) | lenbuf[1]);
-                            if (m_len <= SPIROPRO_MAX_DATA_LEN)
+                            if ((m_len >= 3) && (m_len <= SPIROPRO_MAX_DATA_LEN))
                             {
                                 m_state = SpiroPro_PacketState.ST_SPIROPRO_RXPACKET;
 
@@ -481,6 +484,7 @@ namespace Device
                                     if ((len > 6) && (!CommsUtilities.CopyArray(m_buf, 3, m_rxBuf, 0, (len - 6))))
                                     {
                                         Quit(Comms.CommsMessageType.COMMS_RX_ERROR);
+                                        break;
                                     }
                                     
                                     ack = new byte[1];
@@ -647,12 +651,12 @@ namespace Device
                 
                 try
                 {
+                    // The state returns to SIG1 before the NACK is sent, so its TX_DONE is ignored
+                    // and the resent frame is read from its first byte.
+                    m_state = SpiroPro_PacketState.ST_SPIROPRO_SIG1;
+
                     if (Send(err, 1))
                     {
-                        // The state returns to SIG1 only after the NACK is accepted, so the resent
-                        // frame is read from its first byte.
-                        m_state = SpiroPro_PacketState.ST_SPIROPRO_SIG1;
-
                         if (Receive(m_buf, 0, 1, TIMER))
                         {
                             return;
