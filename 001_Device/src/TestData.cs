@@ -1191,7 +1191,7 @@ namespace Device
           m_status = m_testType = m_bestCriteria = m_versionNum = null;
           m_exam_hour = m_exam_day = m_exam_month = m_exam_year = m_exam_second = m_exam_minute = null;
           // m_recordLen is also set to null in the chain above.
-          m_count = m_recordLen = null;
+          m_count = m_recordLen = m_warning = null;
           m_sensor_type = m_EV = m_start_time = m_blow_time_hours = m_blow_time_minutes = null;
        }
 
