@@ -119,8 +119,8 @@ namespace Device
                             else if (sCurrElement.Equals(ORIGIN))
                             {
                                 // The origin text is held and only mapped to an ethnic code at end
-                                // tags. The held value is not cleared between patients, so a
-                                // patient with no origin element gets the previous patient's code.
+                                // tags. The held value is cleared after each patient, so a
+                                // patient with no origin element gets the default code.
                                 // Before any origin is seen, the code is "7".
                                 sSex = reader.Value;
                             }
@@ -195,6 +195,7 @@ namespace Device
                                 // the same object that is about to be cleared.
                                 m_patientList.Add(m_patient.Clone());
                                 m_patient.EmptyPatient();
+                                sSex = string.Empty;
                             }
                             sCurrElement = string.Empty;
                             break;
