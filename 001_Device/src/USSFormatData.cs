@@ -203,10 +203,11 @@ namespace Device
         *---------------------------------------------------------------*/
         public bool GetUSSPack( short iFlow, short iVol, byte bTimeBaseCnt)
         {
-            // The first packet leaves m_iLastUSSVol at 0, so the next packet's delta is measured
-            // from zero.
+            // The first packet sets m_iLastUSSVol to its volume, so the next packet's delta is
+            // measured from that reading.
             if (m_iLastTimeBaseCnt < 0)	// initial state: the first packet only leaves the initial state
             {
+                m_iLastUSSVol = iVol;
                 m_iLastTimeBaseCnt = 0;// leave initial state
                 return false;
             }
@@ -301,7 +302,7 @@ namespace Device
 	        // Duration in seconds is volume / flow, then scaled to 500000 clock ticks per second.
 	        // For example, 12 / 600 = 0.02 s, which gives 10000 ticks.
 	        fPulseDur_s = 1f * iVol / fFlow;
-		    pulse_dur = (long)( Math.Abs(fPulseDur_s) * SPIRO_CLOCKS_PER_SEC );	// in micro seconds
+		    pulse_dur = ( fFlow == 0 ) ? long.MaxValue : (long)( Math.Abs(fPulseDur_s) * SPIRO_CLOCKS_PER_SEC );	// in micro seconds
 		    // The volume takes bits 15..1 of the upper word. Bit 0 is cleared here and is reserved
 		    // for the divider flag.
 		    out0 = (short)( iVol << 1 );
