@@ -208,6 +208,7 @@ namespace Device
                 }
                 else
                 {
+                    m_state = USS_PacketState.ST_USS_IDLE;
                     return false;
                 }
             }
@@ -224,7 +225,7 @@ namespace Device
             if (m_state == USS_PacketState.ST_USS_IDLE)
             {
                 System.Array.Clear(buf, 0, buf.Length);
-                System.Array.Clear(m_buf, 0, m_buf.Length);
+                m_buf = new byte[MAX_DATA_LEN];
                 m_rxBuffer = buf;
                 m_retries = 0;
                 // Bytes are read one at a time; each RX_DONE event drives the next read from the
