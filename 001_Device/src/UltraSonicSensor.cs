@@ -671,16 +671,22 @@ private void OnTimedEvent(object source, ElapsedEventArgs e)
       catch (ArgumentNullException)
       {
           SendError();
+          deviceConnected = false;
+          ((AutoResetEvent)(stateInfo)).Set();
           return;
       }
       catch (ArgumentOutOfRangeException)
       {
           SendError();
+          deviceConnected = false;
+          ((AutoResetEvent)(stateInfo)).Set();
           return;
       }
       catch (ArgumentException)
       {
           SendError();
+          deviceConnected = false;
+          ((AutoResetEvent)(stateInfo)).Set();
           return;
       }
       catch
@@ -737,6 +743,7 @@ private void OnTimedEvent(object source, ElapsedEventArgs e)
                         switch (strPack.Substring(strPack.Length - 1))
                         {
                             case "1":
+                            case "2":
                             case "3":
                             case "4":
                             case "5":
@@ -744,6 +751,9 @@ private void OnTimedEvent(object source, ElapsedEventArgs e)
                             case "7":
                             case "8":
                             case "9":
+                                state = USS_State.USS_IDLE;
+                                uss_comms.CloseCommsPort();
+                                ((AutoResetEvent)(stateInfo)).Set();
                                 break;
 
                             case "0":
@@ -763,6 +773,9 @@ private void OnTimedEvent(object source, ElapsedEventArgs e)
                             default:
                                 state = USS_State.USS_IDLE;
                                 OnMessageEvent(new MessageEventArgs(DeviceFactory.MessageType.E_ERROR));
+                                uss_comms.CloseCommsPort();
+                                deviceConnected = false;
+                                ((AutoResetEvent)(stateInfo)).Set();
                                 break;
                         }
                         break;
@@ -832,11 +845,21 @@ private void OnTimedEvent(object source, ElapsedEventArgs e)
             case Comms.CommsMessageType.COMMS_TX_TIMEOUT:
             case Comms.CommsMessageType.COMMS_RX_TIMEOUT:
               End(DeviceFactory.MessageType.E_TIMEOUT);
+              if (!calibrationCheck)
+              {
+                  deviceConnected = false;
+                  ((AutoResetEvent)(stateInfo)).Set();
+              }
               break;
 
             case Comms.CommsMessageType.COMMS_TX_ERROR:
             case Comms.CommsMessageType.COMMS_RX_ERROR:
               End(DeviceFactory.MessageType.E_ERROR);
+              if (!calibrationCheck)
+              {
+                  deviceConnected = false;
+                  ((AutoResetEvent)(stateInfo)).Set();
+              }
               break;
 
             case Comms.CommsMessageType.COMMS_TX_ABORT:
