@@ -51,5 +51,14 @@ namespace Tests
             string text = new FenvoRoFormatData().ConstructHistoryString(buf);
             Assert.Equal("V5_10 5.10 2/1/2010 12:5\r\nV5_20 5.20 2/1/2010 12:5\r\n", text);
         }
+
+        [Fact]
+        public void PatientTheResultsDocumentCannotHoldGivesNoDocument()
+        {
+            PatientData patient = new PatientData();
+            patient.ID = "P0001";
+            patient.LastName = "B\u0001";
+            Assert.Null(new XmlResultsWriter().XMLResults(patient, false));
+        }
     }
 }

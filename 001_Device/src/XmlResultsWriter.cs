@@ -624,14 +624,19 @@ namespace Device
                 write.WriteEndElement(); // end FenvoRo
 
             }
+            // A failed export returns null, not the part written so far. The callers run on the
+            // comms threads, where an exception would end the program.
             catch (ArgumentNullException)
             {
+                return null;
             }
             catch (InvalidOperationException)
             {
+                return null;
             }
             catch (ArgumentException)
             {
+                return null;
             }
             finally
             {
