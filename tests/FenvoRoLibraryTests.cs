@@ -120,6 +120,11 @@ namespace Tests
                 next += page[1];
             }
             Assert.Equal(120, next);
+
+            // Printed again, as after a preview: each row once more.
+            document.Pages.Clear();
+            document.Print();
+            Assert.Equal(120, document.Pages.Sum(page => page[1]));
         }
 
         [Fact]

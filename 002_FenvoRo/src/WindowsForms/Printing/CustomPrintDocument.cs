@@ -73,6 +73,7 @@ namespace FenvoRo.WindowsForms.Printing
             // Resetting currPage to 0 makes the next PrintPage run the layout pass.
             currPage = 0;
             totalPages = 0;
+            printList.Clear();
             base.OnBeginPrint(e);
         }
 
