@@ -275,7 +275,8 @@ namespace Upgrade_Utility
             }
             catch (Exception ex)
             {
-                throw ex;
+                ExceptionReporter.ReportAndLogException(ex.Message, ex);
+                return false;
             }
         }
         #endregion
