@@ -120,11 +120,15 @@ namespace Tests
         }
 
         [Fact]
-        public void TwoPulseTracePackagesAreOfferedAndTheChosenOneKept()
+        public void OneOrTwoPulseTracePackagesAreOfferedAndTheChosenOneKept()
         {
             using (Site("pt1000_a.mdu|pulsetrace 1000", "pt1000_b.mdu|pulsetrace 1000"))
             {
                 Assert.Equal("Upgrade Downloaded: pt1000_b.mdu", Isolated.Run(typeof(InternetTests), "ChooseSecondPulseTracePackage"));
+            }
+            using (Site("pt1000_a.mdu|pulsetrace 1000"))
+            {
+                Assert.Equal("Upgrade Downloaded: pt1000_a.mdu", Isolated.Run(typeof(InternetTests), "ChooseSecondPulseTracePackage"));
             }
         }
 

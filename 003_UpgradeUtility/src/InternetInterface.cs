@@ -154,7 +154,6 @@ namespace Upgrade_Utility
                     ExceptionReporter.LogException(new Exception(e.ToString()));
                     throw e;
                 }
-            }
 
             ArrayList foundUpgrades = new ArrayList();
             {
@@ -180,6 +179,7 @@ namespace Upgrade_Utility
                                 foundFiles.Add(link.InnerText);
                             }
                         }
+                        if (foundFiles.Count == 1) foundUpgrades.Add(foundFiles[0]);
                         if (foundFiles.Count > 1)
                         {
                             PTDownload ptDownload = new PTDownload();
@@ -210,6 +210,7 @@ namespace Upgrade_Utility
                                 foundFiles.Add(link.InnerText);
                             }
                         }
+                        if (foundFiles.Count == 1) foundUpgrades.Add(foundFiles[0]);
                         if (foundFiles.Count > 1)
                         {
                             PTDownload ptDownload = new PTDownload();
@@ -261,6 +262,7 @@ namespace Upgrade_Utility
                     }
                 }
                 return (string[])foundUpgrades.ToArray(typeof(string));
+            }
             }
         }
 
@@ -327,7 +329,7 @@ namespace Upgrade_Utility
                 ExceptionReporter.LogException(new Exception(exc.ToString()));
                 OnProgressText(new MessageEventArgs(UpgradeUtilities.INTERNET_FILE_DOWNLOAD_ERROR));
                 OnCloseProgressBox(null);
-                throw exc;
+                return;
             }
 
             OnProgressText(new MessageEventArgs(UpgradeUtilities.DOWNLOADING_UPGRADE_SUCCESSFUL));
