@@ -163,16 +163,18 @@ namespace Tests
         }
 
         /// <summary>
-        /// Picks a language from the language button, then closes the window.
+        /// Picks French, then English from the language button, then closes the window.
         /// </summary>
-        public static void PickEnglish()
+        public static void PickFrenchThenEnglish()
         {
             Form main = Wait<Form>(f => f.Text == "Upgrade Utility" && Find(f, "ExitBtn").Visible);
             main.Invoke((MethodInvoker)(() =>
             {
                 ToolStripDropDownItem button = (ToolStripDropDownItem)MenuItem(main, "languageToolStripDropDownButton");
+                button.DropDownItems[1].PerformClick();
+                s_result = Thread.CurrentThread.CurrentUICulture.Name + "|";
                 button.DropDownItems[0].PerformClick();
-                s_result = Thread.CurrentThread.CurrentUICulture.Name + "|" + Upgrade_Utility.Properties.Settings.Default.Language + "|" + Find(main, "ExitBtn").Text;
+                s_result += Thread.CurrentThread.CurrentUICulture.Name + "|" + Upgrade_Utility.Properties.Settings.Default.Language + "|" + Find(main, "ExitBtn").Text;
             }));
             OnUi(main, Application.Exit);
         }

@@ -56,7 +56,7 @@ namespace Tests
         [Fact]
         public void LanguageButtonAppliesAndSavesTheLanguage()
         {
-            Assert.Equal("en-GB|English|Exit", ProgramRun.Run("PickEnglish"));
+            Assert.Equal("fr-FR|en-GB|English|Exit", ProgramRun.Run("PickFrenchThenEnglish"));
         }
 
         [Fact]

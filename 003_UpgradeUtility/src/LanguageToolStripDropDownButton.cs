@@ -44,7 +44,16 @@ namespace Upgrade_Utility
             this.chineseToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             // Only items in DropDownItems receive the click handler at the end of the constructor.
             // An item that is configured below but not listed here cannot be picked.
-            this.DropDownItems.AddRange(new ToolStripItem[] { this.englishToolStripMenuItem});
+            this.DropDownItems.AddRange(new ToolStripItem[] { this.englishToolStripMenuItem,
+                this.frenchToolStripMenuItem,
+                this.germanToolStripMenuItem,
+                this.dutchToolStripMenuItem,
+                this.espanolToolStripMenuItem,
+                this.italianoToolStripMenuItem,
+                this.polishToolStripMenuItem,
+                this.portugueseToolStripMenuItem,
+                this.russianToolStripMenuItem,
+                this.chineseToolStripMenuItem});
             // Overrides the MiddleRight set in Initialise, because the later assignment wins.
             this.ImageAlign = System.Drawing.ContentAlignment.MiddleLeft;
             this.ImageTransparentColor = System.Drawing.Color.Magenta;
