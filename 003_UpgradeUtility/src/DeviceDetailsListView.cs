@@ -1,6 +1,7 @@
 using System.Drawing;
+using System.Windows.Forms;
 
-namespace System.Windows.Forms
+namespace Upgrade_Utility
 {
     /// <summary>
     /// The two-column device details list: the device's name, port and serial number, then a

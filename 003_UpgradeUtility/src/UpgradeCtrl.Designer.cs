@@ -53,7 +53,7 @@ namespace Upgrade_Utility
             this.SetRTCCB = new System.Windows.Forms.CheckBox();
             this.DeviceDetailsPanel = new System.Windows.Forms.Panel();
             this.bigTick = new Upgrade_Utility.TransparentControl();
-            this.deviceDetailsListView = new System.Windows.Forms.DeviceDetailsListView();
+            this.deviceDetailsListView = new Upgrade_Utility.DeviceDetailsListView();
             this.DeviceLbl = new System.Windows.Forms.Label();
             this.UnitPicture = new System.Windows.Forms.PictureBox();
             this.panel1 = new System.Windows.Forms.Panel();
