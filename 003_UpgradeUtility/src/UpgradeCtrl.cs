@@ -595,11 +595,16 @@ namespace Upgrade_Utility
                 }
                 else
                 {
+                  if (_showProgress != null)
+                  {
+                    _showProgress.CloseDeviceSearchProgress();
+                  }
                   LogFile.AppendLogFile("UpgradeCtrl: Timeout! No device name");
                   MessageBox.Show(Resources.DEVICE_TIMEOUT, "Upgrade Utility",
                       MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                   SetVisibilityUpgradeScreen(false);
                   ShowFindDeviceButton(true, true);
+                  ShowExitButton(true, true);
                     if (UpgradeUtilityDlg.DevelopmentMode)
                     {
                         ShowSetDeviceManuallyButton(true, true);
@@ -1371,7 +1376,7 @@ namespace Upgrade_Utility
                 {
                     _radioListBox.Items.Add(UpgradeUtilities.BROWSE_TEXT);
                 }
-                else if (upgradeFiles.Length > 0)
+                else
                 {
                     _radioListBox.Items.AddRange(upgradeFiles);
                     _radioListBox.Items.Add(UpgradeUtilities.BROWSE_TEXT);
