@@ -2085,7 +2085,7 @@ namespace Device
                     _iBufferSize = ((mm_pkt_buf[0] << 8) | mm_pkt_buf[1]);
                     // mm_pkt_buf is grown so that a full segment plus the two checksum bytes fits.
                     // The buffer is static, so it stays at this size afterwards.
-                    if (mm_pkt_buf.Length < _iBufferSize)
+                    if (mm_pkt_buf.Length < _iBufferSize + 2)
                     {
                         Array.Resize<byte>(ref mm_pkt_buf, _iBufferSize + 10);
                     }
