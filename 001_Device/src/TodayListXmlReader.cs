@@ -58,7 +58,7 @@ namespace Device
             // as name, dob, history or medication, has its text ignored.
             XmlReader reader = XmlReader.Create(new StringReader(xmlData));
             string sCurrElement = string.Empty;
-            string sSex = string.Empty;
+            string sOrigin = string.Empty;
 
             // On malformed XML the method returns quietly. Patients already added before the bad
             // node stay in the list.
@@ -122,7 +122,7 @@ namespace Device
                                 // tags. The held value is cleared after each patient, so a
                                 // patient with no origin element gets the default code.
                                 // Before any origin is seen, the code is "7".
-                                sSex = reader.Value;
+                                sOrigin = reader.Value;
                             }
                             else if (sCurrElement.Equals(HEIGHT))
                             {
@@ -160,7 +160,7 @@ namespace Device
                             // last origin seen before the closing patient tag decides the code.
                             // Any unlisted value maps to 7, the same as "other"; code 1 is never
                             // produced.
-                            switch (sSex)
+                            switch (sOrigin)
                             {
                                 case "caucasian":
                                     m_patient.Ethnic = "0";
@@ -195,7 +195,7 @@ namespace Device
                                 // the same object that is about to be cleared.
                                 m_patientList.Add(m_patient.Clone());
                                 m_patient.EmptyPatient();
-                                sSex = string.Empty;
+                                sOrigin = string.Empty;
                             }
                             sCurrElement = string.Empty;
                             break;
