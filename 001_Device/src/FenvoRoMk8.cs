@@ -55,7 +55,7 @@ namespace Device
             m_stateInfo = stateInfo;
             mm_state = FenvoRo_State.MM_GET_INSTALLED_MODULES;
             mm_comms.OpenCommsPort(m_port, 115200);
-            if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_MODULES, 6000))
+            if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_MODULES, TIMER))
             {
                 mm_state = FenvoRo_State.MM_IDLE;
                 mm_comms.CloseCommsPort();
@@ -69,7 +69,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                 {   
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);    
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);    
                     break;
                 } 
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -132,7 +132,7 @@ namespace Device
                     mm_state = FenvoRo_State.MM_OPEN_BITMAP;
                 }
 
-                if (!mm_comms.SendPacket(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+                if (!mm_comms.SendPacket(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
                 {
                     SendError();
                 }
@@ -166,7 +166,7 @@ namespace Device
                     mm_state = FenvoRo_State.MM_OPEN_BITMAP;
                 }
 
-                if (!mm_comms.SendPacket(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+                if (!mm_comms.SendPacket(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
                 {
                     SendError();
                 }
@@ -200,7 +200,7 @@ namespace Device
                     mm_state = FenvoRo_State.MM_OPEN_BITMAP;
                 }
 
-                if (!mm_comms.SendPacket(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+                if (!mm_comms.SendPacket(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
                 {
                     SendError();
                 }
@@ -253,7 +253,7 @@ namespace Device
                     
                     mm_state = FenvoRo_State.MM_UPLOAD_START;
 
-                    if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, m_nextPacket, 6000))
+                    if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, m_nextPacket, TIMER))
                     {
                         SendError();
                     }
@@ -287,7 +287,7 @@ namespace Device
                     Array.Clear(mm_pkt_buf, 0, mm_pkt_buf.Length);
                     mm_state = FenvoRo_State.MM_OPEN_BITMAP;
 
-                    if (!mm_comms.SendPacket(mm_pkt_buf, 0, MMPacket.PacketType.PT_UPLOAD_DATA_VERSION, 6000))
+                    if (!mm_comms.SendPacket(mm_pkt_buf, 0, MMPacket.PacketType.PT_UPLOAD_DATA_VERSION, TIMER))
                     {
                         SendError();
                     }
@@ -323,7 +323,7 @@ namespace Device
                         m_previousPktType = mm_comms.PktType;                        
                         m_formatData.PopulateMK8Patient(mm_pkt_buf, m_deviceType, m_bIsUploadNew);                       
                         mm_state = FenvoRo_State.MM_UPLOAD_EXAM;
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     else if (mm_comms.PktType == MMPacket.PacketType.PT_UPLOAD_NEW_STUFF_END)
                     {
@@ -334,7 +334,7 @@ namespace Device
                     }
                     else if (mm_comms.PktType == m_previousPktType)
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     else
                     {
@@ -372,7 +372,7 @@ namespace Device
                         m_previousPktType = mm_comms.PktType;
                         m_formatData.PopulateMk8Test(mm_pkt_buf);
                         mm_state = FenvoRo_State.MM_MULTIPLE_PACKET;
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     else if (mm_comms.PktType == MMPacket.PacketType.PT_EXAM_END)
                     {
@@ -383,11 +383,11 @@ namespace Device
                             m_formatData.AddExam();
                         }
                         mm_state = FenvoRo_State.MM_UPLOAD_EXAM;
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     else if (mm_comms.PktType == m_previousPktType)
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     else
                     {
@@ -433,7 +433,7 @@ namespace Device
                             CommsUtilities.CopyArray(mm_pkt_buf, 1, newArray, 0, length);
                             m_tmpBuf.AddRange(newArray);
                         }
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     else if (mm_comms.PktType == MMPacket.PacketType.PT_MULTIPLE_PACKET_END)
                     {
@@ -446,11 +446,11 @@ namespace Device
 
                         m_formatData.PopulateMK8Results(sentBuff, m_deviceType, DeviceVersion);
                         mm_state = FenvoRo_State.MM_MULTIPLE_PACKET;
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     else if (mm_comms.PktType == m_previousPktType)
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     else
                     {
@@ -481,7 +481,7 @@ namespace Device
             mm_state = FenvoRo_State.MM_PROCESS_CLOSE_BITMAP;
             mm_pkt_buf[0] = 0;
 
-            if (!mm_comms.SendPacket(mm_pkt_buf, 1, MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+            if (!mm_comms.SendPacket(mm_pkt_buf, 1, MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
             {
                 SendError();
             }
@@ -534,7 +534,7 @@ namespace Device
                     mm_state = FenvoRo_State.MM_CALIBRATION_START;
                 }
 
-                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, 6000))
+                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, TIMER))
                 {
                     SendError();
                 }
@@ -560,14 +560,14 @@ namespace Device
                         mm_pkt_buf[3] = (byte)m_test_request;
                         short pktLength = 4;
                         mm_state = FenvoRo_State.MM_LOAD_APP_MODULE;
-                        if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                        if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                         {
                             SendError();
                         }
                     }
                     else
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     break;
                 }
@@ -581,7 +581,7 @@ namespace Device
                     short pktLength = 4;
 
                     mm_state = FenvoRo_State.MM_LOAD_APP_MODULE;
-                    if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                    if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                     {
                         SendError();
                     }
@@ -619,7 +619,7 @@ namespace Device
                     mm_state = FenvoRo_State.MM_LIVESTART;
                 }
 
-                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, 6000))
+                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, TIMER))
                 {
                     SendError();
                 }
@@ -636,7 +636,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                 {            
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
                 }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -650,7 +650,7 @@ namespace Device
                     {
                         mm_state = FenvoRo_State.MM_LIVESTART;
                     }
-                    if (!mm_comms.SendPacket(mm_pkt_buf, 0, MMPacket.PacketType.PT_UPLOAD_DATA_VERSION, 6000))
+                    if (!mm_comms.SendPacket(mm_pkt_buf, 0, MMPacket.PacketType.PT_UPLOAD_DATA_VERSION, TIMER))
                     {
                         SendError();
                     }
@@ -687,14 +687,14 @@ namespace Device
                         mm_pkt_buf[2] = 0; //Reserved
                         mm_pkt_buf[3] = (byte)m_test_request;
                         mm_state = FenvoRo_State.MM_LOAD_APP_MODULE;
-                        if (!mm_comms.SendPacket(mm_pkt_buf, 4, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                        if (!mm_comms.SendPacket(mm_pkt_buf, 4, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                         {
                             SendError();
                         }
                     }
                     else
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     break;
                 }
@@ -708,7 +708,7 @@ namespace Device
                         mm_pkt_buf[2] = 0; //Reserved
                         mm_pkt_buf[3] = (byte)m_test_request;
                         mm_state = FenvoRo_State.MM_LOAD_APP_MODULE;
-                        if (!mm_comms.SendPacket(mm_pkt_buf, 4, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                        if (!mm_comms.SendPacket(mm_pkt_buf, 4, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                         {
                             SendError();
                         }
@@ -778,7 +778,7 @@ namespace Device
                                 break;
                             case 0xFF:
                                 mm_state = FenvoRo_State.MM_LIVE_MULTIPLE_PACKET;
-                                mm_comms.GetPacket(mm_pkt_buf, 6000);
+                                mm_comms.GetPacket(mm_pkt_buf, TIMER);
                                 return;
 						}
 					}
@@ -827,7 +827,7 @@ namespace Device
                             CommsUtilities.CopyArray(mm_pkt_buf, 1, newArray, 0, length);
                             m_tmpBuf.AddRange(newArray);
                         }
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     else if (mm_comms.PktType == MMPacket.PacketType.PT_MULTIPLE_PACKET_END)
                     {
@@ -861,7 +861,7 @@ namespace Device
                     }
                     else 
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000);
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     }
                     break;
                 }
@@ -923,7 +923,7 @@ namespace Device
                     {
                         mm_state = FenvoRo_State.MM_TDL_OPEN_BITMAP;
 
-                        if (!mm_comms.SendPacket(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+                        if (!mm_comms.SendPacket(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
                         {
                             SendError();
                         }
@@ -991,7 +991,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000); //Wait for the ACK to arrive
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER); //Wait for the ACK to arrive
                         break;
                     }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -1030,7 +1030,7 @@ namespace Device
                                         // of adding it from a callback.
                                         if (m_xmlTDLReader.FillBuffer(mm_pkt_buf, m_patient_count))
                                         {
-                                            if (!mm_comms.SendPacket(mm_pkt_buf, 130, PT_PC_PATIENT, 6000))
+                                            if (!mm_comms.SendPacket(mm_pkt_buf, 130, PT_PC_PATIENT, TIMER))
                                             {
                                                 OnMessageEvent(new MessageEventArgs(DeviceFactory.MessageType.E_ERROR));
                                                 CloseBitmap();
@@ -1092,7 +1092,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000); //Wait for the ACK to arrive
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER); //Wait for the ACK to arrive
                         break;
                     }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -1284,7 +1284,7 @@ namespace Device
                 byte[] tmpArray = CommsUtilities.StrToByteArray(m_xmlTDLReader.GetPatientID(m_patient_count));
                 CommsUtilities.CopyArray(tmpArray, 0, mm_pkt_buf, 1, tmpArray.Length);
 
-                if (!mm_comms.SendPacket(mm_pkt_buf, 17, MMPacket.PacketType.PT_TODAY_LIST, 6000))
+                if (!mm_comms.SendPacket(mm_pkt_buf, 17, MMPacket.PacketType.PT_TODAY_LIST, TIMER))
                 {
                     OnMessageEvent(new MessageEventArgs(DeviceFactory.MessageType.E_ERROR));
                     CloseBitmap();
@@ -1302,7 +1302,7 @@ namespace Device
             mm_state = FenvoRo_State.MM_TDL_CLOSE_BITMAP;
             mm_pkt_buf[0] = 0;
 
-            if (!mm_comms.SendPacket(mm_pkt_buf, 1, MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+            if (!mm_comms.SendPacket(mm_pkt_buf, 1, MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
             {
                 SendError();
             }
@@ -1357,7 +1357,7 @@ namespace Device
                         m_ml8SerialNumbers.Add(m_serialNumber);
 
                         mm_state = FenvoRo_State.MM_GET_CLOCK;
-                        if (!mm_comms.SendPacket(mm_pkt_buf, 0, MMPacket.PacketType.PT_CALIB_REQ, 6000))
+                        if (!mm_comms.SendPacket(mm_pkt_buf, 0, MMPacket.PacketType.PT_CALIB_REQ, TIMER))
                         {
                             OnMessageEvent(new MessageEventArgs(DeviceFactory.MessageType.E_ERROR));
                             mm_state = FenvoRo_State.MM_IDLE;
@@ -1394,7 +1394,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                 {             
-                    mm_comms.GetPacket(mm_pkt_buf, 6000); //Wait for the ACK to arrive
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER); //Wait for the ACK to arrive
                     break;
                 }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -1480,7 +1480,7 @@ namespace Device
 
 			if (mm_comms.OpenCommsPort(port, baud))
 			{
-				if (!mm_comms.SendPacketNoReply(mm_pkt_buf, 5, MMPacket.PacketType.PT_TIME, 6000))
+				if (!mm_comms.SendPacketNoReply(mm_pkt_buf, 5, MMPacket.PacketType.PT_TIME, TIMER))
 				{
 					OnMessageEvent(new MessageEventArgs(DeviceFactory.MessageType.E_ERROR));
 				}
@@ -1519,7 +1519,7 @@ namespace Device
                 if (mm_comms.OpenCommsPort(sPort, iBaud))
                 {
                     mm_state = FenvoRo_State.MM_GET_MODULES;
-                    if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_MODULES, 6000))
+                    if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_MODULES, TIMER))
                     {
                         SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);
                     }
@@ -1541,7 +1541,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000); //Wait for the ACK to arrive
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER); //Wait for the ACK to arrive
                         break;
                     }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -1556,7 +1556,7 @@ namespace Device
                             mm_state = FenvoRo_State.MM_HISTORY_MULTIPLE_PACKET;
                             if (mm_comms.OpenCommsPort(m_port, m_baudrate))
                             {
-                                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_VERSION_HISTORY, 6000))
+                                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_VERSION_HISTORY, TIMER))
                                 {
                                     SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);
                                 }
@@ -1620,7 +1620,7 @@ namespace Device
                     mm_state = FenvoRo_State.MM_DOWNLOAD_FLASH_FILE_SIZE;
                     if (mm_comms.OpenCommsPort(sPort, iBaud))
                     {
-                        if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LOAD_APP_KERNEL, 6000))
+                        if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LOAD_APP_KERNEL, TIMER))
                         {
                             SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);
                         }
@@ -1638,7 +1638,7 @@ namespace Device
                 mm_state = FenvoRo_State.MM_GET_SERIAL_NUMBER;
                 if (mm_comms.OpenCommsPort(m_port, m_baudrate))
                 {
-                    if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                    if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                     {
                         SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);
                     }
@@ -1656,7 +1656,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000); //Wait for the ACK to arrive
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER); //Wait for the ACK to arrive
                         break;
                     }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -1729,7 +1729,7 @@ namespace Device
                             mm_state = FenvoRo_State.MM_GET_SERIAL_NUMBER;
                             if (mm_comms.OpenCommsPort(m_port, m_baudrate))
                             {
-                                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                                 {
                                     SendError();
                                 }
@@ -1773,7 +1773,7 @@ namespace Device
                             mm_state = FenvoRo_State.MM_GET_SERIAL_NUMBER;
                             if (mm_comms.OpenCommsPort(m_port, m_baudrate))
                             {
-                                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                                 {
                                     SendError();
                                 }
@@ -1799,7 +1799,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000); //Wait for the ACK to arrive
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER); //Wait for the ACK to arrive
                         break;
                     }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -1811,7 +1811,7 @@ namespace Device
                             {
                                 OnMessageEvent(new MessageEventArgs(DeviceFactory.MessageType.E_FORMATBEGIN));
                                 mm_state = FenvoRo_State.MM_FORMAT_DEVICE;
-                                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_PAT_END, 6000))
+                                if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_PAT_END, TIMER))
                                 {
                                     SendError();
                                 }
@@ -1840,7 +1840,7 @@ namespace Device
                     {
                         OnMessageEvent(new MessageEventArgs(DeviceFactory.MessageType.E_FORMATBEGIN));
                         mm_state = FenvoRo_State.MM_FORMAT_DEVICE;
-                        if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_PAT_END, 6000))
+                        if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_PAT_END, TIMER))
                         {
                             SendError();
                         }
@@ -1866,7 +1866,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000); //Wait for the ACK to arrive
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER); //Wait for the ACK to arrive
                         break;
                     }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -1905,7 +1905,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000); //Wait for the ACK to arrive
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER); //Wait for the ACK to arrive
                         break;
                     }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -1939,7 +1939,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     {
-                        mm_comms.GetPacket(mm_pkt_buf, 6000); //Wait for the ACK to arrive
+                        mm_comms.GetPacket(mm_pkt_buf, TIMER); //Wait for the ACK to arrive
                         break;
                     }
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -2012,7 +2012,7 @@ namespace Device
             string filename = "dev0:\\BASE\\IMG\\PCComs.bmp";
             ASCIIEncoding asciiEncoder = new ASCIIEncoding();
             asciiEncoder.GetBytes(filename, 0, filename.Length, mm_pkt_buf, 0);
-            if (!mm_comms.SendPacketNoReply(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+            if (!mm_comms.SendPacketNoReply(mm_pkt_buf, (short)(filename.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
             {
                 SendError();
             }
@@ -2049,7 +2049,7 @@ namespace Device
         private void SendCloseBitmap()
         {
             mm_pkt_buf[0] = 0;
-            if (!mm_comms.SendPacket(mm_pkt_buf, 1, MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+            if (!mm_comms.SendPacket(mm_pkt_buf, 1, MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
             {
                 SendError();
             }

@@ -70,7 +70,7 @@ namespace Device
                 if (mm_comms.OpenCommsPort(sPort, iBaud))
                 {
                     mm_state = FenvoRo_State.MM_GET_MODULES;
-                    mm_comms.SendPacket(null, (short)0, MMPacket.PacketType.PT_UNIT_MODULES, 6000);
+                    mm_comms.SendPacket(null, (short)0, MMPacket.PacketType.PT_UNIT_MODULES, TIMER);
                 }
                 else
                 {
@@ -89,7 +89,7 @@ namespace Device
             switch (type)
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
                 case Comms.CommsMessageType.COMMS_RX_DONE:
                     if (mm_comms.PktType == MMPacket.PacketType.PT_UNIT_MODULES_ACK)
@@ -101,7 +101,7 @@ namespace Device
                         // The state is set to MM_HISTORY_MULTIPLE_PACKET before the request is
                         // sent, so its replies go to the version history handler. If the port
                         // fails to open, the && stops the send and no error is reported.
-                        if (mm_comms.OpenCommsPort(m_port, m_baudrate) && !mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_VERSION_HISTORY, 6000))
+                        if (mm_comms.OpenCommsPort(m_port, m_baudrate) && !mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_VERSION_HISTORY, TIMER))
                         {
                             SendError();
                         }
@@ -166,7 +166,7 @@ namespace Device
                     mm_state = FenvoRo_State.MM_DOWNLOAD_FLASH_FILE_SIZE;
                     if (mm_comms.OpenCommsPort(sPort, iBaud))
                     {
-                        if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LOAD_APP_KERNEL, 6000))
+                        if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LOAD_APP_KERNEL, TIMER))
                         {
                             SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);
                             return;
@@ -187,7 +187,7 @@ namespace Device
                 mm_state = FenvoRo_State.MM_GET_SERIAL_NUMBER;
                 if (mm_comms.OpenCommsPort(m_port, m_baudrate))
                 {
-                    if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                    if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                     {
                         SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);
                         return;
@@ -208,7 +208,7 @@ namespace Device
             switch (type)
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
                 case Comms.CommsMessageType.COMMS_RX_DONE:
                     mm_comms.SendAck();
@@ -274,7 +274,7 @@ namespace Device
                         mm_state = FenvoRo_State.MM_GET_SERIAL_NUMBER;
                         if (mm_comms.OpenCommsPort(m_port, m_baudrate))
                         {
-                            if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                            if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                             {
                                 SendError();
                             }
@@ -314,7 +314,7 @@ namespace Device
                     {
                         System.Threading.Thread.Sleep(3000);
                         mm_state = FenvoRo_State.MM_GET_SERIAL_NUMBER;
-                        if (mm_comms.OpenCommsPort(m_port, m_baudrate) && !mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                        if (mm_comms.OpenCommsPort(m_port, m_baudrate) && !mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                         {
                             SendError();
                         }
@@ -341,7 +341,7 @@ namespace Device
             switch (type)
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
                 case Comms.CommsMessageType.COMMS_RX_DONE:
                     // Other packet types are ignored and no new packet is requested.
@@ -356,7 +356,7 @@ namespace Device
                             mm_state = FenvoRo_State.MM_FORMAT_DEVICE;
                             // PT_PAT_END is the packet this state sends to start a format. A
                             // PT_UPLOAD_NEW_STUFF_END reply is taken as format complete.
-                            if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_PAT_END, 6000))
+                            if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_PAT_END, TIMER))
                             {
                                 SendError();
                             }
@@ -390,7 +390,7 @@ namespace Device
             switch (type)
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
                 case Comms.CommsMessageType.COMMS_RX_DONE:
                     if (mm_comms.PktType == MMPacket.PacketType.PT_UPLOAD_NEW_STUFF_END)
@@ -430,7 +430,7 @@ namespace Device
             switch (type)
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
                 case Comms.CommsMessageType.COMMS_RX_DONE:
                     // Any received packet is taken as clock set. Its type is not checked.
@@ -516,7 +516,7 @@ namespace Device
             switch (type)
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
                 case Comms.CommsMessageType.COMMS_RX_DONE:
                     if (mm_comms.PktType == MMPacket.PacketType.PT_DOWNLOAD_FILE_ACK)
@@ -593,7 +593,7 @@ namespace Device
             mm_state = FenvoRo_State.MM_SEND_WAIT_BITMAP;
             // The length counts one more byte than the string, for a terminating zero. That byte
             // is zero only because mm_pkt_buf has already been cleared or zeroed past the text.
-            if (!mm_comms.SendPacket(mm_pkt_buf, (short)(sFile.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+            if (!mm_comms.SendPacket(mm_pkt_buf, (short)(sFile.Length + 1), MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
             {
                 SendError();
             }
@@ -603,7 +603,7 @@ namespace Device
             // A single zero byte, an empty path, is sent with the same packet type as the wait
             // bitmap. Here it is used to close the bitmap.
             mm_pkt_buf[0] = 0;
-            if (!mm_comms.SendPacket(mm_pkt_buf, (short)1, MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, 6000))
+            if (!mm_comms.SendPacket(mm_pkt_buf, (short)1, MMPacket.PacketType.PT_SHOW_WAIT_BITMAP, TIMER))
             {
                 SendError();
             }

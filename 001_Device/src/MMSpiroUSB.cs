@@ -84,7 +84,7 @@ namespace Device
 				mm_state = FenvoRo_State.MM_CALIBRATION_START;
 
 				// Send a unit info packet to check the unit type...
-				if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, 6000))
+				if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, TIMER))
 					SendError();
 			}
 		}
@@ -95,7 +95,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     // Get the packet...
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
                 case Comms.CommsMessageType.COMMS_RX_DONE:
                     // Send the ACK response...
@@ -122,7 +122,7 @@ namespace Device
                     // Set the state...
                     mm_state = FenvoRo_State.MM_LOAD_APP_MODULE;
                     // Send the packet...
-                    if (!mm_comms.SendPacket(mm_pkt_buf, length, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+                    if (!mm_comms.SendPacket(mm_pkt_buf, length, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
                         SendError();
                     break;
                 case Comms.CommsMessageType.COMMS_TX_ERROR:
@@ -183,7 +183,7 @@ namespace Device
                     null,
                     0,
                     MMPacket.PacketType.PT_UNIT_INFO,
-                    6000))
+                    TIMER))
                     SendError();
                     // Return...
                 return;
@@ -201,7 +201,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     // Get the packet...
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
 
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -226,7 +226,7 @@ namespace Device
                                 null,
                                 0,
                                 MMPacket.PacketType.PT_DELETE_PROGRAM,
-                                6000))
+                                TIMER))
                                 SendError();
                         }
                         else
@@ -256,7 +256,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     // Get the packet...
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
 
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -389,7 +389,7 @@ namespace Device
                                 mm_pkt_buf,
                                 (128 + 4),
                                 MMPacket.PacketType.PT_PROGRAM_LINE,
-                                6000))
+                                TIMER))
                             {
                                 SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);
                             }
@@ -430,7 +430,7 @@ namespace Device
             {
                 case Comms.CommsMessageType.COMMS_TX_DONE:
                     // Get the packet...
-                    mm_comms.GetPacket(mm_pkt_buf, 6000);
+                    mm_comms.GetPacket(mm_pkt_buf, TIMER);
                     break;
 
                 case Comms.CommsMessageType.COMMS_RX_DONE:
@@ -464,7 +464,7 @@ namespace Device
                                 mm_pkt_buf,
                                 (128 + 4),
                                 MMPacket.PacketType.PT_PROGRAM_LINE,
-                                6000))
+                                TIMER))
                             {
                                 SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);
                             }
@@ -532,7 +532,7 @@ namespace Device
 				null,
 				0,
 				MMPacket.PacketType.PT_TIME,
-				6000))
+				TIMER))
 				SendError();
 
 			// Clsoe the COMMS port...

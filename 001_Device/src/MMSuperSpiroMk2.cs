@@ -64,7 +64,7 @@ namespace Device
 				mm_state = FenvoRo_State.MM_UPLOAD_START;
 				// The reply is handled in UploadPatient. m_bIsUploadNew is passed on there to
 				// PopulateMK8Patient.
-				if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, MMPacket.PacketType.PT_UPLOAD_NEW_STUFF, 6000)) SendError();
+				if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, MMPacket.PacketType.PT_UPLOAD_NEW_STUFF, TIMER)) SendError();
 			}
 		}
 
@@ -86,7 +86,7 @@ namespace Device
 				if (mm_comms.OpenCommsPort(m_port, baud) == true)
 				{
 					mm_state = FenvoRo_State.MM_UPLOAD_START;
-					if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, MMPacket.PacketType.PT_UPLOAD_ALL_STUFF, 6000)) SendError();
+					if (!mm_comms.SendPacket(mm_pkt_buf, pktLength, MMPacket.PacketType.PT_UPLOAD_ALL_STUFF, TIMER)) SendError();
 				}
 				else SendError();
 			}
@@ -122,7 +122,7 @@ namespace Device
 						m_formatData.PopulateMK8Patient(mm_pkt_buf, m_deviceType, m_bIsUploadNew);
 
 						mm_state = FenvoRo_State.MM_UPLOAD_EXAM;			
-						mm_comms.GetPacket(mm_pkt_buf, 6000);	
+						mm_comms.GetPacket(mm_pkt_buf, TIMER);	
 					}
 					// expecting to receive PKT_UPLOAD_NEW_STUFF_END
 					else if (mm_comms.PktType == MMPacket.PacketType.PT_UPLOAD_NEW_STUFF_END)
@@ -137,7 +137,7 @@ namespace Device
 					}
 					else if (mm_comms.PktType == m_previousPktType)
 					{
-						mm_comms.GetPacket(mm_pkt_buf, 6000);
+						mm_comms.GetPacket(mm_pkt_buf, TIMER);
 					}
 					// we've received something we weren't expecting
 					else
@@ -186,7 +186,7 @@ namespace Device
 							}
 							
 							mm_state = FenvoRo_State.MM_MULTIPLE_PACKET;
-							mm_comms.GetPacket(mm_pkt_buf, 6000);
+							mm_comms.GetPacket(mm_pkt_buf, TIMER);
 						}
 						// receive MMPacket of exam end
 						else if (mm_comms.PktType == MMPacket.PacketType.PT_EXAM_END)
@@ -202,11 +202,11 @@ namespace Device
 							}
 
 							mm_state = FenvoRo_State.MM_UPLOAD_EXAM;			
-							mm_comms.GetPacket(mm_pkt_buf, 6000);
+							mm_comms.GetPacket(mm_pkt_buf, TIMER);
 						}
 						else if (mm_comms.PktType == m_previousPktType)
 						{
-							mm_comms.GetPacket(mm_pkt_buf, 6000);
+							mm_comms.GetPacket(mm_pkt_buf, TIMER);
 						}
 						else
 						{
@@ -266,7 +266,7 @@ namespace Device
 							m_tmpBuf.AddRange(tmp);
 						}
 							
-						mm_comms.GetPacket(mm_pkt_buf, 6000);
+						mm_comms.GetPacket(mm_pkt_buf, TIMER);
 					}
 					// receive MMPacket of multiple packet end
 					else if (mm_comms.PktType == MMPacket.PacketType.PT_MULTIPLE_PACKET_END)
@@ -283,11 +283,11 @@ namespace Device
 						m_formatData.PopulateMK8Results(completeBuf, m_deviceType, 0.0);
 
 						mm_state = FenvoRo_State.MM_MULTIPLE_PACKET;			
-						mm_comms.GetPacket(mm_pkt_buf, 6000);	
+						mm_comms.GetPacket(mm_pkt_buf, TIMER);	
 					}
 					else if (mm_comms.PktType == m_previousPktType)
 					{
-						mm_comms.GetPacket(mm_pkt_buf, 6000);
+						mm_comms.GetPacket(mm_pkt_buf, TIMER);
 					}
 					// we've received something we weren't expecting
 					else
@@ -326,7 +326,7 @@ namespace Device
 			if (mm_comms.OpenCommsPort(m_port, baud) == true)
 			{
 				mm_state = FenvoRo_State.MM_CALIBRATION_START;	
-				if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, 6000)) SendError();
+				if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, TIMER)) SendError();
 			}
 		}
 
@@ -339,7 +339,7 @@ namespace Device
 			if (mm_comms.OpenCommsPort(m_port, baud) == true)
 			{
 				mm_state = FenvoRo_State.MM_LIVESTART;	
-				if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, 6000)) SendError();
+				if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_UNIT_INFO, TIMER)) SendError();
 			}
 		}
 
@@ -381,7 +381,7 @@ namespace Device
 								// Command 255 ends streaming, and the summary follows as framed
 								// multi-packet data. The return skips the raw re-arm below.
 								mm_state = FenvoRo_State.MM_LIVE_MULTIPLE_PACKET;
-								mm_comms.GetPacket(mm_pkt_buf, 6000);
+								mm_comms.GetPacket(mm_pkt_buf, TIMER);
 								return;
 							case 5:		// Flow stable
 								OnBreathingStableEvent(new TidalStableEventArgs(m_time));
@@ -435,7 +435,7 @@ namespace Device
 							m_tmpBuf.AddRange(tmp);
 						}
 							
-						mm_comms.GetPacket(mm_pkt_buf, 6000);
+						mm_comms.GetPacket(mm_pkt_buf, TIMER);
 					}
 					// receive MMPacket of multiple packet end indicating upload is done
 					else if (mm_comms.PktType == MMPacket.PacketType.PT_MULTIPLE_PACKET_END)
@@ -476,7 +476,7 @@ namespace Device
 					}
 					else
 					{
-						mm_comms.GetPacket(mm_pkt_buf, 6000);
+						mm_comms.GetPacket(mm_pkt_buf, TIMER);
 					}
 					break;
 				case Comms.CommsMessageType.COMMS_TX_DONE:
@@ -529,7 +529,7 @@ namespace Device
 					mm_state = FenvoRo_State.MM_DOWNLOAD_FLASH_FILE_SIZE;
 					if (mm_comms.OpenCommsPort(sPort, iBaud))
 					{
-						if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LOAD_APP_KERNEL, 6000))
+						if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LOAD_APP_KERNEL, TIMER))
 						{
 							SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);
 							return;
@@ -548,7 +548,7 @@ namespace Device
 				mm_state = FenvoRo_State.MM_GET_SERIAL_NUMBER;
 				if (mm_comms.OpenCommsPort(m_port, m_baudrate))
 				{
-					if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, 6000))
+					if (!mm_comms.SendPacket(null, 0, MMPacket.PacketType.PT_LAUNCH_APP_MODULES, TIMER))
 					{
 						SendMessageAndCloseFile(DeviceFactory.MessageType.E_ERROR);						
 						return;
@@ -618,7 +618,7 @@ namespace Device
 					SendMessageAndCloseFile(DeviceFactory.MessageType.E_TIMEOUT);
 					break;	
 				case Comms.CommsMessageType.COMMS_TX_DONE:
-					mm_comms.GetPacket(mm_pkt_buf, 6000);
+					mm_comms.GetPacket(mm_pkt_buf, TIMER);
 					break;
 				case Comms.CommsMessageType.COMMS_TX_ERROR:
 				case Comms.CommsMessageType.COMMS_RX_ERROR:

@@ -160,7 +160,7 @@ namespace Device
                 case CommsMessageType.COMMS_TX_DONE:
                     // After the reset goes out, a reply is awaited into the shared buffer with a
                     // 6000 timeout.
-                    m_comms.GetPacket(m_pkt_buf, 6000);
+                    m_comms.GetPacket(m_pkt_buf, TIMER);
                     break;
 
                 // The unit's reply to the reset is acknowledged, and then the same buffer is
@@ -172,7 +172,7 @@ namespace Device
                     FillPatientBuffer(m_pkt_buf);
                     m_dl_state = MicroDL_State.DL_PATIENT;
                     m_sub_state = SetUnitIDSubPkt.UIDSP_ID;
-                    if (!m_comms.SendPacket(m_pkt_buf, 37, MMPacket.PacketType.PT_PATIENT_DETAILS, 6000))
+                    if (!m_comms.SendPacket(m_pkt_buf, 37, MMPacket.PacketType.PT_PATIENT_DETAILS, TIMER))
                         {
                         SendError();
                         }
@@ -234,7 +234,7 @@ namespace Device
                         // following sub-packet. The order is ID, then best criteria, then display
                         // parameters, and after the third the machine moves to the levels state.
                         m_sub_state = SetUnitIDSubPkt.UIDSP_BEST_CRITERIA;
-                        if (!m_comms.SendPacket(m_pkt_buf, 5, MMPacket.PacketType.PT_SET_UNIT, 6000))
+                        if (!m_comms.SendPacket(m_pkt_buf, 5, MMPacket.PacketType.PT_SET_UNIT, TIMER))
                             {
                             SendError();
                             }
@@ -244,7 +244,7 @@ namespace Device
                         m_pkt_buf[0] = (byte)SetUnitIDSubPkt.UIDSP_BEST_CRITERIA;
                         m_pkt_buf[1] = m_configParams.m_bestCriteria;
                         m_sub_state = SetUnitIDSubPkt.UIDSP_PARAM_DISPLAY;
-                        if (!m_comms.SendPacket(m_pkt_buf, 2, MMPacket.PacketType.PT_SET_UNIT, 6000))
+                        if (!m_comms.SendPacket(m_pkt_buf, 2, MMPacket.PacketType.PT_SET_UNIT, TIMER))
                             {
                             SendError();
                             }
@@ -256,7 +256,7 @@ namespace Device
                         m_pkt_buf[1] = m_configParams.m_dispParam;
                         m_sub_state = SetUnitIDSubPkt.UIDSP_NULL;
                         m_dl_state =  MicroDL_State.DL_LEVELS;
-                        if (!m_comms.SendPacket(m_pkt_buf, 2, MMPacket.PacketType.PT_SET_UNIT, 6000))
+                        if (!m_comms.SendPacket(m_pkt_buf, 2, MMPacket.PacketType.PT_SET_UNIT, TIMER))
                             {
                             SendError();
                             }
@@ -301,7 +301,7 @@ namespace Device
                         CommsUtilities.CopyArray(ByteReverse(BitConverter.GetBytes(lvl.m_level)), 0, m_pkt_buf, 2, 2);
                         m_warningsList.RemoveAt(0);
 
-                        if (!m_comms.SendPacket(m_pkt_buf, 4, MMPacket.PacketType.PT_SET_ACCEPTABLE_VALUE, 6000))
+                        if (!m_comms.SendPacket(m_pkt_buf, 4, MMPacket.PacketType.PT_SET_ACCEPTABLE_VALUE, TIMER))
                             {
                             SendError();
                             }
@@ -345,7 +345,7 @@ namespace Device
                             // come from the date picker.
                             m_pkt_buf[4] = (byte)(dateTimeDlg.datePicker.Value.Year % 100);
                             m_dl_state = MicroDL_State.DL_DATETIME;
-                            if (!m_comms.SendPacket(m_pkt_buf, 5, MMPacket.PacketType.PT_DL_TIME, 6000))
+                            if (!m_comms.SendPacket(m_pkt_buf, 5, MMPacket.PacketType.PT_DL_TIME, TIMER))
                                 {
                                 SendError();
                                 }
@@ -386,7 +386,7 @@ namespace Device
             switch (type)
                 {
                 case CommsMessageType.COMMS_TX_DONE:
-                    m_comms.GetPacket(m_pkt_buf, 6000);
+                    m_comms.GetPacket(m_pkt_buf, TIMER);
                     break;
 
                 case CommsMessageType.COMMS_RX_DONE:
@@ -719,7 +719,7 @@ namespace Device
                 {
                 // The reset packet carries no payload. Every later step is driven by packet
                 // events.
-                if (!m_comms.SendPacket(null, 0, MMPacket.PacketType.PT_RESETUNIT, 6000))
+                if (!m_comms.SendPacket(null, 0, MMPacket.PacketType.PT_RESETUNIT, TIMER))
                     {
                     SendError();
                     }
