@@ -699,7 +699,7 @@ namespace Device
                     case NPTypeSegCode.SC_DATA_BLOCK:
                         {
                             byte[] buffer = new byte[NetPacketSeg.SegSize];
-                            Array.Copy((Array)m_buffer, bufIndex + 3, (Array)buffer, 0, (int)NetPacketSeg.SegSize);
+                            Array.Copy(m_buffer, bufIndex + 3, buffer, 0, NetPacketSeg.SegSize);
                             // Data blocks are appended in order to the shared receive buffer, even
                             // when a later segment rejects the packet.
                             ClientAppNetPkt.RxBuffer.AddRange(buffer);

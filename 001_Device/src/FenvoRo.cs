@@ -828,7 +828,7 @@ namespace Device
                         mm_comms.SendAck();
                         m_previousPktType = mm_comms.PktType;
                         // TEST RESULT TYPE: 0 = computed, 1 = manual
-                        if ((int)int.Parse(m_formatData.TypeOfExam(), NumberFormatInfo.InvariantInfo) == 0)
+                        if (int.Parse(m_formatData.TypeOfExam(), NumberFormatInfo.InvariantInfo) == 0)
                         {
                             // store exam details in a list - wait until patient end command is received before adding to the database   
                             m_formatData.AddExam();
