@@ -29,7 +29,7 @@ namespace Upgrade_Utility
         private void InitializeComponent()
         {
             this.InternetUpgradePanel = new System.Windows.Forms.Panel();
-            this._radioListBox1 = new System.Windows.Forms.RadioListBox();
+            this._radioListBox1 = new Upgrade_Utility.RadioListBox();
             this.UpgradeDescptLbl = new System.Windows.Forms.Label();
             this.UpgradeDescriptionLbl = new System.Windows.Forms.Label();
             this.CancelBtn = new System.Windows.Forms.Button();
@@ -133,7 +133,7 @@ namespace Upgrade_Utility
         private System.Windows.Forms.Label UpgradeDescriptionLbl;
         private System.Windows.Forms.Label UpgradeDescptLbl;
         private System.Windows.Forms.Button CancelBtn;
-        internal System.Windows.Forms.RadioListBox _radioListBox1;
+        internal Upgrade_Utility.RadioListBox _radioListBox1;
         private System.Windows.Forms.Button OKBtn;
     }
 }

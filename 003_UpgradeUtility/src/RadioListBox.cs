@@ -1,6 +1,8 @@
+using System;
 using System.Drawing;
+using System.Windows.Forms;
 
-namespace System.Windows.Forms
+namespace Upgrade_Utility
 {
     /// <summary>
     /// A list whose items are drawn as radio buttons: the selected item is the checked one. Its
