@@ -16,7 +16,7 @@ python3 tests/make_upgrade.py "$run/MicroLoop_Mk6_local.mdu" --devices "MicroLoo
 python3 stubs/upgrade_site.py --port 8089 --packages "$run/site" --record "$run/posts.json" > /dev/null &
 python3 stubs/fenvoro_device.py --link "$run/usb" --state "$run/device.json" --ident "${DEVICE_IDENT:-MicroLoop V5.10}" > /dev/null &
 for i in $(seq 50); do [ -e "$run/usb" ] && break; sleep 0.1; done
-program=003_UpgradeUtility/bin/Debug/net48
+program=UpgradeUtility/bin/Debug/net48
 cp stubs/Updater/bin/Debug/net48/Updater.exe "$program/"
 echo "Device stand-in state: $run/device.json; a package to browse: $run/MicroLoop_Mk6_local.mdu"
 DEVICE_USB_PATH="$run/usb" http_proxy=http://127.0.0.1:8089 MONO_BROWSER_ENGINE=webkit \

@@ -19,7 +19,7 @@ namespace Tests
 
         private static string ShippedFile()
         {
-            return File.ReadAllText(Path.Combine(Path.GetDirectoryName(DeviceStandIn.Script("x")), "..", "001_Device", "EmulatedDevice.xml"));
+            return File.ReadAllText(Path.Combine(Path.GetDirectoryName(DeviceStandIn.Script("x")), "..", "Device", "EmulatedDevice.xml"));
         }
 
         /// <summary>
