@@ -384,21 +384,14 @@ namespace Device
                                         m_appNetPkt.RequestPkt.AddSegment(ClientNetPacket.NPTypeSegCode.SC_TIMEOUT, nubnerArray, nubnerArray.Length);
 
                                         sts = m_appNetPkt.DoRequest((uint)readTS.Timer);
-                                        if ((sts == CitrixAppNetPkt.ANP_STATUS.ANP_K_SUCCESS) && (CitrixLink.Read(readTS.Buf, readTS.OffSet, readTS.Len) == readTS.Len))
-                                        {
-                                            m_bDataReceived = true;
-                                            OnCommsLinkEvent(new CommsEventArgs(Comms.CommsMessageType.COMMS_RX_DONE));
-                                        }
-                                        else if ((sts == CitrixAppNetPkt.ANP_STATUS.ANP_K_TIMEOUT) || (sts == CitrixAppNetPkt.ANP_STATUS.ANP_K_NOCLIENT))
-                                            OnCommsLinkEvent(new CommsEventArgs(Comms.CommsMessageType.COMMS_RX_TIMEOUT));
-                                        else
-                                            OnCommsLinkEvent(new CommsEventArgs(Comms.CommsMessageType.COMMS_RX_ERROR));
                                     }
-                                    else if (CitrixLink.Read(readTS.Buf, readTS.OffSet, readTS.Len) == readTS.Len)
+                                    if ((sts == CitrixAppNetPkt.ANP_STATUS.ANP_K_SUCCESS) && (CitrixLink.Read(readTS.Buf, readTS.OffSet, readTS.Len) == readTS.Len))
                                     {
                                         m_bDataReceived = true;
                                         OnCommsLinkEvent(new CommsEventArgs(Comms.CommsMessageType.COMMS_RX_DONE));
                                     }
+                                    else if ((sts == CitrixAppNetPkt.ANP_STATUS.ANP_K_TIMEOUT) || (sts == CitrixAppNetPkt.ANP_STATUS.ANP_K_NOCLIENT))
+                                        OnCommsLinkEvent(new CommsEventArgs(Comms.CommsMessageType.COMMS_RX_TIMEOUT));
                                     else
                                         OnCommsLinkEvent(new CommsEventArgs(Comms.CommsMessageType.COMMS_RX_ERROR));
                                 }
