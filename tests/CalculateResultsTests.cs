@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Device;
 using Xunit;
 
@@ -61,6 +62,44 @@ namespace Tests
             // Flows at a quarter, half and three quarters of FVC out, and the mean flow between
             // the quarters (0.99 x 2 l in 1/3 s).
             Assert.Equal(new[] { "5.46", "6.28", "5.44", "5.94" }, new[] { test.MEF25, test.MEF50, test.MEF75, test.MMEF });
+        }
+
+        [Fact]
+        public void ForcedBlowUnderALitreGivesMef50AsAShareOfFvc()
+        {
+            TestData test = Calculate(3, Breaths(0.8, 1.0, -0.6, 1.0));
+            Assert.Equal(new[] { "0.8", "1.25", "156.25" }, new[] { test.FVC, test.MEF50, test.MEF50_FVC });
+        }
+
+        [Fact]
+        public void CurvesBuiltAgainHoldOnlyTheirLastBuild()
+        {
+            // After 16 tidal breaths the flow-volume curve fills up and starts again two loops on.
+            List<double> breaths = new List<double>();
+            for (int i = 0; i < 16; i++)
+            {
+                breaths.AddRange(new[] { 0.5, 1.5, -0.5, 2.0 });
+            }
+            breaths.AddRange(new[] { 4.0, 1.0, -3.0, 2.0 });
+            TestData test = Calculate(3, Breaths(breaths.ToArray()));
+            Assert.Equal(test.FVLValues, test.FVL.Split(',').Length / 2);
+            // 12 l out and in over 12 s is too many volume-time points: built again with a wider step.
+            test = Calculate(3, Breaths(12.0, 6.0, -12.0, 6.0));
+            // The origin and the end point come with the counted points.
+            Assert.Equal(test.VTLValues + 2, test.VTL.Split(',').Length / 2);
+        }
+
+        [Fact]
+        public void RelaxedBlowWarnsOfAnAbruptEndOnly()
+        {
+            List<double> breaths = new List<double>();
+            for (int i = 0; i < 8; i++)
+            {
+                breaths.AddRange(new[] { 0.5, 1.5, -0.5, 2.0 });
+            }
+            // 4.5 l out in half a second stops sharply; over 8 s it tails off.
+            Assert.Equal("5", Calculate(1, Breaths(breaths.Concat(new[] { -2.0, 2.0, 4.5, 0.5, -2.0, 2.0 }).ToArray())).Warning);
+            Assert.Equal("7", Calculate(1, Breaths(breaths.Concat(new[] { -2.0, 2.0, 4.5, 8.0, -2.0, 2.0 }).ToArray())).Warning);
         }
 
         [Fact]

@@ -971,10 +971,10 @@ namespace Device
                     if (float.Parse(m_test.FVC, CultureInfo.InvariantCulture) > 0)
                     {
                         {
-                            m_test.MEF50_FVC = Convert.ToString(((float)(10000.0 * float.Parse(m_test.MEF50, CultureInfo.InvariantCulture)) / Math.Abs((short)float.Parse(m_test.FVC, CultureInfo.InvariantCulture))) / 100.0f,
+                            m_test.MEF50_FVC = Convert.ToString(((float)(10000.0 * float.Parse(m_test.MEF50, CultureInfo.InvariantCulture)) / Math.Abs(float.Parse(m_test.FVC, CultureInfo.InvariantCulture))) / 100.0f,
                                 CultureInfo.CreateSpecificCulture("en-US").NumberFormat);
 
-                            m_test.MMEF_FVC = Convert.ToString(((float)(10000.0 * sglMEF50) / Math.Abs((short)float.Parse(m_test.FVC, CultureInfo.InvariantCulture))),
+                            m_test.MMEF_FVC = Convert.ToString(((float)(10000.0 * sglMEF50) / Math.Abs(float.Parse(m_test.FVC, CultureInfo.InvariantCulture))),
                                 CultureInfo.CreateSpecificCulture("en-US").NumberFormat);
                         }
                     }
@@ -987,7 +987,7 @@ namespace Device
                     if (float.Parse(m_test.FVC, CultureInfo.InvariantCulture) > 0)
                     {
                         {
-                            m_test.MEF50_FVC = Convert.ToString(((float)(10000.0 * float.Parse(m_test.MEF50, CultureInfo.InvariantCulture)) / Math.Abs((short)float.Parse(m_test.FVC, CultureInfo.InvariantCulture))) / 100.0f,
+                            m_test.MEF50_FVC = Convert.ToString(((float)(10000.0 * float.Parse(m_test.MEF50, CultureInfo.InvariantCulture)) / Math.Abs(float.Parse(m_test.FVC, CultureInfo.InvariantCulture))) / 100.0f,
                                 CultureInfo.CreateSpecificCulture("en-US").NumberFormat);
 
                             m_test.MMEF_FVC = Convert.ToString(((10000.0f * sglMEF50) / Math.Abs(float.Parse(m_test.FVC, CultureInfo.InvariantCulture))) / 100.0f,
@@ -1261,7 +1261,7 @@ namespace Device
             int wposWork = (int)(rLoop.position + wPos);
             int i = 0;
 
-            long sglVelocity = 0;
+            float sglVelocity = 0;
 
             i = wPos; // обязательно сохранить позицию !!!!
 
@@ -1280,9 +1280,7 @@ namespace Device
             }
 
             sglVelocity = Math.Abs(sglVelocity);
-            // The ratio is cast to long before multiplying. With a ratio of 0.1 that cast gives 0,
-            // so the product is 0.
-            sglVelocity *= (long)m_sglRatioVccount2Vol;
+            sglVelocity *= m_sglRatioVccount2Vol;
 
             if (10 * sglVelocity > 100)
             {
@@ -1441,6 +1439,7 @@ namespace Device
                 y_offset = 10; // 100 - коэффициент масштабирования для ссылок клиента
 
                 pIn_OutCounter = 0;
+                points.Clear();
 
                 p.X = (int)(short)(sgl_working_vol * x_offset / 100f + 0.5f);
                 InMinVol = (short)p.X;
@@ -1630,6 +1629,7 @@ namespace Device
             do
             {
                 should_repeat = false;
+                points.RemoveRange(1, points.Count - 1); // all but the 0,0 origin
                 nNumOfPulses = 0;
                 i = 0;
                 sglWorking = Predel = 0;
