@@ -833,9 +833,10 @@ namespace Device
                     Quit(Comms.CommsMessageType.COMMS_RX_ERROR);
                     return false;
                 }
+                return true;
             }
-            // This returns true when the state was not IDLE, even though no receive was started.
-            return true;
+            // Another operation is in progress: no receive was started.
+            return false;
         }
 
 

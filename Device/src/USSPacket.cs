@@ -439,9 +439,10 @@ namespace Device
                     Quit(CommsMessageType.COMMS_RX_ERROR);
                     return false;
                 }
+                return true;
             }
-            // Also returns true when another exchange is running and nothing was started.
-            return true;
+            // Another exchange is running: nothing was started.
+            return false;
         }
         #endregion
 
