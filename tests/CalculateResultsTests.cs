@@ -35,6 +35,19 @@ namespace Tests
             return frames;
         }
 
+        /// <summary>
+        /// That many tidal breaths of 0.5 l: out over 1.5 s, in over 2 s.
+        /// </summary>
+        private static List<double> TidalBreaths(int count)
+        {
+            List<double> breaths = new List<double>();
+            for (int i = 0; i < count; i++)
+            {
+                breaths.AddRange(new[] { 0.5, 1.5, -0.5, 2.0 });
+            }
+            return breaths;
+        }
+
         private static TestData Calculate(int blowType, List<short[]> frames)
         {
             USSFormatData format = new USSFormatData();
@@ -75,11 +88,7 @@ namespace Tests
         public void CurvesBuiltAgainHoldOnlyTheirLastBuild()
         {
             // After 16 tidal breaths the flow-volume curve fills up and starts again two loops on.
-            List<double> breaths = new List<double>();
-            for (int i = 0; i < 16; i++)
-            {
-                breaths.AddRange(new[] { 0.5, 1.5, -0.5, 2.0 });
-            }
+            List<double> breaths = TidalBreaths(16);
             breaths.AddRange(new[] { 4.0, 1.0, -3.0, 2.0 });
             TestData test = Calculate(3, Breaths(breaths.ToArray()));
             Assert.Equal(test.FVLValues, test.FVL.Split(',').Length / 2);
@@ -92,11 +101,7 @@ namespace Tests
         [Fact]
         public void RelaxedBlowWarnsOfAnAbruptEndOnly()
         {
-            List<double> breaths = new List<double>();
-            for (int i = 0; i < 8; i++)
-            {
-                breaths.AddRange(new[] { 0.5, 1.5, -0.5, 2.0 });
-            }
+            List<double> breaths = TidalBreaths(8);
             // 4.5 l out in half a second stops sharply; over 8 s it tails off.
             Assert.Equal("5", Calculate(1, Breaths(breaths.Concat(new[] { -2.0, 2.0, 4.5, 0.5, -2.0, 2.0 }).ToArray())).Warning);
             Assert.Equal("7", Calculate(1, Breaths(breaths.Concat(new[] { -2.0, 2.0, 4.5, 8.0, -2.0, 2.0 }).ToArray())).Warning);
@@ -106,11 +111,7 @@ namespace Tests
         public void RelaxedBlowGivesTidalVolumeVitalCapacityAndReserves()
         {
             // Eight tidal breaths of 0.5 l, then 2 l further in, 4.5 l out and 2 l in.
-            List<double> breaths = new List<double>();
-            for (int i = 0; i < 8; i++)
-            {
-                breaths.AddRange(new[] { 0.5, 1.5, -0.5, 2.0 });
-            }
+            List<double> breaths = TidalBreaths(8);
             breaths.AddRange(new[] { -2.0, 2.0, 4.5, 3.0, -2.0, 2.0 });
             TestData test = Calculate(1, Breaths(breaths.ToArray()));
             Assert.Equal("relaxed spirometry", test.TestTitle);
